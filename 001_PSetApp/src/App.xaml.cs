@@ -222,17 +222,17 @@ public partial class App : Application
         services.AddSingleton<IEditTool, MagicWandTool>();
         services.AddSingleton<IEditTool, MoveTool>();
         services.AddSingleton<IEditTool, TransformTool>();
-        // FillContent は enum 名で保持し、解釈できなければ Record とする。
+        // FillContent は enum 名で保持し、解釈できなければ PrimaryIndex とする。
         var fillContent = Enum.TryParse<FillContent>(toolState?.Fill.Content, out var parsedFill)
-            ? parsedFill : FillContent.Record;
+            ? parsedFill : FillContent.PrimaryIndex;
         services.AddSingleton<IEditTool>(new FillTool(toolState?.Fill.Neighborhood ?? appSettings.FillNeighborMode,
             toolState?.Fill.Contiguous ?? true,
             toolState?.Fill.SampleAllLayers ?? false,
             fillContent));
-        // The Canvas source is used only when no ToolState was saved at all.
+        // The Composite source is used only when no ToolState was saved at all.
         services.AddSingleton<IEditTool>(new EyedropperTool(toolState != null
             ? (EyedropperSource)toolState.Eyedropper.Source
-            : EyedropperSource.Canvas));
+            : EyedropperSource.Composite));
         // The pattern stamp has no AppSettings default, so its size starts at 1.
         services.AddSingleton<IEditTool>(new PatternStampTool(toolState?.PatternStamp.Size ?? 1,
             toolState?.PatternStamp.RestrictOverwrite ?? false,

@@ -238,7 +238,7 @@ public static class SettingsConverter
     private static ToolStateSettings ToolStateFromDto(ToolStateDto dto)
     {
         // Unlike the top-level enums in FromDto, an unknown or null neighborhood or eyedropper
-        // name does not throw: TryParse fails and FourWay or ActiveLayerThenComposite is used
+        // name does not throw: TryParse fails and Four or ActiveLayer is used
         // instead.
         return new ToolStateSettings
         {
@@ -248,13 +248,13 @@ public static class SettingsConverter
             Fill = new FillToolStateSettings
             {
                 Contiguous = dto.Fill.Contiguous,
-                Neighborhood = Enum.TryParse(dto.Fill.Neighborhood, out FillNeighborhood neighborhood) ? neighborhood : FillNeighborhood.FourWay,
+                Neighborhood = Enum.TryParse(dto.Fill.Neighborhood, out FillNeighborhood neighborhood) ? neighborhood : FillNeighborhood.Four,
                 SampleAllLayers = dto.Fill.SampleAllLayers,
                 Content = dto.Fill.Content
             },
             Eyedropper = new EyedropperToolStateSettings
             {
-                Source = Enum.TryParse(dto.Eyedropper.Source, out EyedropperSource source) ? source : EyedropperSource.ActiveLayerThenComposite
+                Source = Enum.TryParse(dto.Eyedropper.Source, out EyedropperSource source) ? source : EyedropperSource.ActiveLayer
             }
         };
     }
