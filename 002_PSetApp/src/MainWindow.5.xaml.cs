@@ -7,7 +7,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using PSet.App.Rendering;
 using PSet.App.ViewModels;
 using PSet.App.Views;
 using PSet.Core.Editing;

@@ -9,6 +9,8 @@
  * unsaved changes, writes layout and tool settings, and then closes again for real.
  */
 using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using PSet.App.Bootstrap;
