@@ -14,6 +14,9 @@ public sealed class AppSettingsDto
 
     public int UndoLimit { get; set; } = 100;
 
+    /// <summary>"auto" / "ja" / "en"。不明な値は自動で解釈する。</summary>
+    public string Language { get; set; } = "auto";
+
     public int DefaultBrushSize { get; set; } = 1;
 
     public int DefaultEraserSize { get; set; } = 1;
@@ -30,6 +33,8 @@ public sealed class AppSettingsDto
     /// A missing key gives a fresh default object, but an explicit JSON null leaves null.
     /// </summary>
     public PreviewBackgroundDto PreviewBackground { get; set; } = new();
+
+    public CanvasBackgroundDto CanvasBackground { get; set; } = new();
 
     public bool WarnOnLargeReferenceImages { get; set; } = true;
 
