@@ -40,7 +40,7 @@ public sealed class DocumentServiceFactory
         services.AddSingleton(_appSettings);
         services.AddSingleton(_settingsRepository);
         // The undo depth follows the environment setting, as the settings dialog sets it later.
-        services.AddSingleton(_ => new UndoStack { MaxDepth = _appSettings.UndoLimit });
+        services.AddSingleton(sp => new UndoStack(sp.GetRequiredService<DocumentSession>()) { MaxDepth = _appSettings.UndoLimit });
         services.AddSingleton<FloatingController>();
         services.AddSingleton<CelClipboard>();
         services.AddSingleton<PlaybackState>();

@@ -3,16 +3,6 @@ using PSet.Core.Services;
 
 namespace PSet.Core.Export;
 
-/// <summary>How transparency palette indices are handled in the PNG (FR-EXP-04).</summary>
-public enum PngTransparencyMode
-{
-    /// <summary>Convert transparent indices to alpha = 0 (the default, FR-EXP-04).</summary>
-    Alpha,
-
-    /// <summary>Fill transparent indices with an opaque color (FR-EXP-04a).</summary>
-    OpaqueFill,
-}
-
 /// <summary>Options for the PNG exporter (FR-EXP-02 / FR-EXP-04).</summary>
 public sealed class PngExportOptions : IExportOptions
 {

@@ -7,6 +7,16 @@ using PSet.Core.Services;
 
 namespace PSet.Core.Export;
 
+/// <summary>How transparency palette indices are handled in the PNG (FR-EXP-04).</summary>
+public enum PngTransparencyMode
+{
+    /// <summary>Convert transparent indices to alpha = 0 (the default, FR-EXP-04).</summary>
+    Alpha,
+
+    /// <summary>Fill transparent indices with an opaque color (FR-EXP-04a).</summary>
+    OpaqueFill,
+}
+
 public sealed class PngExportOptions : IExportOptions
 {
     public PngTransparencyMode TransparencyMode { get; set; }

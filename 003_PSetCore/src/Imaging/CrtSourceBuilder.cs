@@ -4,6 +4,8 @@
  * row of each dot row is written pixel by pixel, and the other rows of the block are copied from
  * it.
  */
+using PSet.Core.Model;
+
 namespace PSet.Core.Imaging;
 
 // CRT に通す前の原画を作る。ドット画像を背景に合成し、prescaleX×prescaleY 倍に拡大する。

@@ -12,6 +12,9 @@ namespace PSet.Core.Model;
 /// </summary>
 public sealed class PixelBuffer
 {
+    /// <summary>透明（未描画）を表すインデックス。</summary>
+    public const byte TransparentIndex = 255;
+
     /// <summary>幅・高さを指定して ピクセルバッファを初期化する。</summary>
     /// <param name="width">幅（ドット）。</param>
     /// <param name="height">高さ（ドット）。</param>

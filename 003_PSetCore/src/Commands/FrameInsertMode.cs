@@ -1,0 +1,7 @@
+namespace PSet.Core.Commands;
+
+public enum FrameInsertMode
+{
+    Empty,
+    DuplicateFrom,
+}

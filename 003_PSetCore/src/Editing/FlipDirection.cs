@@ -1,0 +1,7 @@
+namespace PSet.Core.Editing;
+
+public enum FlipDirection
+{
+    Horizontal,
+    Vertical,
+}

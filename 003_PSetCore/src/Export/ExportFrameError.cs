@@ -1,0 +1,8 @@
+namespace PSet.Core.Export;
+
+public enum ExportFrameError
+{
+    None,
+    OutOfRange,
+    StartAfterEnd,
+}

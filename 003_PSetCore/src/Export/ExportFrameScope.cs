@@ -1,0 +1,8 @@
+namespace PSet.Core.Export;
+
+public enum ExportFrameScope
+{
+    CurrentFrame,
+    AllFrames,
+    Range,
+}

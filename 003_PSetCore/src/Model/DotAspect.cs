@@ -1,0 +1,9 @@
+namespace PSet.Core.Model;
+
+/// <summary>ドットの縦横比。</summary>
+public enum DotAspect
+{
+    Square,
+    Tall,
+    Wide15,
+}

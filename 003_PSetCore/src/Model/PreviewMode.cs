@@ -1,0 +1,7 @@
+namespace PSet.Core.Model;
+
+public enum PreviewMode
+{
+    SameAsEditor,
+    ExportEquivalent,
+}

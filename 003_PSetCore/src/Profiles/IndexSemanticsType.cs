@@ -1,0 +1,7 @@
+namespace PSet.Core.Profiles;
+
+public enum IndexSemanticsType
+{
+    None,
+    Explicit,
+}

@@ -1,0 +1,8 @@
+namespace PSet.Core.Profiles;
+
+public enum RgbChannel
+{
+    R,
+    G,
+    B,
+}

@@ -1,0 +1,8 @@
+namespace PSet.Core.Services;
+
+public enum AppLanguage
+{
+    Automatic,
+    Japanese,
+    English,
+}

@@ -1,0 +1,10 @@
+namespace PSet.Core.Services;
+
+public enum CrtPreset
+{
+    Off,
+    Recommended,
+    Weak,
+    Medium,
+    Strong,
+}

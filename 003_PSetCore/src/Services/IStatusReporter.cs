@@ -1,0 +1,7 @@
+namespace PSet.Core.Services;
+
+/// <summary>ツールからステータスバーへメッセージを出す口。</summary>
+public interface IStatusReporter
+{
+    void ShowMessage(StatusMessageId id);
+}
