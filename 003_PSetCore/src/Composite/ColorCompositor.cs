@@ -280,7 +280,7 @@ public static class ColorCompositor
             var lut = new byte[128];
             // The table is rebuilt on every call as 32 four-byte entries. The default work palette
             // is used when none is passed.
-            PaletteLut.FillWorkTable(lut, workPalette ?? WorkPalette.CreateDefault(), semiTransparent: false);
+            PaletteLut.FillWorkTable(lut, workPalette ?? WorkPalette.CreateDefault(), forExport: false);
 
             for (var y = 0; y < region.Height; y++)
             {
