@@ -152,7 +152,7 @@ public sealed class MoveTool : IEditTool
     {
         var outcome = ctx.Floating.Commit(ctx.Undo, ctx.Project.Selection);
         ctx.NotifyFloatingChanged();
-        if (outcome is { } o) ctx.NotifyPixelsChanged(o.TargetLayerId, o.DirtyRect);
+        if (outcome is { } o) ctx.NotifyPixelsChanged(o.LayerId, o.Bounds);
     }
 
     private void ApplyDrag(ToolContext ctx, PointI current)

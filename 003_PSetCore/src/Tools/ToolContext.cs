@@ -65,7 +65,7 @@ public sealed class ToolContext
 
     /// <summary>現在の表示色ドット。
     /// 作業色が採用されていればそれ、無ければ index から解決する。</summary>
-    public (byte paletteIndex, byte workColorCode) PrimaryDot =>
+    public (byte Index, byte Work) PrimaryDot =>
         _primaryWork != 0
             ? (Project.Palette.CanvasDefaultIndex, _primaryWork)
             : ((byte)_primaryIndex, (byte)0);
