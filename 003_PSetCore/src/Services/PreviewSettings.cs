@@ -9,7 +9,8 @@ public enum PreviewBackgroundKind
     /// </summary>
     ProjectBackground,
     Color,
-    Transparent
+    Transparent,
+    Checkerboard
 }
 
 public sealed class PreviewBackgroundSettings
