@@ -26,7 +26,7 @@ public sealed class UndoStack
     public void Push(IEditCommand command)
     {
         _undo.AddLast(command);
-        while (_undo.Count > Math.Max(1, MaxDepth)) _undo.RemoveFirst();
+        while (_undo.Count > MaxDepth) _undo.RemoveFirst();
         _redo.Clear();
         _context.Project.IsDirty = true;
     }
@@ -40,6 +40,7 @@ public sealed class UndoStack
         _undo.RemoveLast();
         node.Value.Undo(_context);
         _redo.Push(node.Value);
+        _context.Project.IsDirty = true;
         ShowAffectedFrame(node.Value);
     }
 
@@ -48,6 +49,7 @@ public sealed class UndoStack
         if (!_redo.TryPop(out var command)) return;
         command.Execute(_context);
         _undo.AddLast(command);
+        _context.Project.IsDirty = true;
         ShowAffectedFrame(command);
     }
 
@@ -55,7 +57,6 @@ public sealed class UndoStack
     private void ShowAffectedFrame(IEditCommand command)
     {
         var view = _context.Project.ViewState;
-        _context.Project.IsDirty = true;
         if (command.AffectedFrame is not int frame || frame == view.CurrentFrameIndex || frame < 0 || frame >= _context.Project.Animation.Frames.Count) return;
         view.CurrentFrameIndex = frame;
         _context.NotifyFrameChanged();
