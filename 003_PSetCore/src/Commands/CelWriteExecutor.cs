@@ -34,7 +34,7 @@ public static class CelWriteExecutor
 
         // Both commands run without recording and the composite is pushed afterwards, so one undo
         // entry holds them, and undoing it reverses the cel write before the frame command.
-        LayerFrameApplyCommand apply = new(layer.Id, frame, applied: false, preserveEmpty: true);
+        LayerFrameApplyCommand apply = new(layer.Id, frame, before: false, after: true);
         undo.ExecuteWithoutRecording(apply);
         undo.ExecuteWithoutRecording(command);
         undo.Push(new CompositeCommand(command.Label, [apply, command]));

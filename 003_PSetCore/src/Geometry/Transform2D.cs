@@ -12,4 +12,11 @@ public sealed class Transform2D
     public double ScaleY { get; set; } = 1.0;
 
     public Transform2D Clone() => (Transform2D)MemberwiseClone();
+
+    /// <summary>Canvas rectangle that content of width x height covers after this placement (mirroring keeps the size).</summary>
+    public RectI GetDestinationBounds(int width, int height) => new(
+        (int)Math.Round(OffsetX, MidpointRounding.AwayFromZero),
+        (int)Math.Round(OffsetY, MidpointRounding.AwayFromZero),
+        Math.Max(1, (int)Math.Round(width * Math.Abs(ScaleX), MidpointRounding.AwayFromZero)),
+        Math.Max(1, (int)Math.Round(height * Math.Abs(ScaleY), MidpointRounding.AwayFromZero)));
 }

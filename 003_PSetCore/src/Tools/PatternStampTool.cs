@@ -16,7 +16,7 @@ public sealed class PatternStampTool : PaintToolBase
         bool initialRestrictOverwrite = false,
         int initialOverwriteTargetIndex = 0)
         : base(initialSize, initialRestrictOverwrite, initialOverwriteTargetIndex,
-               supportsRestrictOverwrite: true)
+               initialPixelPerfect: true)
     {
     }
 

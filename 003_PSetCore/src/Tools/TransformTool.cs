@@ -144,12 +144,12 @@ public sealed class TransformTool : IEditTool
         // selectionBefore is passed only when lifting a selection. OnCancel puts this value back
         // as the selection when the content tracks the selection.
         ctx.Floating.BeginFromLayer(
-            targetLayer: dotLayer,
+            layer: dotLayer,
             frameIndex: frameIndex,
-            relocatedRectAbs: relocatedRectAbs,
-            cutFirst: cutFirst,
-            workPixel: ctx.Project.Palette.CanvasDefaultIndex,
-            selectionBefore: cutFirst ? ctx.Project.Selection : null);
+            rect: relocatedRectAbs,
+            tracksSelection: cutFirst,
+            passThroughIndex: ctx.Project.Palette.CanvasDefaultIndex,
+            selection: cutFirst ? ctx.Project.Selection : null);
 
         // 元ビットマップが空になったため描画を更新する。
         ctx.NotifyPixelsChanged(dotLayer.Id, relocatedRectAbs);
