@@ -15,9 +15,23 @@ public enum PreviewBackgroundKind
 
 public sealed class PreviewBackgroundSettings
 {
-    public PreviewBackgroundKind Kind { get; set; }
+    private PreviewBackgroundKind _kind;
+    private Rgb24 _color = new Rgb24(128, 128, 128);
 
-    public Rgb24 Color { get; set; } = new Rgb24(128, 128, 128);
+    /// <summary>Raised like <see cref="CanvasBackgroundSettings.Changed"/>, only on a real change.</summary>
+    public event EventHandler? Changed;
+
+    public PreviewBackgroundKind Kind
+    {
+        get => _kind;
+        set { if (_kind == value) return; _kind = value; Changed?.Invoke(this, EventArgs.Empty); }
+    }
+
+    public Rgb24 Color
+    {
+        get => _color;
+        set { if (_color.Equals(value)) return; _color = value; Changed?.Invoke(this, EventArgs.Empty); }
+    }
 }
 
 public sealed class TimelineWindowLayout
@@ -41,6 +55,11 @@ public sealed class TimelineWindowLayout
     public PreviewZoomChoice ZoomChoice { get; set; }
 
     public double PreviewAreaHeight { get; set; } = 150;
+
+    /// <summary>Whether the timeline content sits in the main window's dock row.</summary>
+    public bool Docked { get; set; }
+
+    public double DockHeight { get; set; } = 240;
 }
 
 public sealed class PreviewWindowLayout

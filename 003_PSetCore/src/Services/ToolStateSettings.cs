@@ -26,6 +26,8 @@ public sealed class PaintToolStateSettings
     public bool RestrictOverwrite { get; set; }
 
     public int OverwriteTargetIndex { get; set; }
+
+    public bool PixelPerfect { get; set; } = true;
 }
 
 public sealed class FillToolStateSettings
