@@ -145,12 +145,12 @@ public partial class PreviewWindow : System.Windows.Window
 
     private async void CheckerBackground_OnChecked(object sender, RoutedEventArgs e)
     {
-        await _viewModel.SetBackgroundKindAsync(PreviewBackgroundKind.TransparentChecker);
+        await _viewModel.SetBackgroundKindAsync(PreviewBackgroundKind.Checkerboard);
     }
 
     private async void SolidBackground_OnChecked(object sender, RoutedEventArgs e)
     {
-        await _viewModel.SetBackgroundKindAsync(PreviewBackgroundKind.SolidColor);
+        await _viewModel.SetBackgroundKindAsync(PreviewBackgroundKind.Color);
     }
 
     private async void Crt_OnChecked(object sender, RoutedEventArgs e)

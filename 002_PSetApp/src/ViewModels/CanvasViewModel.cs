@@ -171,10 +171,10 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
     /// flags are false.
     /// </summary>
     public bool IsCanvasCheckerBackground =>
-        _canvasBackground == null || _canvasBackground.Kind == PreviewBackgroundKind.Checker;
+        _canvasBackground == null || _canvasBackground.Kind == PreviewBackgroundKind.Checkerboard;
 
     public bool IsCanvasSolidBackground =>
-        _canvasBackground != null && _canvasBackground.Kind == PreviewBackgroundKind.Solid;
+        _canvasBackground != null && _canvasBackground.Kind == PreviewBackgroundKind.Color;
 
     public Brush CanvasBackgroundColorBrush
     {
@@ -334,7 +334,7 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
         if (_onionBuffer.Length != needed) _onionBuffer = new byte[needed];
 
         cache.RecompositeAll(Project.RootFolder, new SizeI(canvas.Width, canvas.Height),
-            RenderMode.Layer, frameIndex, Project.Palette.CanvasDefaultIndex, null);
+            RenderMode.Export, frameIndex, Project.Palette.CanvasDefaultIndex, null);
         if (!OnionSkinRenderer.Render(cache.Current,
             Project.Palette.CanvasDefaultIndex, tint, _onionBuffer))
         {
@@ -878,7 +878,7 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
             RecomputeAll();
             return;
         }
-        _compositeCache.RecompositeRegion(Project.RootFolder, dirty, RenderMode.Normal,
+        _compositeCache.RecompositeRegion(Project.RootFolder, dirty, RenderMode.Edit,
             Project.ViewState.CurrentFrameIndex, Project.Palette.CanvasDefaultIndex, null);
         TransferToBitmap(dirty);
     }
@@ -908,7 +908,7 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
 
             var size = new SizeI(canvas.Width, canvas.Height);
             int frameIndex = Project.ViewState.CurrentFrameIndex;
-            _compositeCache.RecompositeAll(Project.RootFolder, size, RenderMode.Normal, frameIndex,
+            _compositeCache.RecompositeAll(Project.RootFolder, size, RenderMode.Edit, frameIndex,
                 Project.Palette.CanvasDefaultIndex, null);
             // The index composite is still recomputed for GetIndexAt, but when any layer at any
             // depth has reduced opacity, the displayed pixels come from the colour compositor
@@ -987,7 +987,7 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
         CanvasInfo canvas = Project.Canvas;
         var size = new SizeI(canvas.Width, canvas.Height);
         int frameIndex = Project.ViewState.CurrentFrameIndex;
-        PixelBuffer index = IndexCompositor.Composite(band, size, RenderMode.Normal, frameIndex,
+        PixelBuffer index = IndexCompositor.Composite(band, size, RenderMode.Edit, frameIndex,
             Project.Palette.CanvasDefaultIndex, null);
         if (BandHasReducedOpacity(band))
         {

@@ -127,7 +127,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
     }
 
     /// <summary>サムネイル背景がチェッカーか単色か</summary>
-    private bool UseCheckerThumbnailBackground => _appSettings.PreviewBackground.Kind == PreviewBackgroundKind.Checker;
+    private bool UseCheckerThumbnailBackground => _appSettings.PreviewBackground.Kind == PreviewBackgroundKind.Checkerboard;
 
     /// <summary>サムネイルの単色背景色</summary>
     private Rgb24 ThumbnailBackgroundColor => _appSettings.PreviewBackground.Color;
@@ -238,7 +238,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         _undo.Execute(new LayerPropertyCommand(
             "表示切替",
             node.Id,
-            LayerPropertyKind.Visibility,
+            LayerPropertyKind.IsVisible,
             node.IsVisible,
             !node.IsVisible));
     }
@@ -304,7 +304,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         var command = new LayerPropertyCommand(
             "表示切替",
             node.Id,
-            LayerPropertyKind.Visibility,
+            LayerPropertyKind.IsVisible,
             node.IsVisible,
             !node.IsVisible);
         // ドラッグ中はモデルを反転させるだけに留める（記録は離した時にまとめて行う）
@@ -330,7 +330,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
             commands.Add(new LayerPropertyCommand(
                 "単独表示切替",
                 n.Id,
-                LayerPropertyKind.Visibility,
+                LayerPropertyKind.IsVisible,
                 n.IsVisible,
                 targetVisible));
         }
@@ -366,7 +366,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         _undo.Execute(new LayerPropertyCommand(
             "クリッピング切替",
             node.Id,
-            LayerPropertyKind.Clipped,
+            LayerPropertyKind.IsClipped,
             ((DotLayer)node).IsClipped,
             !((DotLayer)node).IsClipped));
     }
@@ -387,7 +387,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         _undo.Execute(new LayerPropertyCommand(
             "ロック切替",
             node.Id,
-            LayerPropertyKind.Locked,
+            LayerPropertyKind.IsLocked,
             node.IsLocked,
             !node.IsLocked));
     }
@@ -409,7 +409,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         _undo.Execute(new LayerPropertyCommand(
             "クリップの透過切替",
             node.Id,
-            LayerPropertyKind.ClipTransparent,
+            LayerPropertyKind.IsClipTransparent,
             ((DotLayer)node).IsClipTransparent,
             !((DotLayer)node).IsClipTransparent));
     }

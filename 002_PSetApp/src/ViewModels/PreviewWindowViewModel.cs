@@ -132,9 +132,9 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
 
     public bool IsSameAsEditorMode => Mode == PreviewMode.SameAsEditor && !_playback.IsPlaying;
 
-    public bool IsSolidBackground => BackgroundKind == PreviewBackgroundKind.Solid;
+    public bool IsSolidBackground => BackgroundKind == PreviewBackgroundKind.Color;
 
-    public bool IsCheckerBackground => BackgroundKind == PreviewBackgroundKind.Checker;
+    public bool IsCheckerBackground => BackgroundKind == PreviewBackgroundKind.Checkerboard;
 
     public PreviewWindowViewModel(
         DocumentSession session,
@@ -170,7 +170,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
 
         // The lookup tables must exist before the first conversion or CRT render reads them.
         _paletteLut.RebuildForExport(Project.Palette);
-        _paletteLut.RebuildWork(Project.WorkPalette, forceMutableReference: true);
+        _paletteLut.RebuildWork(Project.WorkPalette, forExport: true);
         UpdateCellSize();
 
         _session.PixelsChanged += OnPixelsChanged;
@@ -228,7 +228,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
         if (active && (Mode == PreviewMode.ExportEquivalent || _playback.IsPlaying))
         {
             _paletteLut.RebuildForExport(Project.Palette);
-            _paletteLut.RebuildWork(Project.WorkPalette, forceMutableReference: true);
+            _paletteLut.RebuildWork(Project.WorkPalette, forExport: true);
             RecomputeExportBitmap();
         }
     }
@@ -350,7 +350,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
         UpdateCellSize();
         if (!ShouldTrackExportComposite) return;
         _paletteLut.RebuildForExport(Project.Palette);
-        _paletteLut.RebuildWork(Project.WorkPalette, forceMutableReference: true);
+        _paletteLut.RebuildWork(Project.WorkPalette, forExport: true);
         RecomputeExportBitmap();
     }
 
@@ -358,7 +358,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
     {
         if (!ShouldTrackExportComposite) return;
         _paletteLut.RebuildForExport(Project.Palette);
-        _paletteLut.RebuildWork(Project.WorkPalette, forceMutableReference: true);
+        _paletteLut.RebuildWork(Project.WorkPalette, forExport: true);
         // The composite holds palette indices, so a palette change needs only a new LUT and a full
         // re-conversion, not a recomposite.
         TransferToBitmap(new RectI(0, 0, Project.Canvas.Width, Project.Canvas.Height));
@@ -379,7 +379,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
         if (ShouldTrackExportComposite)
         {
             _paletteLut.RebuildForExport(Project.Palette);
-            _paletteLut.RebuildWork(Project.WorkPalette, forceMutableReference: true);
+            _paletteLut.RebuildWork(Project.WorkPalette, forExport: true);
             RecomputeExportBitmap();
         }
         // Runs after the size change so that fit zoom uses the new canvas dimensions.
@@ -394,7 +394,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
             // The rectangle is cleared before compositing, so edits raised during this work are
             // held for the next tick.
             _pendingDirtyRect = null;
-            _compositeCache.RecompositeRegion(Project.RootFolder, rect, RenderMode.ExportEquivalent, FrameToShow, Project.Palette.CanvasDefaultIndex, Project.Palette.BuildTransparentIndexTable());
+            _compositeCache.RecompositeRegion(Project.RootFolder, rect, RenderMode.Export, FrameToShow, Project.Palette.CanvasDefaultIndex, Project.Palette.BuildTransparentIndexTable());
             TransferToBitmap(rect);
             _crtDirty = true;
         }
@@ -407,7 +407,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
     {
         var canvas = Project.Canvas;
         var size = new SizeI(canvas.Width, canvas.Height);
-        _compositeCache.RecompositeAll(Project.RootFolder, size, RenderMode.ExportEquivalent, FrameToShow, Project.Palette.CanvasDefaultIndex, Project.Palette.BuildTransparentIndexTable());
+        _compositeCache.RecompositeAll(Project.RootFolder, size, RenderMode.Export, FrameToShow, Project.Palette.CanvasDefaultIndex, Project.Palette.BuildTransparentIndexTable());
         TransferToBitmap(new RectI(0, 0, canvas.Width, canvas.Height));
         _crtDirty = true;
     }
@@ -440,7 +440,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
 
     private CrtBackground BuildCrtBackground()
     {
-        if (BackgroundKind == PreviewBackgroundKind.Checker)
+        if (BackgroundKind == PreviewBackgroundKind.Checkerboard)
             return CrtBackground.Checker;
         return new CrtBackground(false, new Rgb24(BackgroundColor.R, BackgroundColor.G, BackgroundColor.B));
     }
@@ -496,7 +496,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
         if (value == PreviewMode.ExportEquivalent && _isActive)
         {
             _paletteLut.RebuildForExport(Project.Palette);
-            _paletteLut.RebuildWork(Project.WorkPalette, forceMutableReference: true);
+            _paletteLut.RebuildWork(Project.WorkPalette, forExport: true);
             RecomputeExportBitmap();
         }
     }

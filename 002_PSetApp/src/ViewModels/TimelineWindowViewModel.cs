@@ -113,7 +113,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
             var newFps = Math.Clamp(value, 1.0, 60.0);
             if (newFps == oldFps) return;
             _undo.Execute(new AnimationPropertyCommand(label: "fps変更", AnimationPropertyKind.Fps,
-                oldValue: oldFps, newValue: newFps));
+                before: oldFps, after: newFps));
             // Raised after the command runs so bindings read the new rate; the placeholder
             // duration is derived from Fps, so it is refreshed too.
             OnPropertyChanged(nameof(Fps));
@@ -130,7 +130,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
             // An unchanged value returns early and leaves no empty history entry.
             if (value == oldLoop) return;
             _undo.Execute(new AnimationPropertyCommand(label: "ループ切替", AnimationPropertyKind.Loop,
-                oldValue: oldLoop, newValue: value));
+                before: oldLoop, after: value));
             OnPropertyChanged(nameof(Loop));
         }
     }
@@ -149,7 +149,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
             if (newDuration == oldDuration) return;
             // The frame is identified by its current index, not by the frame object.
             _undo.Execute(new FrameDurationCommand(label: "表示時間変更",
-                frameIndex: CurrentFrameIndex, oldDurationMs: oldDuration, newDurationMs: newDuration));
+                frameIndex: CurrentFrameIndex, before: oldDuration, after: newDuration));
             OnPropertyChanged(nameof(CurrentFrameDurationMs));
             OnPropertyChanged(nameof(ShowDurationPlaceholder));
         }
@@ -252,7 +252,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
         var index = Project.ViewState.CurrentFrameIndex + 1;
         Project.ViewState.CurrentFrameIndex = index;
         _undo.Execute(new FrameInsertCommand(label: "フレーム追加",
-            frameIndex: index, mode: FrameInsertMode.Empty, sourceFrameIndex: 0));
+            at: index, mode: FrameInsertMode.Empty, sourceFrame: 0));
         SyncLocalFrameState();
     }
 
@@ -264,7 +264,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
         var index = source + 1;
         Project.ViewState.CurrentFrameIndex = index;
         _undo.Execute(new FrameInsertCommand(label: "フレーム複製",
-            frameIndex: index, mode: FrameInsertMode.Duplicate, sourceFrameIndex: source));
+            at: index, mode: FrameInsertMode.DuplicateFrom, sourceFrame: source));
         SyncLocalFrameState();
     }
 
@@ -278,7 +278,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
         // The command is built before it runs so its AffectedFrame, when non-null, can be written
         // as the current index before the removal happens.
         var command = new FrameRemoveCommand(label: "フレーム削除", project: Project,
-            frameIndex: Project.ViewState.CurrentFrameIndex);
+            at: Project.ViewState.CurrentFrameIndex);
         if (command.AffectedFrame is { } affected) Project.ViewState.CurrentFrameIndex = affected;
         _undo.Execute(command);
         SyncLocalFrameState();
@@ -313,7 +313,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
     {
         // The current index follows the moved frame to its new slot.
         Project.ViewState.CurrentFrameIndex = to;
-        _undo.Execute(new FrameMoveCommand(label: "フレーム移動", fromIndex: from, toIndex: to));
+        _undo.Execute(new FrameMoveCommand(label: "フレーム移動", from: from, to: to));
         SyncLocalFrameState();
     }
 
@@ -495,8 +495,8 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
     /// <summary>レイヤー行の選択に修飾キーを反映する（Ctrl=トグル / Shift=範囲 / それ以外=単独）。</summary>
     public void SelectLayerRow(LayerNode node, ToolModifiers modifiers)
     {
-        // Control is tested first, so Ctrl+Shift toggles the row rather than selecting a range.
-        if ((modifiers & ToolModifiers.Control) == ToolModifiers.Control)
+        // Ctrl is tested first, so Ctrl+Shift toggles the row rather than selecting a range.
+        if ((modifiers & ToolModifiers.Ctrl) == ToolModifiers.Ctrl)
         {
             Layers.ToggleSelect(node);
         }
@@ -520,7 +520,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
         var preview = _appSettings.PreviewBackground;
         // The dark-theme flag is true exactly when the preview background is a flat colour.
         System.Windows.Media.ImageSource? image = LayerThumbnailRenderer.RenderCelAtDotResolution(dot, frameIndex, Project.Palette,
-            isDarkTheme: preview.Kind == PreviewBackgroundKind.FlatColor,
+            isDarkTheme: preview.Kind == PreviewBackgroundKind.Color,
             background: preview.Color,
             fallbackCanvasTransparentIndex: Project.Palette.CanvasDefaultIndex,
             workPalette: Project.WorkPalette);

@@ -66,7 +66,7 @@ public partial class EnvironmentSettingsDialog : Window
         }
 
         ShowDotGridCheckBox.IsChecked = settings.ShowDotGridByDefault;
-        if (settings.PreviewBackground.Kind == PreviewBackgroundKind.Solid)
+        if (settings.PreviewBackground.Kind == PreviewBackgroundKind.Color)
         {
             BackgroundSolidRadio.IsChecked = true;
         }
@@ -76,7 +76,7 @@ public partial class EnvironmentSettingsDialog : Window
         }
 
         _previewBackgroundColor = settings.PreviewBackground.Color;
-        if (settings.CanvasBackground.Kind == PreviewBackgroundKind.Solid)
+        if (settings.CanvasBackground.Kind == PreviewBackgroundKind.Color)
         {
             CanvasBackgroundSolidRadio.IsChecked = true;
         }
@@ -132,7 +132,7 @@ public partial class EnvironmentSettingsDialog : Window
         {
             LanguageIndexJapanese => AppLanguage.Japanese,
             LanguageIndexEnglish => AppLanguage.English,
-            _ => AppLanguage.Auto
+            _ => AppLanguage.Automatic
         };
     }
 
@@ -146,9 +146,9 @@ public partial class EnvironmentSettingsDialog : Window
         // resolves to those defaults.
         settings.FillNeighborMode = Neighborhood8Radio.IsChecked == true ? FillNeighborhood.Eight : FillNeighborhood.Four;
         settings.ShowDotGridByDefault = ShowDotGridCheckBox.IsChecked == true;
-        settings.PreviewBackground.Kind = BackgroundSolidRadio.IsChecked == true ? PreviewBackgroundKind.Solid : PreviewBackgroundKind.Checkered;
+        settings.PreviewBackground.Kind = BackgroundSolidRadio.IsChecked == true ? PreviewBackgroundKind.Color : PreviewBackgroundKind.Checkerboard;
         settings.PreviewBackground.Color = _previewBackgroundColor;
-        settings.CanvasBackground.Kind = CanvasBackgroundSolidRadio.IsChecked == true ? PreviewBackgroundKind.Solid : PreviewBackgroundKind.Checkered;
+        settings.CanvasBackground.Kind = CanvasBackgroundSolidRadio.IsChecked == true ? PreviewBackgroundKind.Color : PreviewBackgroundKind.Checkerboard;
         settings.CanvasBackground.Color = _canvasBackgroundColor;
         settings.WarnOnLargeReferenceImages = WarnOnLargeReferenceImagesCheckBox.IsChecked == true;
     }

@@ -320,14 +320,11 @@ public partial class ExportDialog : Window
         {
             var frameIndex = resolution.FrameIndices[i];
             // The current frame reuses a copy of the base context, while other frames get a
-            // context created for their own index. Copying with 'with' lets Range be set below
-            // without changing the shared base context.
+            // context created for their own index. Copying with 'with' sets Range without changing
+            // the shared base context, which was built for the full canvas.
             var context = frameIndex == _project.ViewState.CurrentFrameIndex
-                ? _baseContext with { }
-                : ExportContextFactory.Create(_project, _profileRepository, range, frameIndex) with { };
-            // Range is set on every context, because the base context was built for the full
-            // canvas rather than the chosen range.
-            context.Range = range;
+                ? _baseContext with { Range = range }
+                : ExportContextFactory.Create(_project, _profileRepository, range, frameIndex) with { Range = range };
             // Only IO and access errors are caught. The first such failure is logged, reported,
             // and stops the loop, so frames already written stay on disk, the Exported* properties
             // are not set and the dialog stays open.

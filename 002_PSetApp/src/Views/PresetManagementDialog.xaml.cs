@@ -57,7 +57,7 @@ public partial class PresetManagementDialog : Window
         DetailPanel.Visibility = Visibility.Visible;
         DetailNameText.Text = preset.Name;
         DetailCanvasText.Text = string.Format(Strings.Pre_Common_SizeFormat, preset.CanvasWidth, preset.CanvasHeight);
-        DetailAspectText.Text = preset.DotAspect == Core.Model.DotAspect.Tall1To2
+        DetailAspectText.Text = preset.DotAspect == Core.Model.DotAspect.Tall
             ? Strings.Pre_Common_AspectTall
             : Strings.Pre_Common_AspectSquare;
         DetailPaletteText.Text = DescribePaletteSource(preset.Palette);

@@ -486,7 +486,7 @@ public partial class TimelineWindow : Window {
       modifiers |= ToolModifiers.Shift;
     }
     if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control) {
-      modifiers |= ToolModifiers.Control;
+      modifiers |= ToolModifiers.Ctrl;
     }
     if ((Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt) {
       modifiers |= ToolModifiers.Alt;
