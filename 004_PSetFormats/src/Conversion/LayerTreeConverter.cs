@@ -101,7 +101,7 @@ public static class LayerTreeConverter
         // Cels are written in ascending frame order, however the cel store enumerates them.
         foreach (int frame in layer.Cels.FrameIndices.OrderBy(i => i))
         {
-            PixelBuffer buffer = layer.Cels.Get(frame);
+            layer.Cels.TryGet(frame, out PixelBuffer buffer);
             string? dataPath = null;
             // A data plane in which every byte is 255 is not stored, and its cel gets a null Data
             // path. Otherwise, for layer index 2 and frame 5, the file is layers/2_5.bin.

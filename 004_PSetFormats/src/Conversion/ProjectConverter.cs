@@ -67,6 +67,58 @@ public static class ProjectConverter
         return new ProjectExportResult(manifest, layerBinaries, referenceBinaries);
     }
 
+    /// <summary>
+    /// Manifest → Project. A file that cannot be read gives a failed result; corrections made while
+    /// reading come back as warnings (DOC-03 3.8, 3.9). Binaries are read through loadBinary.
+    /// </summary>
+    public static ProjectLoadResult FromManifest(ProjectManifestDto manifest, Func<string, byte[]?> loadBinary, IImageDecoder imageDecoder)
+    {
+        if (manifest.FormatVersion != CurrentFormatVersion)
+        {
+            return ProjectLoadResult.Failed(ProjectLoadFailureReason.UnsupportedFormatVersion, $"対応していない形式バージョン（{manifest.FormatVersion}）のため読み込めません。");
+        }
+        if (manifest.Palette.Entries.Count != Palette.EntryCount)
+        {
+            return ProjectLoadResult.Failed(ProjectLoadFailureReason.PaletteEntryCountMismatch, $"パレットの色数（{manifest.Palette.Entries.Count}）が{Palette.EntryCount}色と一致しないため読み込めません。");
+        }
+        // The top-level value wins; without it the palette's own value, then 255 (see the DTO).
+        int canvasDefaultIndex = manifest.CanvasDefaultIndex ?? manifest.Palette.CanvasDefaultIndex ?? 255;
+        if (canvasDefaultIndex < 0 || canvasDefaultIndex >= Palette.EntryCount)
+        {
+            return ProjectLoadResult.Failed(ProjectLoadFailureReason.CanvasDefaultIndexOutOfRange, $"canvasDefaultIndex（{canvasDefaultIndex}）が範囲外のため読み込めません。");
+        }
+        if (manifest.Animation.FrameCount < 1)
+        {
+            return ProjectLoadResult.Failed(ProjectLoadFailureReason.InvalidFrameCount, $"フレーム数（{manifest.Animation.FrameCount}）が範囲外のため読み込めません。");
+        }
+
+        var warnings = new List<string>();
+        try
+        {
+            Palette palette = PaletteConverter.FromDto(manifest.Palette);
+            palette.CanvasDefaultIndex = (byte)canvasDefaultIndex;
+            var project = new Project(new CanvasInfo(manifest.Canvas.Width, manifest.Canvas.Height), Enum.Parse<DotAspect>(manifest.DotAspect), palette)
+            {
+                FormatVersion = manifest.FormatVersion,
+                OutputProfileId = manifest.OutputProfileId
+            };
+            AnimationConverter.ApplyTo(project.Animation, manifest.Animation, warnings);
+            WorkPaletteConverter.ApplyTo(project.WorkPalette, manifest.WorkPalette, warnings);
+            LayerTreeConverter.PopulateChildren(project.RootFolder, manifest.Layers, project.Canvas.Width, project.Canvas.Height,
+                project.Animation.FrameCount, loadBinary, imageDecoder, warnings, palette.CanvasDefaultIndex);
+            PatternConverter.PopulateInto(project.Patterns, manifest.Patterns);
+            ViewStateConverter.ApplyTo(project.ViewState, manifest.ViewState);
+            ClampCurrentFrameIndex(project, warnings);
+            ApplyActiveLayerId(project, manifest.ActiveLayerId, warnings);
+            return ProjectLoadResult.Success(project, warnings);
+        }
+        catch (Exception e) when (e is ProjectDataCorruptedException or FormatException or ArgumentException)
+        {
+            // Bad ids, colours, enum names or out-of-range values in the manifest land here too.
+            return ProjectLoadResult.Failed(ProjectLoadFailureReason.ProjectDataCorrupted, $"プロジェクトデータが破損しているため読み込めません（{e.Message}）。");
+        }
+    }
+
     // viewState.currentFrameIndex がフレーム数の範囲外なら0へ補正し、警告を出す（DOC-03 3.8）。
     private static void ClampCurrentFrameIndex(Project project, List<string> warnings)
     {
