@@ -71,6 +71,118 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// A plain click selects the row alone, Ctrl toggles it, Shift extends the range and Alt shows
+    /// only this layer; the pressed row is remembered as a drag candidate. Clicks on the row's
+    /// toggles are left to them.
+    /// </summary>
+    private void LayerRow_OnPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is not FrameworkElement element || element.DataContext is not LayerNodeViewModel row || e.ClickCount != 1)
+        {
+            return;
+        }
+        for (var d = e.OriginalSource as DependencyObject; d is not null && d != element; d = VisualTreeHelper.GetParent(d))
+        {
+            if (d is System.Windows.Controls.Primitives.ButtonBase)
+            {
+                return;
+            }
+        }
+        if ((Keyboard.Modifiers & ModifierKeys.Alt) != 0)
+        {
+            _viewModel.Layers.ToggleSolo(row.Node);
+            return;
+        }
+        var modifiers = ToolModifiers.None;
+        if ((Keyboard.Modifiers & ModifierKeys.Control) != 0) modifiers |= ToolModifiers.Ctrl;
+        if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0) modifiers |= ToolModifiers.Shift;
+        _viewModel.Timeline.SelectLayerRow(row.Node, modifiers);
+        _layerDragStartPoint = e.GetPosition(LayerList);
+        _layerDragCandidate = row;
+    }
+
+    /// <summary>Starts dragging the remembered row once the pointer has moved past the system drag distance.</summary>
+    private void LayerRow_OnPreviewMouseMove(object sender, MouseEventArgs e)
+    {
+        if (_layerDragCandidate is null || e.LeftButton != MouseButtonState.Pressed)
+        {
+            _layerDragCandidate = null;
+            return;
+        }
+        Vector moved = e.GetPosition(LayerList) - _layerDragStartPoint;
+        if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance
+            && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance)
+        {
+            return;
+        }
+        var candidate = _layerDragCandidate;
+        _layerDragCandidate = null;
+        DragDrop.DoDragDrop(LayerList, candidate, DragDropEffects.Move);
+        HideDragIndicators();
+    }
+
+    private void LayerList_OnDragOver(object sender, DragEventArgs e)
+    {
+        HideDragIndicators();
+        if (!e.Data.GetDataPresent(typeof(LayerNodeViewModel)))
+        {
+            e.Effects = DragDropEffects.None;
+            e.Handled = true;
+            return;
+        }
+        e.Effects = DragDropEffects.Move;
+        e.Handled = true;
+        if (ResolveDropTarget(e) is not { } target || _dragIndicatorRow is null)
+        {
+            return;
+        }
+        // A frame marks a drop into a folder, a line above or below the row a drop beside it.
+        _dragIndicatorRow.BorderBrush = Brushes.DodgerBlue;
+        _dragIndicatorRow.BorderThickness = target.IntoFolder
+            ? new Thickness(2)
+            : target.InsertAfter ? new Thickness(0, 0, 0, 2) : new Thickness(0, 2, 0, 0);
+    }
+
+    private void LayerList_OnDragLeave(object sender, DragEventArgs e) => HideDragIndicators();
+
+    /// <summary>Row border that currently shows the drop position; ResolveDropTarget sets it.</summary>
+    private Border? _dragIndicatorRow;
+
+    private void HideDragIndicators()
+    {
+        if (_dragIndicatorRow is not null)
+        {
+            _dragIndicatorRow.BorderThickness = new Thickness(0);
+        }
+        _dragIndicatorRow = null;
+    }
+
+    /// <summary>
+    /// Finds the row under the pointer: the middle of a folder row (outside the top and bottom
+    /// FolderEdgeMargin share) drops into the folder, otherwise the upper half drops above the row
+    /// and the lower half below it. Null when the pointer is over no row.
+    /// </summary>
+    private LayerDropTarget? ResolveDropTarget(DragEventArgs e)
+    {
+        var d = e.OriginalSource as DependencyObject;
+        while (d is not null && !(d is Border { DataContext: LayerNodeViewModel }))
+        {
+            d = VisualTreeHelper.GetParent(d);
+        }
+        if (d is not Border rowBorder || rowBorder.DataContext is not LayerNodeViewModel row)
+        {
+            return null;
+        }
+        _dragIndicatorRow = rowBorder;
+        double ratio = rowBorder.ActualHeight > 0 ? e.GetPosition(rowBorder).Y / rowBorder.ActualHeight : 0;
+        if (row.Node is LayerFolder folder && ratio > FolderEdgeMargin && ratio < 1 - FolderEdgeMargin)
+        {
+            return new LayerDropTarget(folder, null, false, true, row.IndentLevel + 1);
+        }
+        return new LayerDropTarget(row.Node.Parent ?? _viewModel.Canvas.Project.RootFolder, row.Node, ratio >= 0.5, false, row.IndentLevel);
+    }
+
+    /// <summary>
     /// Walks up the visual tree from the hit element and returns true on the first ToggleButton;
     /// reaching the enclosing ListBoxItem or the top of the tree without one returns false.
     /// </summary>
@@ -407,7 +519,7 @@ public partial class MainWindow : Window
             new Separator(),
             MenuEntry(Strings.Menu_Layer_MergeDown, "Ctrl+E", (_, _) => layers.MergeDownActive(), layers.CanMergeDownActive()),
             MenuEntry(Strings.Menu_Layer_GroupIntoFolder, "Ctrl+G", (_, _) => layers.GroupSelectedIntoFolder(), hasSelection),
-            MenuEntry(Strings.Menu_Layer_AddFlattened, "Shift+F2", (_, _) => AddFlattenedLayer(), enabled: true),
+            MenuEntry(Strings.Menu_Layer_AddFlattened, "Shift+F2", (_, _) => layers.AddFlattenedLayer(), enabled: true),
             MenuEntry(Strings.Menu_Layer_ConvertReferenceToDot, null, (_, _) => ConvertReferenceLayerToDot(target), enabled: target is ReferenceLayer),
             new Separator(),
             MenuEntry(Strings.Menu_Layer_ToggleClippingMask, "Ctrl+Alt+G", ToggleClipping_OnClick, activeIsDot),
@@ -419,6 +531,13 @@ public partial class MainWindow : Window
             new Separator(),
             MenuEntry(Strings.Menu_Layer_Rename, Strings.Menu_Layer_RenameGesture, (_, _) => { if (target is not null) { BeginRenameForNode(target); } }, enabled: true),
         };
+    }
+
+    private static MenuItem MenuEntry(string header, string? gesture, RoutedEventHandler click, bool enabled = true)
+    {
+        var item = new MenuItem { Header = header, InputGestureText = gesture ?? string.Empty, IsEnabled = enabled };
+        item.Click += click;
+        return item;
     }
 
     private void AddDotLayer_OnClick(object sender, RoutedEventArgs e)

@@ -176,6 +176,145 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Keyboard shortcuts of the main window; keys typed into a text box are left to it. Holding E
+    /// switches to the eraser for as long as it is held once a stroke was made with it; a tap
+    /// without a stroke keeps the eraser.
+    /// </summary>
+    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.OriginalSource is TextBox || _documentProvider is null)
+        {
+            return;
+        }
+        var toolbox = _viewModel.Toolbox;
+        var key = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
+        var modifiers = System.Windows.Input.Keyboard.Modifiers;
+        bool ctrl = (modifiers & System.Windows.Input.ModifierKeys.Control) != 0;
+        bool shift = (modifiers & System.Windows.Input.ModifierKeys.Shift) != 0;
+        bool alt = (modifiers & System.Windows.Input.ModifierKeys.Alt) != 0;
+        toolbox.ActiveTool.OnModifiersChanged(toolbox.Context, ToModifiers(modifiers));
+        e.Handled = true;
+        switch (key)
+        {
+            case System.Windows.Input.Key.Z when ctrl && shift:
+            case System.Windows.Input.Key.Y when ctrl: toolbox.Context.Undo.Redo(); break;
+            case System.Windows.Input.Key.Z when ctrl: toolbox.Context.Undo.Undo(); break;
+            case System.Windows.Input.Key.X when ctrl: CutSelectionToClipboard(); break;
+            case System.Windows.Input.Key.C when ctrl: CopySelectionToClipboard(); break;
+            case System.Windows.Input.Key.V when ctrl: PasteFromClipboard(); break;
+            case System.Windows.Input.Key.Delete: DeleteSelection(); break;
+            case System.Windows.Input.Key.S when ctrl && shift: _ = SaveProjectAsAsync(); break;
+            case System.Windows.Input.Key.S when ctrl: _ = SaveProjectAsync(); break;
+            case System.Windows.Input.Key.O when ctrl: _ = OpenProjectAsync(); break;
+            case System.Windows.Input.Key.N when ctrl && shift: _viewModel.Layers.AddDotLayer(); break;
+            case System.Windows.Input.Key.N when ctrl: _ = NewProjectAsync(); break;
+            case System.Windows.Input.Key.J when ctrl: _viewModel.Layers.DuplicateActive(); break;
+            case System.Windows.Input.Key.E when ctrl: _viewModel.Layers.MergeDownActive(); break;
+            case System.Windows.Input.Key.G when ctrl && alt: _viewModel.Layers.ToggleClippingActive(); break;
+            case System.Windows.Input.Key.G when ctrl: _viewModel.Layers.GroupSelectedIntoFolder(); break;
+            case System.Windows.Input.Key.F2 when shift: _viewModel.Layers.AddFlattenedLayer(); break;
+            case System.Windows.Input.Key.Enter: toolbox.ActiveTool.OnCommit(toolbox.Context); CanvasViewElement.RefreshTransformHandlesOverlay(); break;
+            case System.Windows.Input.Key.Escape: toolbox.ActiveTool.OnCancel(toolbox.Context); CanvasViewElement.RefreshTransformHandlesOverlay(); break;
+            case System.Windows.Input.Key.E when !ctrl && !alt:
+                if (!e.IsRepeat && toolbox.ActiveTool.Id != "eraser" && !_isToolStrokeInProgress)
+                {
+                    _temporaryEraserReturnToolId = toolbox.ActiveTool.Id;
+                    _temporaryEraserDidStroke = false;
+                    _temporaryEraserPendingReturn = false;
+                    toolbox.SelectTool("eraser");
+                }
+                break;
+            case System.Windows.Input.Key.B when !ctrl && !alt: toolbox.SelectTool("brush"); break;
+            case System.Windows.Input.Key.G when !alt: toolbox.SelectTool("fill"); break;
+            case System.Windows.Input.Key.I when !ctrl && !alt: toolbox.SelectTool("eyedropper"); break;
+            case System.Windows.Input.Key.M when !ctrl && !alt: toolbox.SelectTool("select"); break;
+            case System.Windows.Input.Key.W when !ctrl && !alt: toolbox.SelectTool("magicWand"); break;
+            case System.Windows.Input.Key.V when !alt: toolbox.SelectTool("move"); break;
+            case System.Windows.Input.Key.T when !ctrl && !alt: toolbox.SelectTool("transform"); CanvasViewElement.RefreshTransformHandlesOverlay(); break;
+            case System.Windows.Input.Key.H when !ctrl && !alt: toolbox.SelectTool("hand"); break;
+            case System.Windows.Input.Key.P when !ctrl && !alt: toolbox.SelectTool("patternStamp"); break;
+            default: e.Handled = false; break;
+        }
+    }
+
+    private void OnPreviewKeyUp(object sender, KeyEventArgs e)
+    {
+        if (_documentProvider is null)
+        {
+            return;
+        }
+        _viewModel.Toolbox.ActiveTool.OnModifiersChanged(_viewModel.Toolbox.Context, ToModifiers(System.Windows.Input.Keyboard.Modifiers));
+        if (e.Key == System.Windows.Input.Key.E && _temporaryEraserReturnToolId is not null)
+        {
+            if (!_temporaryEraserDidStroke)
+            {
+                // A tap keeps the eraser as the chosen tool.
+                _temporaryEraserReturnToolId = null;
+            }
+            else if (_isToolStrokeInProgress)
+            {
+                _temporaryEraserPendingReturn = true;
+            }
+            else
+            {
+                ReturnFromTemporaryEraser();
+            }
+        }
+    }
+
+    /// <summary>Keys released while another window has focus never reach this one, so held state is dropped here.</summary>
+    private void OnWindowDeactivated(object? sender, EventArgs e)
+    {
+        if (_documentProvider is null)
+        {
+            return;
+        }
+        _viewModel.Toolbox.ActiveTool.OnModifiersChanged(_viewModel.Toolbox.Context, ToolModifiers.None);
+        if (_temporaryEraserReturnToolId is not null && !_isToolStrokeInProgress)
+        {
+            ReturnFromTemporaryEraser();
+        }
+    }
+
+    private void OnCanvasStrokeStarted()
+    {
+        _isToolStrokeInProgress = true;
+        if (_temporaryEraserReturnToolId is not null)
+        {
+            _temporaryEraserDidStroke = true;
+        }
+    }
+
+    private void OnCanvasStrokeEnded()
+    {
+        _isToolStrokeInProgress = false;
+        if (_temporaryEraserPendingReturn)
+        {
+            ReturnFromTemporaryEraser();
+        }
+    }
+
+    /// <summary>A Space tap without panning selects the hand tool, as holding Space pans for the moment.</summary>
+    private void OnCanvasSpaceTapped() => _viewModel.Toolbox.SelectTool("hand");
+
+    private void ReturnFromTemporaryEraser()
+    {
+        var returnTo = _temporaryEraserReturnToolId;
+        _temporaryEraserReturnToolId = null;
+        _temporaryEraserDidStroke = false;
+        _temporaryEraserPendingReturn = false;
+        if (returnTo is not null)
+        {
+            _viewModel.Toolbox.SelectTool(returnTo);
+        }
+    }
+
+    private static ToolModifiers ToModifiers(System.Windows.Input.ModifierKeys keys) =>
+        ((keys & System.Windows.Input.ModifierKeys.Shift) != 0 ? ToolModifiers.Shift : ToolModifiers.None)
+        | ((keys & System.Windows.Input.ModifierKeys.Control) != 0 ? ToolModifiers.Ctrl : ToolModifiers.None)
+        | ((keys & System.Windows.Input.ModifierKeys.Alt) != 0 ? ToolModifiers.Alt : ToolModifiers.None);
+
+    /// <summary>
     /// The order matters: old tool and floating state are shut down first, then the new services
     /// are bound, handlers are moved, and only at the end are the old view models and provider
     /// disposed.

@@ -196,6 +196,7 @@ public static class Strings
     public static string Dlg_NewProject_EnterPresetName => Get(nameof(Dlg_NewProject_EnterPresetName));
     public static string Dlg_NewProject_GuideGrid => Get(nameof(Dlg_NewProject_GuideGrid));
     public static string Dlg_NewProject_InvalidGuideGrid => Get(nameof(Dlg_NewProject_InvalidGuideGrid));
+    public static string Dlg_NewProject_NewProjectName => Get(nameof(Dlg_NewProject_NewProjectName));
     public static string Dlg_NewProject_NoPalette => Get(nameof(Dlg_NewProject_NoPalette));
     public static string Dlg_NewProject_NoPaletteCannotSave => Get(nameof(Dlg_NewProject_NoPaletteCannotSave));
     public static string Dlg_NewProject_OutputSizePng => Get(nameof(Dlg_NewProject_OutputSizePng));

@@ -518,11 +518,11 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
         // Only dot layers get a preview.
         if (node is not DotLayer dot) return null;
         var preview = _appSettings.PreviewBackground;
-        // The dark-theme flag is true exactly when the preview background is a flat colour.
+        // The checker is used exactly when the preview background is the checkerboard, as in the layer panel.
         System.Windows.Media.ImageSource? image = LayerThumbnailRenderer.RenderCelAtDotResolution(dot, frameIndex, Project.Palette,
-            isDarkTheme: preview.Kind == PreviewBackgroundKind.Color,
-            background: preview.Color,
-            fallbackCanvasTransparentIndex: Project.Palette.CanvasDefaultIndex,
+            useChecker: preview.Kind == PreviewBackgroundKind.Checkerboard,
+            solidBackground: preview.Color,
+            passThroughIndex: Project.Palette.CanvasDefaultIndex,
             workPalette: Project.WorkPalette);
         if (image is null) return null;
 
