@@ -78,6 +78,7 @@ public partial class App : Application
             mainWindow.Show();
             mainWindow.RestorePreviewWindowIfNeeded(layoutSettings.PreviewWindow);
             mainWindow.RestoreTimelineWindowIfNeeded(layoutSettings.TimelineWindow);
+            mainWindow.RestoreFloatingPanelsIfNeeded();
             _logger.Info("起動が完了しました。");
         }
         catch (Exception ex)
@@ -214,10 +215,12 @@ public partial class App : Application
         // defaults.
         services.AddSingleton<IEditTool>(new BrushTool(toolState?.Brush.Size ?? appSettings.DefaultBrushSize,
             toolState?.Brush.RestrictOverwrite ?? false,
-            toolState?.Brush.OverwriteTargetIndex ?? 0));
+            toolState?.Brush.OverwriteTargetIndex ?? 0,
+            toolState?.Brush.PixelPerfect ?? true));
         services.AddSingleton<IEditTool>(new EraserTool(toolState?.Eraser.Size ?? appSettings.DefaultEraserSize,
             toolState?.Eraser.RestrictOverwrite ?? false,
-            toolState?.Eraser.OverwriteTargetIndex ?? 0));
+            toolState?.Eraser.OverwriteTargetIndex ?? 0,
+            toolState?.Eraser.PixelPerfect ?? true));
         services.AddSingleton<IEditTool, RectSelectTool>();
         services.AddSingleton<IEditTool, MagicWandTool>();
         services.AddSingleton<IEditTool, MoveTool>();
