@@ -167,7 +167,7 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// With no settings object the checker is used. If Kind is neither Checker nor Solid, both
+    /// With no settings object the checker is used. If Kind is neither Checkerboard nor Color, both
     /// flags are false.
     /// </summary>
     public bool IsCanvasCheckerBackground =>

@@ -55,7 +55,7 @@ public partial class EnvironmentSettingsDialog : Window
         DefaultBrushSizeTextBox.Text = settings.DefaultBrushSize.ToString();
         DefaultEraserSizeTextBox.Text = settings.DefaultEraserSize.ToString();
         // Any mode other than Eight selects the 4-neighbourhood radio, and likewise any background
-        // kind other than Solid shows Checkered.
+        // kind other than Color shows the checkerboard.
         if (settings.FillNeighborMode == FillNeighborhood.Eight)
         {
             Neighborhood8Radio.IsChecked = true;
@@ -142,7 +142,7 @@ public partial class EnvironmentSettingsDialog : Window
         settings.UndoLimit = _undoLimit;
         settings.DefaultBrushSize = _defaultBrushSize;
         settings.DefaultEraserSize = _defaultEraserSize;
-        // An unchecked radio button yields Four here and Checkered below, so a missing selection
+        // An unchecked radio button yields Four here and Checkerboard below, so a missing selection
         // resolves to those defaults.
         settings.FillNeighborMode = Neighborhood8Radio.IsChecked == true ? FillNeighborhood.Eight : FillNeighborhood.Four;
         settings.ShowDotGridByDefault = ShowDotGridCheckBox.IsChecked == true;
