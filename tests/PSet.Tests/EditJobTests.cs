@@ -8,19 +8,10 @@ namespace PSet.Tests;
 
 public class EditJobTests
 {
-    private static (Project Project, DotLayer Layer, UndoStack Undo) NewDocument(int width = 4, int height = 4)
-    {
-        var entries = Enumerable.Range(0, Palette.EntryCount).Select(_ => new PaletteEntry()).ToArray();
-        var project = new Project(new CanvasInfo(width, height), DotAspect.Square, new Palette(entries));
-        var layer = new DotLayer(width, height);
-        project.RootFolder.Children.Add(layer);
-        return (project, layer, new UndoStack(new DocumentSession(project)));
-    }
-
     [Fact]
     public void FlipHorizontal_ThenUndoRedo()
     {
-        var (project, layer, undo) = NewDocument();
+        var (project, layer, undo) = TestDocument.New();
         var cel = layer.Cels.GetOrCreate(0);
         cel[0, 1] = 3;
         cel[3, 1] = 5;
@@ -41,7 +32,7 @@ public class EditJobTests
     [Fact]
     public void CanvasResize_WithAnchor_CropsAndUndoes()
     {
-        var (project, layer, undo) = NewDocument();
+        var (project, layer, undo) = TestDocument.New();
         layer.Cels.GetOrCreate(0)[3, 3] = 7;
 
         undo.Execute(new CanvasResizeCommand("resize", project, 2, 2, CanvasAnchor.BottomRight));
