@@ -48,7 +48,7 @@ public static class ExportContextFactory
         var composited = Composite.IndexCompositor.Composite(
             project.RootFolder,
             canvasSize,
-            Composite.RenderMode.Preview,
+            Composite.RenderMode.Export,
             frameIndex ?? project.ViewState.CurrentFrameIndex,
             project.Palette.CanvasDefaultIndex,
             project.Palette.BuildTransparentIndexTable());
