@@ -8,7 +8,8 @@
  * Panel state lives in the _is…PanelVisible flags, the remembered heights and the _floatingPanels
  * dictionary, and each show, hide, float or dock path updates all three and then the splitters.
  * Opening a project, creating one or quitting first asks about unsaved changes, while canvas
- * resizing and dot-aspect changes go through the undo stack.
+ * resizing and dot-aspect changes go through the undo stack. The palette and pattern panel
+ * handlers open their dialogs and hand each result to the palette or pattern view model.
  */
 using System;
 using System.Collections.Generic;
@@ -18,6 +19,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
@@ -26,6 +28,7 @@ using PSet.App.Resources;
 using PSet.App.Services;
 using PSet.App.ViewModels;
 using PSet.Core.Commands;
+using PSet.Core.Editing;
 using PSet.Core.Model;
 using PSet.Core.Services;
 using PSet.Core.Tools;
@@ -904,4 +907,254 @@ public partial class MainWindow
     /// Zoom commands go straight to the canvas view and never pass through the undo stack.
     /// </summary>
     private void Zoom100_OnClick(object sender, RoutedEventArgs e) => CanvasViewElement.ZoomTo100AtViewportCenter();
+
+    // ----- ガイドグリッドの間隔・バージョン情報 -----
+
+    private void GuideGridInterval_OnClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Views.GuideGridDialog(_viewModel.Toolbox.Context.Project.ViewState) { Owner = this };
+        if (dialog.ShowDialog() == true)
+        {
+            _viewModel.Canvas.SetGuideGridInterval(dialog.GuideGridX, dialog.GuideGridY);
+        }
+    }
+
+    private void About_OnClick(object sender, RoutedEventArgs e) => new Views.AboutDialog(_logger) { Owner = this }.ShowDialog();
+
+    // ----- パレット (読込・保存・並べ替え・統合、スウォッチの選択と右クリックメニュー) -----
+
+    private void LoadPalette_OnClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Views.PaletteLoadDialog(_paletteRepository, _logger) { Owner = this };
+        if (dialog.ShowDialog() == true && dialog.SelectedPalette is { } palette)
+        {
+            // The loaded entries replace the project's palette as one undoable step.
+            _viewModel.Palette.ReplaceAllEntries(palette.Entries.Select(PaletteEntrySnapshot.From).ToArray(), palette.CanvasDefaultIndex, "パレットの読込");
+        }
+    }
+
+    private async void SavePalette_OnClick(object sender, RoutedEventArgs e)
+    {
+        var palette = _viewModel.Toolbox.Context.Project.Palette;
+        if (!Views.PaletteSaveNameDialog.Prompt(this, string.IsNullOrWhiteSpace(palette.Name) ? "palette" : palette.Name, out var path))
+        {
+            return;
+        }
+
+        try
+        {
+            await _paletteRepository.SaveAsync(palette, path).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, Strings.Main_PaletteSaveFailed, Strings.Main_PaletteSaveTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
+        _viewModel.StatusBar.ShowText(Strings.Main_Status_PaletteSaved);
+    }
+
+    /// <summary>
+    /// Like resizing, reordering and merging ask for floating content to be committed first.
+    /// </summary>
+    private void ReorderPalette_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (_viewModel.Toolbox.Context.Floating.IsFloating)
+        {
+            _viewModel.StatusBar.ShowText(Strings.Main_Status_CommitFloatingBeforeReorder);
+            return;
+        }
+
+        if (Views.PaletteReorderDialog.Reorder(this, _viewModel.Palette.BuildReorderItems(), out var order))
+        {
+            _viewModel.Palette.ApplyReorder(order);
+        }
+    }
+
+    private void MergePalette_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (_viewModel.Toolbox.Context.Floating.IsFloating)
+        {
+            _viewModel.StatusBar.ShowText(Strings.Main_Status_CommitFloatingBeforeMerge);
+            return;
+        }
+
+        if (Views.PaletteMergeDialog.Merge(this, _viewModel.Palette.BuildMergeItems(), out var target, out var sources))
+        {
+            _viewModel.Palette.ApplyMerge(target, sources);
+        }
+    }
+
+    private void PaletteSwatch_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (((FrameworkElement)sender).DataContext is PaletteSwatchViewModel swatch)
+        {
+            _viewModel.Palette.SelectIndex(swatch.Index);
+        }
+    }
+
+    private void PaletteSwatch_OnMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is not FrameworkElement element || element.DataContext is not PaletteSwatchViewModel swatch)
+        {
+            return;
+        }
+
+        var palette = _viewModel.Palette;
+        // Edit Color and Edit Note both open the entry dialog, which holds the colour and the note.
+        ShowSwatchMenu(
+            element,
+            MenuEntry(Strings.Menu_PaletteEntry_EditColor, null, (_, _) => EditPaletteEntry(swatch.Index)),
+            MenuEntry(Strings.Menu_PaletteEntry_EditNote, null, (_, _) => EditPaletteEntry(swatch.Index)),
+            MenuEntry(Strings.Menu_PaletteEntry_TreatAsTransparent, null, (_, _) => palette.ToggleTransparent(swatch.Index)),
+            MenuEntry(Strings.Menu_PaletteEntry_SetAsCanvasDefault, null, (_, _) => palette.SetCanvasDefaultIndex((byte)swatch.Index), !swatch.IsCanvasDefault));
+        e.Handled = true;
+    }
+
+    private void EditPaletteEntry(int index)
+    {
+        var entry = PaletteEntrySnapshot.From(_viewModel.Toolbox.Context.Project.Palette.Entries[index]);
+        if (Views.PaletteEntryEditDialog.Edit(this, index, entry, out var edited))
+        {
+            _viewModel.Palette.EditEntry(index, edited);
+        }
+    }
+
+    private void WorkSwatch_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (((FrameworkElement)sender).DataContext is WorkSwatchViewModel swatch)
+        {
+            _viewModel.Palette.SelectWork(swatch.Index);
+        }
+    }
+
+    private void WorkSwatch_OnMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is not FrameworkElement element || element.DataContext is not WorkSwatchViewModel swatch)
+        {
+            return;
+        }
+
+        var palette = _viewModel.Palette;
+        var workPalette = _viewModel.Toolbox.Context.Project.WorkPalette;
+        ShowSwatchMenu(
+            element,
+            MenuEntry(Strings.Menu_PaletteEntry_EditColor, null, (_, _) =>
+            {
+                if (Views.ColorPickerWindow.PickColor(this, workPalette.Entries[swatch.Index].Color, out var color))
+                {
+                    palette.EditWorkColor(swatch.Index, color);
+                }
+            }),
+            MenuEntry(Strings.Menu_PaletteEntry_ResetToDefault, null, (_, _) => palette.ResetWorkColor(swatch.Index)));
+        e.Handled = true;
+    }
+
+    private static void ShowSwatchMenu(FrameworkElement target, params MenuItem[] items)
+    {
+        _ = new ContextMenu { ItemsSource = items, PlacementTarget = target, IsOpen = true };
+    }
+
+    // ----- パターン (定義・読込・保存・削除、スウォッチの選択と詳細) -----
+
+    private void PatternSwatch_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (((FrameworkElement)sender).DataContext is not PatternSwatchViewModel swatch)
+        {
+            return;
+        }
+
+        _viewModel.Patterns.Select(swatch);
+        // A double-click opens the detail dialog; its name comes back as a rename.
+        var project = _viewModel.Toolbox.Context.Project;
+        if (e.ClickCount == 2 && Views.PatternDetailDialog.ShowDetail(this, swatch.Pattern, project.DotAspect, project.Palette, out var name))
+        {
+            _viewModel.Patterns.RenameSelected(name);
+        }
+    }
+
+    private void DefinePattern_OnClick(object sender, RoutedEventArgs e)
+    {
+        var project = _viewModel.Toolbox.Context.Project;
+        if (project.Selection is not { IsEmpty: false } selection)
+        {
+            _viewModel.StatusBar.ShowText(Strings.Main_Status_NoSelection);
+            return;
+        }
+
+        if (project.RootFolder.FindById(project.ActiveLayerId) is not DotLayer layer)
+        {
+            return;
+        }
+
+        // Dots outside the selection mask read as 255, the pattern's transparent value.
+        var bounds = selection.Bounds;
+        var pixels = SelectionEditOperations.ReadPixels(layer, project.ViewState.CurrentFrameIndex, bounds, selection);
+        var result = PatternRegistration.BuildFromSelection(pixels, bounds.Width, bounds.Height);
+        if (Views.PatternRegisterDialog.Register(this, pixels, bounds.Width, bounds.Height, result, project.DotAspect, project.Palette, _viewModel.Patterns.SuggestNextName(), out var name))
+        {
+            _viewModel.Patterns.AddPattern(new Pattern(result.Width, result.Height, result.Pixels) { Name = name });
+        }
+    }
+
+    private async void LoadPatterns_OnClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Views.PatternLoadDialog(_patternRepository, _logger) { Owner = this };
+        if (dialog.ShowDialog() != true)
+        {
+            return;
+        }
+
+        PatternImportResult result;
+        try
+        {
+            // The library's ids go along so imported patterns get ids of their own.
+            var existingIds = _viewModel.Toolbox.Context.Project.Patterns.Patterns.Select(p => p.Id).ToHashSet();
+            result = await _patternRepository.LoadAsync(dialog.SelectedPath, existingIds).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or ArgumentException or System.Text.Json.JsonException)
+        {
+            MessageBox.Show(this, Strings.Main_PatternsLoadFailed, Strings.Main_PatternsLoadTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
+        _viewModel.Patterns.ImportPatterns(result.Patterns);
+        _viewModel.StatusBar.ShowText(Strings.Main_Status_PatternsLoaded);
+    }
+
+    private async void SavePatterns_OnClick(object sender, RoutedEventArgs e)
+    {
+        var library = _viewModel.Toolbox.Context.Project.Patterns;
+        if (library.Patterns.Count == 0)
+        {
+            MessageBox.Show(this, Strings.Main_NoPatternsToSave, Strings.Main_PatternsSaveTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+
+        if (!Views.PatternSaveNameDialog.Prompt(this, "patterns", out var path))
+        {
+            return;
+        }
+
+        try
+        {
+            await _patternRepository.SaveAsync(library, Path.GetFileNameWithoutExtension(path), path).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, Strings.Main_PatternsSaveFailed, Strings.Main_PatternsSaveTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
+        _viewModel.StatusBar.ShowText(Strings.Main_Status_PatternsSaved);
+    }
+
+    private void DeletePattern_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (_viewModel.Patterns.SelectedPattern is not null
+            && MessageBox.Show(this, Strings.Main_DeletePatternConfirm, Strings.Main_DeletePatternTitle, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+        {
+            _viewModel.Patterns.DeleteSelected();
+        }
+    }
 }
