@@ -3,54 +3,71 @@ using PSet.Core.Imaging;
 using PSet.Core.Model;
 using PSet.Formats.Files;
 using PSet.Stubs.ImageCodec;
+using Xunit;
 
 namespace PSet.Tests;
 
-public class ExportJobTests
+/// <summary>Export jobs, run as the export dialog runs them.</summary>
+public sealed class ExportJobTests : IDisposable
 {
-    /// <summary>All frames of a 4x4, 2-frame project as ExportDialog writes them, read back through the codec.</summary>
+    private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("pset-export-");
+
+    public void Dispose() => _dir.Delete(recursive: true);
+
     [Fact]
-    public async Task ExportPng_AllFrames_OneFilePerFrame_ReferenceLayerLeftOut()
+    public async Task ExportAllFrames_AsPng_OneScaledFilePerFrame_ReferenceLayerLeftOut()
     {
         var (project, layer, _) = TestDocument.New();
+        project.Palette.Entries[255].IsTransparent = true;
         project.Animation.Frames.Add(new AnimationFrame());
-        project.Palette.Entries[5].Color = new Rgb24(200, 100, 50);
-        project.Palette.Entries[project.Palette.CanvasDefaultIndex].IsTransparent = true;
-        layer.Cels.GetOrCreate(0)[1, 0] = 5;
-        layer.Cels.GetOrCreate(1)[2, 3] = 5;
+        layer.Cels.GetOrCreate(0)[0, 0] = 10;
+        layer.Cels.GetOrCreate(1)[3, 1] = 20;
+        project.ViewState.CurrentFrameIndex = 1;
+        // A visible reference layer is a tracing aid and stays out of the files.
         project.RootFolder.Children.Add(new ReferenceLayer
         {
             Name = "ref",
             Source = new DecodedImage { Bgra = Enumerable.Repeat((byte)255, 4 * 4 * 4).ToArray(), Width = 4, Height = 4 },
         });
+
+        // The dialog: base context over the whole canvas, the first available exporter and its defaults, scale 2 chosen.
         var profiles = await FileProfileRepository.LoadAsync([]);
         var registry = new ExporterRegistry([new PngExporter(new StbImageEncoder())]);
-        IExporter exporter = registry.FindById("png")!;
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        try
+        var range = ExportContextFactory.FullCanvasRange(project);
+        var baseContext = ExportContextFactory.Create(project, profiles, range);
+        var exporter = registry.Exporters.First(e => e.CheckAvailability(baseContext).IsAvailable);
+        var options = (PngExportOptions)exporter.CreateDefaultOptions(baseContext);
+        options.Scale = 2;
+        var resolution = ExportFrameSelection.AllFrames().Resolve(project.ViewState.CurrentFrameIndex, project.Animation.FrameCount);
+        string destination = Path.Combine(_dir.FullName, "walk.png");
+        foreach (var frameIndex in resolution.FrameIndices)
         {
-            string destination = Path.Combine(dir, "out.png");
-            var resolution = ExportFrameSelection.AllFrames().Resolve(project.ViewState.CurrentFrameIndex, project.Animation.FrameCount);
-            var range = ExportContextFactory.FullCanvasRange(project);
-            var options = new PngExportOptions { Scale = 1, TransparencyMode = PngTransparencyMode.Alpha };
-            foreach (int frame in resolution.FrameIndices)
-            {
-                var context = ExportContextFactory.Create(project, profiles, range, frame) with { Range = range };
-                exporter.Export(context, options, FrameSequenceNaming.Apply(destination, frame));
-            }
+            var context = frameIndex == project.ViewState.CurrentFrameIndex
+                ? baseContext with { Range = range }
+                : ExportContextFactory.Create(project, profiles, range, frameIndex) with { Range = range };
+            exporter.Export(context, options, FrameSequenceNaming.Apply(destination, frameIndex));
+        }
 
-            DecodedImage[] images = resolution.FrameIndices
-                .Select(f => { using var s = File.OpenRead(FrameSequenceNaming.Apply(destination, f)); return new StbImageDecoder().Decode(s); })
-                .ToArray();
-            Assert.All(images, i => Assert.Equal((4, 4), (i.Width, i.Height)));
-            Assert.Equal(new byte[] { 50, 100, 200, 255 }, images[0].Bgra[4..8]);
-            Assert.Equal(new byte[] { 50, 100, 200, 255 }, images[1].Bgra[56..60]);
-            // Unpainted dots (a transparent entry) stay transparent in both frames: one painted dot each.
-            Assert.All(images, i => Assert.Single(i.Bgra.Where((_, n) => n % 4 == 3 && i.Bgra[n] != 0)));
-        }
-        finally
+        Assert.Equal(new[] { "walk_000.png", "walk_001.png" }, _dir.GetFiles().Select(f => f.Name).Order());
+        AssertPng("walk_000.png", (0, 0), 10);
+        AssertPng("walk_001.png", (3, 1), 20);
+    }
+
+    /// <summary>An 8x8 image: the one drawn dot as a 2x2 grey block, everything else transparent white.</summary>
+    private void AssertPng(string name, (int X, int Y) dot, byte index)
+    {
+        using var stream = File.OpenRead(Path.Combine(_dir.FullName, name));
+        var image = new StbImageDecoder().Decode(stream);
+        Assert.Equal((8, 8), (image.Width, image.Height));
+        var expected = new byte[8 * 8 * 4];
+        for (int y = 0; y < 8; y++)
         {
-            Directory.Delete(dir, true);
+            for (int x = 0; x < 8; x++)
+            {
+                byte[] pixel = (x / 2, y / 2) == dot ? [index, index, index, 255] : [255, 255, 255, 0];
+                pixel.CopyTo(expected, (y * 8 + x) * 4);
+            }
         }
+        Assert.Equal(expected, image.Bgra);
     }
 }

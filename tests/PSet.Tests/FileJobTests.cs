@@ -2,7 +2,6 @@ using System.IO.Compression;
 using PSet.Core.Commands;
 using PSet.Core.Geometry;
 using PSet.Core.Imaging;
-using PSet.Core.Imaging;
 using PSet.Core.Model;
 using PSet.Core.Presets;
 using PSet.Core.Services;
