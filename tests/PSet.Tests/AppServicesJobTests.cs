@@ -16,18 +16,20 @@ public class AppServicesJobTests
     [Fact]
     public async Task NewProject_FromPresetWithPaletteFile()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
+        // The preset stores the path that PaletteSourceOptionLoader builds; the file is in the install palettes folder.
+        string fileName = Guid.NewGuid().ToString("N") + ".psetpal";
+        string path = Path.Combine(AppDataPaths.InstallPalettes, fileName);
         try
         {
             var repository = new FilePaletteRepository();
             Palette saved = ProjectFactory.CreateBlankPalette();
             saved.Entries[3].Color = new Rgb24(10, 20, 30);
-            string path = Path.Combine(dir, "p.json");
+            Directory.CreateDirectory(AppDataPaths.InstallPalettes);
             await repository.SaveAsync(saved, path);
             var preset = new Preset
             {
                 Id = "p", Name = "p", CanvasWidth = 8, CanvasHeight = 4, DotAspect = DotAspect.Tall,
-                Palette = new FilePaletteSource { Path = path }, GuideGridX = 2, GuideGridY = 4,
+                Palette = new FilePaletteSource { Path = "palettes/" + fileName }, GuideGridX = 2, GuideGridY = 4,
             };
 
             Palette palette = await ProjectFactory.ResolvePaletteAsync(preset.Palette, repository);
@@ -42,7 +44,7 @@ public class AppServicesJobTests
         }
         finally
         {
-            Directory.Delete(dir, true);
+            File.Delete(path);
         }
     }
 

@@ -1,5 +1,6 @@
 using PSet.Core.Commands;
 using PSet.Core.Model;
+using PSet.Core.Tools;
 using Xunit;
 
 namespace PSet.Tests;
@@ -30,6 +31,18 @@ public class FrameJobTests
         undo.Undo();
         Assert.Equal(2, project.Animation.FrameCount);
         Assert.Equal(2, layer.Cels.GetOrCreate(1)[0, 0]);
+
+        // Inserted after the last frame, as the timeline does (current = new frame), then undone:
+        // the current frame comes back to the last one, and the next stroke lands in its cel.
+        var doc = new ToolJobTests.Doc();
+        doc.Ctx.PrimaryIndex = 3;
+        doc.Project.ViewState.CurrentFrameIndex = 1;
+        doc.Undo.Execute(new FrameInsertCommand("フレーム追加", 1, FrameInsertMode.Empty, 0));
+        doc.Undo.Undo();
+        Assert.Equal(0, doc.Project.ViewState.CurrentFrameIndex);
+        doc.Drag(doc.Tool<BrushTool>("brush"), ToolModifiers.None, (1, 1));
+        Assert.True(doc.Layer.Cels.TryGet(0, out var cel) && cel[1, 1] == 3);
+        Assert.False(doc.Layer.Cels.TryGet(1, out _));
     }
 
     [Fact]

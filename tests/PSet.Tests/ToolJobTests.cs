@@ -13,13 +13,13 @@ namespace PSet.Tests;
 /// <summary>Tool jobs: each tool driven by pointer down/move/up as the canvas view does, writes going through the undo stack.</summary>
 public class ToolJobTests
 {
-    private sealed class StatusLog : IStatusReporter
+    internal sealed class StatusLog : IStatusReporter
     {
         public void ShowMessage(StatusMessageId id) { }
     }
 
     /// <summary>One open document wired as DocumentServiceFactory does: one session, its undo stack, a floating controller and the app's tool list.</summary>
-    private sealed class Doc
+    internal sealed class Doc
     {
         public Doc(int width = 4, int height = 4)
         {

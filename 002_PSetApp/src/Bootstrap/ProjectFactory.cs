@@ -1,3 +1,4 @@
+using System.IO;
 using PSet.App.Resources;
 using PSet.Core.Model;
 using PSet.Core.Presets;
@@ -37,9 +38,20 @@ public static class ProjectFactory
         source switch
         {
             InlinePaletteSource inline => inline.Palette,
-            FilePaletteSource file => await paletteRepository.LoadAsync(file.Path).ConfigureAwait(true),
+            FilePaletteSource file => await paletteRepository.LoadAsync(ResolvePalettePath(file.Path)).ConfigureAwait(true),
             _ => CreateBlankPalette(),
         };
+
+    /// <summary>A relative <c>palettes/&lt;file&gt;</c> path is looked up in the user palettes folder, then in the install one.</summary>
+    private static string ResolvePalettePath(string path)
+    {
+        if (Path.IsPathRooted(path))
+        {
+            return path;
+        }
+        string user = Path.Combine(AppDataPaths.UserPalettes, Path.GetFileName(path));
+        return File.Exists(user) ? user : Path.Combine(AppDataPaths.InstallPalettes, Path.GetFileName(path));
+    }
 
     /// <summary>A project of the preset's size, aspect and guide grid with one empty dot layer, which is active.</summary>
     public static Project CreateProject(Preset preset, Palette palette, bool showDotGrid)

@@ -53,11 +53,15 @@ public sealed class UndoStack
         ShowAffectedFrame(command);
     }
 
-    /// <summary>取り消し・やり直しした変更のフレームへ切り替える（DOC-02 9.7.4）。</summary>
+    /// <summary>取り消し・やり直しした変更のフレームへ切り替える（DOC-02 9.7.4）。そのフレームが無ければ現在フレームを範囲内に戻す。</summary>
     private void ShowAffectedFrame(IEditCommand command)
     {
         var view = _context.Project.ViewState;
-        if (command.AffectedFrame is not int frame || frame == view.CurrentFrameIndex || frame < 0 || frame >= _context.Project.Animation.Frames.Count) return;
+        int count = _context.Project.Animation.Frames.Count;
+        int frame = command.AffectedFrame is int affected && affected >= 0 && affected < count
+            ? affected
+            : Math.Clamp(view.CurrentFrameIndex, 0, count - 1);
+        if (frame == view.CurrentFrameIndex) return;
         view.CurrentFrameIndex = frame;
         _context.NotifyFrameChanged();
     }
