@@ -63,6 +63,13 @@ public partial class App : Application
             EnsureDefaultPresetIfEmpty(presets);
 
             var appSettings = await settingsRepository.LoadAsync(AppDataPaths.SettingsFile);
+            // The saved UI language applies from here on; Automatic keeps the system culture.
+            if (appSettings.Language != AppLanguage.Automatic)
+            {
+                var culture = new System.Globalization.CultureInfo(appSettings.Language == AppLanguage.Japanese ? "ja" : "en");
+                PSet.App.Resources.Strings.Culture = culture;
+                System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = culture;
+            }
             var layoutSettings = await layoutRepository.LoadAsync(AppDataPaths.LayoutFile);
 
             var services = new ServiceCollection();

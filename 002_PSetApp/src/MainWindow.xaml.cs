@@ -230,9 +230,10 @@ public partial class MainWindow
             case System.Windows.Input.Key.M when !ctrl && !alt: toolbox.SelectTool("select"); break;
             case System.Windows.Input.Key.W when !ctrl && !alt: toolbox.SelectTool("magicWand"); break;
             case System.Windows.Input.Key.V when !alt: toolbox.SelectTool("move"); break;
-            case System.Windows.Input.Key.T when !ctrl && !alt: toolbox.SelectTool("transform"); CanvasViewElement.RefreshTransformHandlesOverlay(); break;
+            case System.Windows.Input.Key.T when ctrl && !alt: toolbox.SelectTool("transform"); CanvasViewElement.RefreshTransformHandlesOverlay(); break;
             case System.Windows.Input.Key.H when !ctrl && !alt: toolbox.SelectTool("hand"); break;
-            case System.Windows.Input.Key.P when !ctrl && !alt: toolbox.SelectTool("patternStamp"); break;
+            case System.Windows.Input.Key.S when !ctrl && !alt: toolbox.SelectTool("patternStamp"); break;
+            case System.Windows.Input.Key.Tab when !ctrl && !alt: ToggleAllPanels(); break;
             default: e.Handled = false; break;
         }
     }
@@ -371,6 +372,12 @@ public partial class MainWindow
         // 新しい文書で表示中ウィンドウがあればViewModelへ再バインドする
         _previewWindow?.Rebind(_viewModel.Preview);
         _timelineWindow?.Rebind(_viewModel.Timeline);
+        // Floated panel windows do not inherit this window's DataContext, so they are pointed at
+        // the new view model too.
+        foreach (var floatingWindow in _floatingPanels.Values)
+        {
+            floatingWindow.DataContext = _viewModel;
+        }
         // Disposal comes after the open windows have been rebound to the new view models, and the
         // provider goes last, after the view models it created.
         previousViewModel?.Canvas.Dispose();

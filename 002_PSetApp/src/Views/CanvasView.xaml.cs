@@ -1,7 +1,7 @@
 /*
  * The editing canvas: shows the canvas view model's bands, onion skins, floating preview and
  * overlays, turns mouse input into dot coordinates for the active tool, zooms and scrolls the
- * viewport, and pans while Space is held. A Space press that did not pan is reported as a tap.
+ * viewport, and pans while Space is held or with the hand tool. A Space press that did not pan is reported as a tap.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -119,8 +119,8 @@ public partial class CanvasView : UserControl
     private void Surface_OnMouseDown(object sender, MouseButtonEventArgs e)
     {
         Focus();
-        // Space or the middle button pans the view instead of reaching the tool.
-        if (_spaceHeld || e.ChangedButton == MouseButton.Middle)
+        // Space, the middle button or the hand tool pans the view instead of reaching the tool.
+        if (_spaceHeld || e.ChangedButton == MouseButton.Middle || Toolbox?.ActiveTool is HandTool)
         {
             _panStart = e.GetPosition(Scroller);
             _panStartOffset = new Point(Scroller.HorizontalOffset, Scroller.VerticalOffset);
