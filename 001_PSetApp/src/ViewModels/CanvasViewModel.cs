@@ -431,9 +431,9 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
     public void NotifyPaletteChanged()
     {
         _paletteLut.Rebuild(Project.Palette, Project.Palette.CanvasDefaultIndex);
-        // In split mode the visible bands hold bitmaps built by RecomputeAll, not Bitmap, so
-        // re-coloring them takes a full recompute.
-        if (_splitIndexSnapshot is not null)
+        // In split mode the visible bands hold bitmaps built by RecomputeAll, not Bitmap, and
+        // partly transparent layers need color blending, so re-coloring them takes a full recompute.
+        if (_splitIndexSnapshot is not null || BandHasReducedOpacity(Project.RootFolder.Children))
         {
             RecomputeAll();
         }
