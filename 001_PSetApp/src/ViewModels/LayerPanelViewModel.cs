@@ -179,13 +179,22 @@ public sealed partial class LayerPanelViewModel : ObservableObject
     public void ToggleSolo(LayerNode node)
     {
         var all = CollectAllNodes();
-        // This is true only when node is visible and every other node is hidden. In that case all
-        // nodes become visible again; otherwise everything but node is hidden.
-        bool othersHidden = all.All(n => ReferenceEquals(n, node) == n.IsVisible);
+        // The soloed set is node, its ancestor folders and, for a folder, its descendants.
+        var keep = new HashSet<LayerNode>(ReferenceEqualityComparer.Instance) { node };
+        for (var p = node.Parent; p is not null; p = p.Parent) keep.Add(p);
+        if (node is LayerFolder soloFolder)
+        {
+            var descendants = new List<LayerNode>();
+            Collect(soloFolder, descendants);
+            keep.UnionWith(descendants);
+        }
+        // This is true only when the soloed set is visible and every other node is hidden. In that
+        // case all nodes become visible again; otherwise everything outside the soloed set is hidden.
+        bool othersHidden = all.All(n => keep.Contains(n) == n.IsVisible);
         var cmds = new List<IEditCommand>();
         foreach (var n in all)
         {
-            bool target = othersHidden || ReferenceEquals(n, node);
+            bool target = othersHidden || keep.Contains(n);
             if (n.IsVisible != target)
             {
                 cmds.Add(new LayerPropertyCommand("単独表示切替", n.Id, LayerPropertyKind.IsVisible, n.IsVisible, target));
