@@ -497,7 +497,11 @@ namespace PSet.App.ViewModels
         /// <summary>
         /// Any pixel edit ends playback.
         /// </summary>
-        private void OnPixelsChanged(Guid layerId, RectI dirtyRect) => StopPlaybackTimer();
+        private void OnPixelsChanged(Guid layerId, RectI dirtyRect)
+        {
+            StopPlaybackTimer();
+            if (_isActive) RecomputeBitmap();
+        }
         private void OnStructureChanged()
         {
             StopPlaybackTimer();
