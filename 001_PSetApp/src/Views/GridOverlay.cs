@@ -121,7 +121,7 @@ public sealed class GridOverlay : FrameworkElement
             var guidePen = CreatePen(source);
             // Guide lines step every guideX cells. For example, 32 dots with spacing 8 gives
             // countX 4, so lines fall at cells 8, 16 and 24.
-            DrawLines(dc, CellWidth * guideX, CellHeight * guideY, CanvasWidthDots / guideX, CanvasHeightDots / guideY, totalWidth, totalHeight, guidePen);
+            DrawLines(dc, CellWidth * guideX, CellHeight * guideY, (CanvasWidthDots + guideX - 1) / guideX, (CanvasHeightDots + guideY - 1) / guideY, totalWidth, totalHeight, guidePen);
         }
     }
 
