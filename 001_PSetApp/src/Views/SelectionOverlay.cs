@@ -17,7 +17,7 @@ public sealed class SelectionOverlay : FrameworkElement
 
     /// <summary>
     /// One shared empty list serves as the default, so the property is non-null unless null is set.
-    /// OnRender relies on that when it reads Count.
+    /// OnRender treats null like an empty list when it reads Count.
     /// </summary>
     private static readonly IReadOnlyList<(PointI FirstCorner, PointI SecondCorner)> EmptyOutline
         = Array.Empty<(PointI, PointI)>();
@@ -65,9 +65,17 @@ public sealed class SelectionOverlay : FrameworkElement
     public SelectionOverlay()
     {
         // The timer runs only while a non-empty outline is set; OnSelectionOutlineChanged starts
-        // and stops it.
+        // and stops it, and unloading stops it until the overlay is loaded again.
         _timer = new DispatcherTimer(DispatcherPriority.Render) { Interval = AnimationInterval };
         _timer.Tick += OnTick;
+        Loaded += (_, _) =>
+        {
+            if (SelectionOutline is { Count: > 0 })
+            {
+                _timer.Start();
+            }
+        };
+        Unloaded += (_, _) => _timer.Stop();
     }
 
     private double _dashOffset;
@@ -102,7 +110,7 @@ public sealed class SelectionOverlay : FrameworkElement
     protected override void OnRender(DrawingContext dc)
     {
         IReadOnlyList<(PointI FirstCorner, PointI SecondCorner)> outline = SelectionOutline;
-        if (outline.Count == 0)
+        if (outline is null || outline.Count == 0)
         {
             return;
         }
