@@ -39,6 +39,7 @@ public partial class TimelineWindow : Window
         _viewModel.FrameNumbers.CollectionChanged += OnFrameNumbersChanged;
         IsVisibleChanged += OnIsVisibleChanged;
         _rowsViewSource.Filter += RowsViewSource_OnFilter;
+        FrameGrid.LostMouseCapture += FrameGrid_OnLostMouseCapture;
         BindFrameGridRows();
         RebuildFrameColumns();
 
@@ -77,6 +78,10 @@ public partial class TimelineWindow : Window
         viewModel.ZoomChoice = _viewModel.ZoomChoice;
 
         _viewModel.FrameNumbers.CollectionChanged -= OnFrameNumbersChanged;
+        if (IsVisible)
+        {
+            _viewModel.SetActive(false);
+        }
 
         _viewModel = viewModel;
         DataContext = _viewModel;
@@ -368,6 +373,17 @@ public partial class TimelineWindow : Window
         // The drag ends on release wherever the pointer is, even outside any cell.
         _isDraggingCell = false;
         Mouse.Capture(null);
+        _viewModel.EndCellDrag();
+    }
+
+    private void FrameGrid_OnLostMouseCapture(object sender, MouseEventArgs e)
+    {
+        if (!_isDraggingCell)
+        {
+            return;
+        }
+
+        _isDraggingCell = false;
         _viewModel.EndCellDrag();
     }
 
