@@ -685,7 +685,8 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// In band mode each band bitmap was converted with the old table, so every band is rebuilt.
+    /// In band mode each band bitmap was converted with the old table, so every band is rebuilt;
+    /// a layer with reduced opacity also needs the colour compositor, so everything is rebuilt.
     /// Otherwise the cached index composite is still valid, and only the whole canvas needs
     /// converting again.
     /// </summary>
@@ -693,7 +694,7 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
     {
         _paletteLut.Rebuild(Project.Palette, Project.Palette.CanvasDefaultIndex);
         _paletteLut.RebuildWork(Project.WorkPalette, false);
-        if (_splitIndexSnapshot != null)
+        if (_splitIndexSnapshot != null || BandHasReducedOpacity(Project.RootFolder.Children))
         {
             RecomputeAll();
             return;
