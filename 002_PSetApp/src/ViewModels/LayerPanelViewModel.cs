@@ -316,13 +316,15 @@ public sealed partial class LayerPanelViewModel : ObservableObject
     {
         // CollectAllNodes includes folders and every nested node, so solo affects the whole tree.
         var all = CollectAllNodes();
-        // Solo is treated as already on when the clicked node is the only visible node. Example: A
-        // visible, B and C hidden, solo A shows all three again; otherwise only A stays visible.
-        var soloAlreadyActive = all.All(n => (ReferenceEquals(n, node)) == n.IsVisible);
+        // The soloed set is the clicked node, its ancestor folders and, for a folder, its contents.
+        bool IsSoloed(LayerNode n) => IsSelfOrAncestor(n, node) || IsSelfOrAncestor(node, n);
+        // Solo is treated as already on when the soloed set holds the only visible nodes. Example:
+        // A visible, B and C hidden, solo A shows all three again; otherwise only A stays visible.
+        var soloAlreadyActive = all.All(n => IsSoloed(n) == n.IsVisible);
         var commands = new List<IEditCommand>();
         foreach (var n in all)
         {
-            var targetVisible = soloAlreadyActive || ReferenceEquals(n, node);
+            var targetVisible = soloAlreadyActive || IsSoloed(n);
             if (n.IsVisible == targetVisible)
             {
                 continue;
@@ -339,6 +341,18 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         {
             _undo.Execute(new CompositeCommand("単独表示切替", commands));
         }
+    }
+
+    private static bool IsSelfOrAncestor(LayerNode candidate, LayerNode node)
+    {
+        for (LayerNode? current = node; current is not null; current = current.Parent)
+        {
+            if (ReferenceEquals(current, candidate))
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     public void Rename(LayerNode node, string newName)
@@ -518,6 +532,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         _selectedIds.Remove(activeDot.Id);
         _selectedIds.Add(below.Id);
         SetActive(below);
+        RefreshRowSelectionFlags();
     }
 
     /// <summary>fromIndex から下へ辿り、最初のクリッピングでない実体レイヤーを返す。途中に実体レイヤー以外があれば null</summary>
@@ -813,6 +828,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         _selectedIds.Clear();
         _selectedIds.Add(folder.Id);
         SetActive(folder);
+        RefreshRowSelectionFlags();
     }
 
     public void ToggleExpanded(LayerNode node)
