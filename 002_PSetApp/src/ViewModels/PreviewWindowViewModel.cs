@@ -215,6 +215,8 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
         // earlier no longer applies and the whole image is recomposed.
         if (!ShouldTrackExportComposite) return;
         _pendingDirtyRect = null;
+        _paletteLut.RebuildForExport(Project.Palette);
+        _paletteLut.RebuildWork(Project.WorkPalette, forExport: true);
         RecomputeExportBitmap();
     }
 
