@@ -690,7 +690,8 @@ public partial class DotImportDialog : Window
         _result = new DotImportDialogResult
         {
             Placement = CenterRadio.IsChecked == true ? DotImportPlacement.Center : DotImportPlacement.TopLeft,
-            UseSourceIndices = UseSourceIndicesCheckBox.IsChecked == true && _current.Indexed is not null,
+            UseSourceIndices = GeneratePaletteCheckBox.IsChecked != true
+                && UseSourceIndicesCheckBox.IsChecked == true && _current.Indexed is not null,
             UseReduced = _reduced is not null && ReferenceEquals(_current, _reduced),
             GeneratePalette = GeneratePaletteCheckBox.IsChecked == true,
             Mappings = mappings,
