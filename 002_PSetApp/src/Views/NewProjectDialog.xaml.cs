@@ -43,7 +43,17 @@ public partial class NewProjectDialog : Window
 
         // Loading waits for Loaded, when the named controls exist; the handler returns at the
         // first await, so the options appear after the window does.
-        Loaded += (_, _) => InitializeAsync(paletteRepository);
+        Loaded += async (_, _) =>
+        {
+            try
+            {
+                await InitializeAsync(paletteRepository);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        };
     }
 
     private async Task InitializeAsync(IPaletteRepository paletteRepository)
