@@ -27,7 +27,25 @@ public partial class PatternLoadDialog : Window
         SourceText.Text = string.Format(Strings.Pat_Load_SourceFormat, Bootstrap.AppDataPaths.Patterns);
         _patternRepository = patternRepository;
         _logger = logger;
-        Loaded += (_, _) => ReloadAsync();
+        Loaded += async (_, _) =>
+        {
+            try
+            {
+                await ReloadAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.Warning("[パターンの読込] " + ex);
+                EmptyText.Visibility = Visibility.Visible;
+                LoadButton.IsEnabled = false;
+                MessageBox.Show(
+                    this,
+                    ex.Message,
+                    Strings.Pat_Load_WarningTitle,
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
+        };
     }
 
     private async Task ReloadAsync()
