@@ -514,6 +514,16 @@ public partial class TimelineWindow : Window {
     if (!_isDraggingCell) {
       return;
     }
+    // The button can be released where the grid never sees it, for example after capture is lost,
+    // so the drag is ended here in that case.
+    if (e.LeftButton != MouseButtonState.Pressed) {
+      _isDraggingCell = false;
+      if (Mouse.Captured == FrameGrid) {
+        Mouse.Capture(null);
+      }
+      _viewModel.EndCellDrag();
+      return;
+    }
     Point position = e.GetPosition(FrameGrid);
     // While the mouse is captured, events arrive at the grid itself, so the element under the
     // pointer is found by hit-testing. Positions that are not over a cell are skipped, and the
