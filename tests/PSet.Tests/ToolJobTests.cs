@@ -140,6 +140,13 @@ public class ToolJobTests
 
         doc.Undo.Undo();
         Assert.Equal("....|....|....|....", doc.Rows());
+
+        // With a work colour on a cel that has no work plane yet, the detour's dots go back to work 0.
+        var workDoc = new Doc();
+        workDoc.Ctx.PrimaryWork = 3;
+        workDoc.Drag(workDoc.Tool<BrushTool>("brush"), ToolModifiers.Shift, (0, 0), (3, 0), (3, 3));
+        Assert.Equal(0, workDoc.Cel.GetWork(3, 0));
+        Assert.Equal(3, workDoc.Cel.GetWork(3, 3));
     }
 
     [Fact]

@@ -69,8 +69,9 @@ public sealed class StrokeShadowBuffer
     public byte GetOriginalWork(int dx, int dy)
     {
         var key = (dx / TileSize, dy / TileSize);
-        if (_shadow.TryGetValue(key, out var e) && e.BeforeWork is { } w)
+        if (_shadow.TryGetValue(key, out var e))
         {
+            if (e.BeforeWork is not { } w) return 0;
             var lx = dx - e.Rect.Left;
             var ly = dy - e.Rect.Top;
             return w[ly * e.Rect.Width + lx];
