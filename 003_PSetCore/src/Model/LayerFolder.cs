@@ -15,13 +15,47 @@ public sealed class LayerFolder : LayerNode
     /// <summary>新しいレイヤーフォルダを初期化する。</summary>
     public LayerFolder()
     {
+        Children = new ChildCollection(this);
         // Subscribing in the constructor sends every change to Children, including the ones Clone
         // makes, through the parent bookkeeping.
         Children.CollectionChanged += OnChildrenChanged;
     }
 
     /// <summary>子ノードの一覧。</summary>
-    public ObservableCollection<LayerNode> Children { get; } = new();
+    public ObservableCollection<LayerNode> Children { get; }
+
+    private sealed class ChildCollection : ObservableCollection<LayerNode>
+    {
+        private readonly LayerFolder _owner;
+
+        public ChildCollection(LayerFolder owner) => _owner = owner;
+
+        protected override void InsertItem(int index, LayerNode item)
+        {
+            EnsureNoCycle(item);
+            base.InsertItem(index, item);
+        }
+
+        protected override void SetItem(int index, LayerNode item)
+        {
+            EnsureNoCycle(item);
+            base.SetItem(index, item);
+        }
+
+        protected override void ClearItems()
+        {
+            var old = new List<LayerNode>(this);
+            base.ClearItems();
+            foreach (LayerNode n in old) if (ReferenceEquals(n.Parent, _owner)) n.Parent = null;
+        }
+
+        private void EnsureNoCycle(LayerNode item)
+        {
+            if (ReferenceEquals(item, _owner) || IsAncestorOf(item, _owner))
+                throw new InvalidOperationException(
+                    "Cannot add a node as its own descendant; this would create a cycle (DOC-02 11.1 不変条件5).");
+        }
+    }
 
     private void OnChildrenChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
