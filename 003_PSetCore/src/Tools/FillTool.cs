@@ -93,7 +93,7 @@ public sealed class FillTool : IEditTool
             ctx.Status.ShowMessage(reason);
             return;
         }
-        var sel = ctx.Project.Selection;
+        var sel = ctx.Project.Selection is { IsEmpty: false } activeSel ? activeSel : null;
         if (sel is { IsEmpty: false } && !sel.Contains(e.Dot.X, e.Dot.Y)) return;   // 選択範囲外クリック = 無操作
         var pattern = ctx.ActivePattern;
         // Pattern content with no active pattern has nothing to write, so the click is ignored.
