@@ -49,7 +49,12 @@ public partial class CrtSettingsDialog : Window
     public static bool Edit(Window owner, CrtFilterSettings settings, Action onChanged)
     {
         var dialog = new CrtSettingsDialog(settings, onChanged) { Owner = owner };
-        return dialog.ShowDialog() == true;
+        bool accepted = dialog.ShowDialog() == true;
+        if (!accepted)
+        {
+            dialog.CancelButton_OnClick(dialog, new RoutedEventArgs());
+        }
+        return accepted;
     }
 
     private void LoadFromSettings()
