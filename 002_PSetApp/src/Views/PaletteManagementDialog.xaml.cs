@@ -38,7 +38,17 @@ public partial class PaletteManagementDialog : Window
 
         DestinationText.Text = string.Format(PSet.App.Resources.Strings.Pal_Common_DestinationFormat, AppDataPaths.UserPalettes);
 
-        Loaded += (_, _) => ReloadAsync();
+        Loaded += async (_, _) =>
+        {
+            try
+            {
+                await ReloadAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        };
     }
 
     private async Task ReloadAsync()

@@ -45,7 +45,17 @@ public partial class PresetEditDialog : Window
 
         // Palette options are filled only after Loaded. Until then the combo box is empty, and OK
         // reports that a palette is required.
-        Loaded += (_, _) => _ = InitializeAsync(paletteRepository, existing?.Palette);
+        Loaded += async (_, _) =>
+        {
+            try
+            {
+                await InitializeAsync(paletteRepository, existing?.Palette);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        };
     }
 
     private async System.Threading.Tasks.Task InitializeAsync(IPaletteRepository paletteRepository, PresetPaletteSource? existingSource)
