@@ -158,7 +158,7 @@ public partial class App : Application
         catch (Exception ex) when (ex is
             System.Text.Json.JsonException or FormatException or ArgumentException or IOException)
         {
-            // 物理ファイル不整合（パレットファイル欠損・不正形式）はログへ残し起動を継続する（#17.2 bug2）。
+            // 物理ファイル不整合（パレットファイル欠損・不正形式）はログへ残し起動を継続する。
             logger.Warning($"起動用プリセット '{preset.Name}' のパレットを解決できませんでした。空のパレットで起動します（{ex.Message}）。");
             paletteModel = ProjectFactory.CreateBlankPalette();
         }
@@ -204,7 +204,7 @@ public partial class App : Application
         services.AddSingleton<IPatternRepository>(patternRepository);
         services.AddSingleton<IPresetRepository>(presetRepository);
         // プリセット一覧は App が Core.PresetCollection を単一で保持したものを DI で共有する
-        // （保存・起動用切替・一致判定の単一所有。設計.md §16.4 / #17.2）。
+        // （保存・起動用切替・一致判定の単一所有。設計.md §16.4）。
         services.AddSingleton(presets);
         services.AddSingleton<ISettingsRepository>(settingsRepository);
         // 起動中のみ保持の AppSettings（設計.md §16.4）。

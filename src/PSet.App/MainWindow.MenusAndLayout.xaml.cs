@@ -255,7 +255,7 @@ public partial class MainWindow
 
     private void SelectedPatternSwatch_OnClick(object sender, RoutedEventArgs e)
     {
-        // 切り離して開いているときはそのウインドウを見せる/前面に出す (#019)。
+        // 切り離して開いているときはそのウインドウを見せる/前面に出す。
         if (_floatingPanels.TryGetValue(DockedPanel.Pattern, out var floating))
         {
             floating.Activate();
@@ -325,7 +325,7 @@ public partial class MainWindow
         UpdatePanelSplitters();
     }
 
-    // ----- 右パネルの切り離し/ドッキング復帰 (#019) -----
+    // ----- 右パネルの切り離し/ドッキング復帰 -----
 
     /// <summary>起動時: 前回切り離していたパネルを切り離した状態で復元する。</summary>
     public void RestoreFloatingPanelsIfNeeded()
@@ -545,7 +545,7 @@ public partial class MainWindow
 
     /// <summary>レイヤー/パレット/パターン の表示状態に合わせてスプリッターを調整する。
     /// 隣り合う両方のパネルが表示されているときだけ、その間のスプリッターを表示する。切り離し/ドッキングも
-    /// 表示状態で決まるのでここを通る (#019)。</summary>
+    /// 表示状態で決まるのでここを通る。</summary>
     private void UpdatePanelSplitters()
     {
         // Example: layer hidden, palette and pattern visible gives only the palette/pattern
@@ -676,7 +676,7 @@ public partial class MainWindow
     };
 
     /// <summary>最大化中は RestoreBounds (最大化前の通常時の位置・サイズ) を採って、再起動後も
-    /// そのまま最大化する (#041)。</summary>
+    /// そのまま最大化する。</summary>
     private MainWindowLayout CaptureMainWindowBounds()
     {
         // Rect.Empty has infinite negative size, so the pattern rejects it and falls back to the
@@ -877,7 +877,7 @@ public partial class MainWindow
 
     private void ResizeCanvas_OnClick(object sender, RoutedEventArgs e) => ResizeCanvas();
 
-    // ----- 1ドットのサイズの変更 (要件 §8.2 #080・#081、DD-026) -----
+    // ----- 1ドットのサイズの変更 (要件 §8.2、DD-026) -----
 
     private void ChangeDotAspect_OnClick(object sender, RoutedEventArgs e)
     {
@@ -894,7 +894,7 @@ public partial class MainWindow
             return; // 変更なし: Undo には残さない
         }
 
-        // 横縦の比だけを替える。Undo/Redo で元へ戻せる (#083)。
+        // 横縦の比だけを替える。Undo/Redo で元へ戻せる。
         context.Undo.Execute(new DotAspectChangeCommand(
             "1ドットのサイズの変更", context.Project.DotAspect, dialog.SelectedAspect));
     }

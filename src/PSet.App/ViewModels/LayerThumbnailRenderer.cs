@@ -55,7 +55,7 @@ internal static class LayerThumbnailRenderer
     }
 
     /// <summary>
-    /// Renders one cel at 1:1 canvas dot resolution (Phase9) for the small front-most floating swatch.
+    /// Renders one cel at 1:1 canvas dot resolution for the small front-most floating swatch.
     /// </summary>
     public static ImageSource? RenderCelAtDotResolution(
         DotLayer dot,
@@ -102,8 +102,8 @@ internal static class LayerThumbnailRenderer
         return DownsampleToThumbnail(bgra, width, height, metrics.DisplayScaleX, metrics.DisplayScaleY, useChecker, solidBackground);
     }
 
-    // Phase131: thumbnail transparent pixels follow the same background setting as the canvas (checker vs solid).
-    // Phase139: the checker cell parameter so the small front-most mini-swatch (Phase9) reuses this path instead of
+    // Thumbnail transparent pixels follow the same background setting as the canvas (checker vs solid).
+    // The checker cell parameter lets the small front-most mini-swatch reuse this path instead of
     // duplicating it; the layer-panel thumbnail keeps the default 4-pixel cell.
     private static void FillTransparentWithBackground(byte[] bgra, int width, int height, bool useChecker, Rgb24 solidBackground, int checkerCell = CheckerCellDots)
     {
@@ -139,7 +139,7 @@ internal static class LayerThumbnailRenderer
     {
         PaletteEntry[] entries = palette.Entries;
         var bgra = new byte[cel.Width * cel.Height * 4];
-        // Phase153: when a work palette is attached, its colors override the palette colors at this thumbnail draw.
+        // When a work palette is attached, its colors override the palette colors at this thumbnail draw.
         byte[]? work = workPalette is not null ? cel.Work : null;
         for (int y = 0; y < cel.Height; y++)
         {
@@ -184,7 +184,7 @@ internal static class LayerThumbnailRenderer
     // Nearest-neighbor downsample into the uniform 32px thumbnail. Display-space footprint is
     // src * displayScale; the longest display side is scaled to 32px, so the thumbnail keeps the
     // layer's displayed proportions.
-    // Phase131: transparent pixels show the configured background (checker or solid) instead of plain white.
+    // Transparent pixels show the configured background (checker or solid) instead of plain white.
     private static WriteableBitmap DownsampleToThumbnail(byte[] src, int srcWidth, int srcHeight, double displayScaleX, double displayScaleY, bool useChecker, Rgb24 solidBackground)
     {
         double displayWidth = srcWidth * displayScaleX;

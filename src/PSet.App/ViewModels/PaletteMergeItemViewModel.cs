@@ -7,7 +7,7 @@ using System.Windows.Media;
 
 namespace PSet.App.ViewModels;
 
-// Phase147: one entry of the merge-two-colors panel's list — a slot checkbox (to include in the merge group) plus a
+// One entry of the merge-two-colors panel's list — a slot checkbox (to include in the merge group) plus a
 // radio (to pick the merge target); picking it as target also checks it, and unchecking it clears the target.
 public sealed partial class PaletteMergeItemViewModel : ObservableObject
 {

@@ -6,7 +6,7 @@ using System.Windows.Media;
 
 namespace PSet.App.ViewModels;
 
-// Phase147: one entry of the color-reorder panel's list — just the slot plus a brush/label.
+// One entry of the color-reorder panel's list — just the slot plus a brush/label.
 public sealed class PaletteReorderItemViewModel
 {
     public int Slot { get; }

@@ -482,7 +482,7 @@ public sealed partial class PreviewWindowViewModel : ObservableObject, IDisposab
 
     partial void OnModeChanged(PreviewMode value)
     {
-        // モードはドキュメントの ViewState に保持する（§7.7、§11.8 Phase 6）。
+        // モードはドキュメントの ViewState に保持する（§7.7、§11.8）。
         Project.ViewState.PreviewMode = value;
         // A queued rectangle refers to the previous mode's state, so it is discarded.
         _pendingDirtyRect = null;

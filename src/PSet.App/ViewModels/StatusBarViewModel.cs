@@ -145,7 +145,7 @@ public sealed partial class StatusBarViewModel : ObservableObject, IStatusReport
         }
     }
 
-    /// <summary>成功メッセージID(MVP中 保存成功だけ)を定義文言に解決して一時表示する(IStatusReporter.md「3.2」)。</summary>
+    /// <summary>成功メッセージID(保存成功だけ)を定義文言に解決して一時表示する(IStatusReporter.md「3.2」)。</summary>
     public void ShowMessage(StatusMessageId id)
         => ShowText(StatusMessages.Resolve(id));
 

@@ -7,7 +7,7 @@ using PSet.Core.Model;
 
 namespace PSet.Core.Commands;
 
-/// <summary>Before/After snapshot of one cel. Both planes are identically sized (RULE-009, MVP-4 4).</summary>
+/// <summary>Before/After snapshot of one cel. Both planes are identically sized (RULE-009).</summary>
 public sealed record CelSnapshot(byte[] Data, byte[]? Work)
 {
     /// <summary>
@@ -58,7 +58,7 @@ public sealed class CelReplaceCommand : IEditCommand
 
     public string Label { get; }
 
-    /// <summary>The written cel's frame, so <see cref="CelWriteExecutor"/> can pre-apply its frame on first stroke (改善計画_20260816 T31).</summary>
+    /// <summary>The written cel's frame, so <see cref="CelWriteExecutor"/> can pre-apply its frame on first stroke.</summary>
     public int? AffectedFrame => _frameIndex;
 
     public void Execute(EditContext ctx) => Apply(ctx, _after);

@@ -8,8 +8,8 @@ using PSet.Core.Model;
 namespace PSet.Core.Commands;
 
 /// <summary>
-/// Executes a cel-writing command so that its first stroke pre-applies its own frame's application
-/// (財務精査 P0-2, 改善計画_20260816 T31). The pre-apply rides an internal companion frame command on
+/// Executes a cel-writing command so that its first stroke pre-applies its own frame's application.
+/// The pre-apply rides an internal companion frame command on
 /// the same undo entry, so undoing that first stroke removes the content and restores the frame's
 /// pre-edit applied state together.
 /// </summary>

@@ -7,7 +7,7 @@ namespace PSet.Core.Commands;
 /// <summary>
 /// Executes children in order and undoes them in reverse order. Children must target distinct
 /// layers/frames so their effects do not overlap. <see cref="CelWriteExecutor"/> wraps a cel write
-/// with the frame pre-apply it needs (財務精査 P0-2, 改善計画_20260816 T31).
+/// with the frame pre-apply it needs.
 /// </summary>
 public sealed class CompositeCommand : IEditCommand
 {

@@ -10,7 +10,7 @@ namespace PSet.Core.Commands;
 /// <summary>
 /// The document a command mutates: the project itself (layers, cels, palette, canvas, selection,
 /// animation) plus the <see cref="DocumentSession"/> whose <c>Raise*</c> methods the command fires
-/// after mutating, so listeners refresh with a correct dirty rect/kind (MVP-13 5.1).
+/// after mutating, so listeners refresh with a correct dirty rect/kind.
 /// </summary>
 public sealed class EditContext
 {

@@ -9,7 +9,7 @@ namespace PSet.Core.Commands;
 
 /// <summary>
 /// Commits a floating move: the inner pixel command followed by replacing the selection with the
-/// moved mask, as one Undo unit (MVP-49 task 4.3). It composes an already-captured child rather than
+/// moved mask, as one Undo unit. It composes an already-captured child rather than
 /// deriving a new snapshot, so undo/redo never recomputes from intervening edits.
 /// </summary>
 public sealed class FloatingCommitCommand : IEditCommand

@@ -36,8 +36,8 @@ public static class IndexCompositor
 
     /// <summary>
     /// Composites the children of <paramref name="folder"/> into <paramref name="destination"/> over
-    /// <paramref name="region"/> only, writing both the results and work planes there (task 44.3;
-    /// IRENDERDESTINATION_ADR 3.1). Parameter semantics match the <see cref="ColorCompositor"/>
+    /// <paramref name="region"/> only, writing both the results and work planes there
+    /// (IRENDERDESTINATION_ADR 3.1). Parameter semantics match the <see cref="ColorCompositor"/>
     /// overload of the same shape.
     /// </summary>
     public static void CompositeInto(LayerFolder folder, RenderMode mode, int frameIndex, PixelBuffer destination, RectI region, byte passThroughIndex = 255, bool[]? exportTransparentIndices = null)
@@ -92,7 +92,7 @@ public static class IndexCompositor
     }
 
     /// <summary>
-    /// Region-scoped core of the compositor (task 46.1, IRENDERDESTINATION_ADR 3.1): composites
+    /// Region-scoped core of the compositor (IRENDERDESTINATION_ADR 3.1): composites
     /// <paramref name="children"/> top-down into <paramref name="regionResult"/> (a
     /// <c>region.Width * region.Height</c>-sized plane), with coordinates relative to
     /// <paramref name="region"/>'s origin.

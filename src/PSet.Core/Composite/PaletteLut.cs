@@ -13,7 +13,7 @@ namespace PSet.Core.Composite;
 /// palette conversion to one table read per pixel. The BGRA entries are 4 bytes each, so the whole
 /// table is <c>256 * 4 = 1024</c> bytes; the Alpha byte is emitted by
 /// <see cref="Rebuild(Palette, byte)"/>/<see cref="RebuildForExport(Palette)"/>. A separate
-/// work-index LUT (32 entries, <c>32 * 4 = 128</c> bytes, P-14) lives alongside it (task 44.2);
+/// work-index LUT (32 entries, <c>32 * 4 = 128</c> bytes, P-14) lives alongside it;
 /// <see cref="AsSpan"/> stays the 256-entry palette LUT.
 /// </summary>
 public sealed class PaletteLut
@@ -23,7 +23,7 @@ public sealed class PaletteLut
     /// <summary>
     /// Byte length of the work-index LUT (<c>32 * 4 = 128</c> bytes, P-14): one BGRA entry per
     /// fixed work index. It is a separate table, not an extension of the 256-entry palette LUT
-    /// (DOC-02 2 task 44.2: "256 表を無理に 288 へ拡張しない").
+    /// (DOC-02 2: "256 表を無理に 288 へ拡張しない").
     /// </summary>
     public const int WorkTableLength = 128;
 
@@ -89,7 +89,7 @@ public sealed class PaletteLut
     /// </summary>
     public ReadOnlySpan<byte> WorkTable => _workTable;
 
-    /// <summary>Rebuilds the work-index LUT from the fixed work palette (task 44.2); <paramref name="forExport"/> selects the alpha of every entry.</summary>
+    /// <summary>Rebuilds the work-index LUT from the fixed work palette; <paramref name="forExport"/> selects the alpha of every entry.</summary>
     public void RebuildWork(WorkPalette workPalette, bool forExport) => FillWorkTable(_workTable, workPalette, forExport);
 
     /// <summary>

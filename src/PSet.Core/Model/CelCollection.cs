@@ -170,7 +170,7 @@ public sealed class CelCollection
         }
     }
 
-    /// <summary>フレーム並び替えに伴うセルの移動・再配置を行う（PATCH-04-08）。</summary>
+    /// <summary>フレーム並び替えに伴うセルの移動・再配置を行う。</summary>
     internal void MoveFrame(int from, int to)
     {
         if (from == to)
@@ -217,7 +217,7 @@ public sealed class CelCollection
         }
     }
 
-    /// <summary>別フレームのセルを複製する（PATCH-04-08 複製: C = 常時コピー）。</summary>
+    /// <summary>別フレームのセルを複製する（複製: C = 常時コピー）。</summary>
     internal void CopyFrame(int from, int to)
     {
         // An absent source copies nothing, and any cel already at `to` is left as it was rather

@@ -183,7 +183,7 @@ public abstract class LayerNode
         }
     }
 
-    /// <summary>フレーム並び替えに伴う無効化リストを更新する（PATCH-04-08）。</summary>
+    /// <summary>フレーム並び替えに伴う無効化リストを更新する。</summary>
     internal void MoveFrame(int from, int to)
     {
         if (from == to)

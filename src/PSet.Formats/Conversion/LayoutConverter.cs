@@ -11,7 +11,7 @@ using PSet.Formats.Dto;
 
 namespace PSet.Formats.Conversion;
 
-/// <summary>レイアウト設定 ⇔ <see cref="LayoutSettingsDto"/> の変換（DOC-03 3.7 / FORMAT_08・17）。</summary>
+/// <summary>レイアウト設定 ⇔ <see cref="LayoutSettingsDto"/> の変換（DOC-03 3.7）。</summary>
 public static class LayoutConverter
 {
     /// <summary>

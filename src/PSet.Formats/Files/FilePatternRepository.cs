@@ -11,7 +11,7 @@ namespace PSet.Formats.Files;
 /// <summary>
 /// パターンの共有ディレクトリ（DOC-02 6.7.6）＋個別ファイル（ライブラリ）CRUD（DOC-02
 /// 6.7.7）の <see cref="IPatternRepository"/> 実装（DOC-03 3.5）。
-/// 同IDのパターンの重複取り込み防止（5.2.9）は呼び出し側（WorkspaceService、CORE-1に実装済み）で行うため、
+/// 同IDのパターンの重複取り込み防止（5.2.9）は呼び出し側（WorkspaceService）で行うため、
 /// ここでは <see cref="SavedPatternLibrary"/> の集約までを担当する。
 /// </summary>
 public sealed class FilePatternRepository : IPatternRepository

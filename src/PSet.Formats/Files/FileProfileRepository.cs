@@ -10,8 +10,8 @@ namespace PSet.Formats.Files;
 /// <summary>
 /// ハードウェア・プロファイル（DOC-02 6.3）の <see cref="IProfileRepository"/> 実装。
 /// 起動時に探索ディレクトリ（組み込み→ユーザー、同IDならユーザー側で上書き。DOC-03 2.2）からプロファイルを読み込んで
-/// 保持する。組み込みプロファイルはソース管理対象のExamples/profilesから検出時にコピーするため、リポジトリ自体には含めない
-/// （CLAUDE.md EX-005注）。BuiltInフラグは持たない — ユーザー側に同名・同内容を「複製」できるようにするため（DOC-02 6.3.4）。
+/// 保持する。組み込みプロファイルはソース管理対象のExamples/profilesから検出時にコピーするため、リポジトリ自体には含めない。
+/// BuiltInフラグは持たない — ユーザー側に同名・同内容を「複製」できるようにするため（DOC-02 6.3.4）。
 /// </summary>
 public sealed class FileProfileRepository : IProfileRepository
 {
