@@ -16,7 +16,7 @@ using PSet.Core.Selection;
 using PSet.Core.Services;
 using PSet.Core.Tools;
 using System.Windows.Media;
-using WpfTimer = System.Windows.Threading.DispatcherTimer;
+using System.Windows.Threading;
 
 namespace PSet.App.ViewModels;
 
@@ -30,7 +30,7 @@ public sealed partial class StatusBarViewModel : ObservableObject, IStatusReport
 {
     private readonly CanvasViewModel _canvas;
     private readonly Project _project;
-    private readonly WpfTimer _transientMessageTimer;
+    private readonly DispatcherTimer _transientMessageTimer;
 
     public StatusBarViewModel(DocumentSession session, CanvasViewModel canvas)
     {
@@ -40,7 +40,7 @@ public sealed partial class StatusBarViewModel : ObservableObject, IStatusReport
         // this subscription, because those properties have no backing fields of their own.
         _canvas.PropertyChanged += OnCanvasPropertyChanged;
 
-        _transientMessageTimer = new WpfTimer { Interval = TimeSpan.FromSeconds(3) };
+        _transientMessageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         // The handler stops the timer so that it fires once per message instead of clearing
         // repeatedly every three seconds.
         _transientMessageTimer.Tick += (_, _) =>
