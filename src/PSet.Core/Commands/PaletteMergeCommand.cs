@@ -79,12 +79,12 @@ public sealed class PaletteMergeCommand : IEditCommand
         }
 
         // Shift list: visible slots after dropping every mergedSources source, in ascending visible order.
-        List<int> shift = new();
+        List<int> survivors = new();
         foreach (int v in visible)
         {
             if (!sources.Contains(v))
             {
-                shift.Add(v);
+                survivors.Add(v);
             }
         }
 
@@ -96,15 +96,15 @@ public sealed class PaletteMergeCommand : IEditCommand
             _map[i] = (byte)i;
         }
         // The i-th surviving slot moves to the i-th visible position. Example: with visible
-        // 1,2,3,4,5 (default 0), target 4 and sources {2}, shift is 1,3,4,5, so 1→1, 3→2, 4→3 and
+        // 1,2,3,4,5 (default 0), target 4 and sources {2}, survivors are 1,3,4,5, so 1→1, 3→2, 4→3 and
         // 5→4.
-        for (int i = 0; i < shift.Count; i++)
+        for (int i = 0; i < survivors.Count; i++)
         {
-            _map[shift[i]] = (byte)visible[i];
+            _map[survivors[i]] = (byte)visible[i];
         }
-        // The target's slot after the shift; in the example, shift.IndexOf(4) is 2 and visible[2]
+        // The target's slot after the shift; in the example, survivors.IndexOf(4) is 2 and visible[2]
         // is 3.
-        byte newTargetIndex = (byte)visible[shift.IndexOf(target)];
+        byte newTargetIndex = (byte)visible[survivors.IndexOf(target)];
         foreach (int s in sources)
         {
             // Sources map directly to the target's new slot, so in the example pixels holding 2
@@ -120,13 +120,13 @@ public sealed class PaletteMergeCommand : IEditCommand
         PaletteEntrySnapshot[] afterEntries = (PaletteEntrySnapshot[])beforeEntries.Clone();
         // Entry content moves exactly as the map does, so every remapped pixel keeps its colour;
         // the example gives slots 1,2,3,4 holding old 1,3,4,5.
-        for (int i = 0; i < shift.Count; i++)
+        for (int i = 0; i < survivors.Count; i++)
         {
-            afterEntries[visible[i]] = beforeEntries[shift[i]];
+            afterEntries[visible[i]] = beforeEntries[survivors[i]];
         }
         // The last sources.Count visible positions have no survivor left; in the example slot 5
         // gets the vacated entry.
-        for (int i = shift.Count; i < visible.Count; i++)
+        for (int i = survivors.Count; i < visible.Count; i++)
         {
             afterEntries[visible[i]] = VacatedEntry;
         }

@@ -156,20 +156,20 @@ public static class IndexCompositor
                 // writes, so each clipped layer is limited by the base alone and not by the layers
                 // clipped before it; a pixel that is pass-through with zero work in the base is
                 // left alone by the whole run.
-                bool[] hadWorkForByte = new bool[lowerResultData.Length];
+                bool[] baseHasContent = new bool[lowerResultData.Length];
                 byte[]? lowerWork = resultPlane.Work;
                 if (lowerWork is not null)
                 {
                     for (int z = 0; z < lowerResultData.Length; z++)
                     {
-                        hadWorkForByte[z] = lowerResultData[z] != passThroughIndex || lowerWork[z] != 0;
+                        baseHasContent[z] = lowerResultData[z] != passThroughIndex || lowerWork[z] != 0;
                     }
                 }
                 else
                 {
                     for (int z = 0; z < lowerResultData.Length; z++)
                     {
-                        hadWorkForByte[z] = lowerResultData[z] != passThroughIndex;
+                        baseHasContent[z] = lowerResultData[z] != passThroughIndex;
                     }
                 }
 
@@ -198,34 +198,34 @@ public static class IndexCompositor
                     {
                         for (int z = 0; z < lowerResultData.Length; z++)
                         {
-                            if (!hadWorkForByte[z])
+                            if (!baseHasContent[z])
                             {
                                 continue;
                             }
 
-                            byte clipWork2 = clipWork[z];
+                            byte clipWorkByte = clipWork[z];
                             // The clip pixel replaces the base wherever its index is not
                             // pass-through or its work byte is nonzero, and it takes over both the
                             // index and the work byte.
-                            bool clipCovered = clipData[z] != passThroughIndex || clipWork2 != 0;
+                            bool clipCovered = clipData[z] != passThroughIndex || clipWorkByte != 0;
                             if (clipCovered)
                             {
                                 lowerResultData[z] = clipData[z];
-                                if (clipWork2 != 0)
+                                if (clipWorkByte != 0)
                                 {
-                                    resultPlane.EnsureWork()[z] = clipWork2;
+                                    resultPlane.EnsureWork()[z] = clipWorkByte;
                                 }
-                                else if (resultPlane.Work is { } clipWorkTarget)
+                                else if (resultPlane.Work is { } baseWorkPlane)
                                 {
-                                    clipWorkTarget[z] = 0;
+                                    baseWorkPlane[z] = 0;
                                 }
                             }
                             else if (preserveTransparent)
                             {
                                 lowerResultData[z] = passThroughIndex;
-                                if (resultPlane.Work is { } clipWorkTarget)
+                                if (resultPlane.Work is { } baseWorkPlane)
                                 {
-                                    clipWorkTarget[z] = 0;
+                                    baseWorkPlane[z] = 0;
                                 }
                             }
                         }
@@ -236,7 +236,7 @@ public static class IndexCompositor
                         // and each covered pixel drops the base's work byte.
                         for (int z = 0; z < lowerResultData.Length; z++)
                         {
-                            if (!hadWorkForByte[z])
+                            if (!baseHasContent[z])
                             {
                                 continue;
                             }
@@ -244,17 +244,17 @@ public static class IndexCompositor
                             if (clipData[z] != passThroughIndex)
                             {
                                 lowerResultData[z] = clipData[z];
-                                if (resultPlane.Work is { } clipWorkTarget)
+                                if (resultPlane.Work is { } baseWorkPlane)
                                 {
-                                    clipWorkTarget[z] = 0;
+                                    baseWorkPlane[z] = 0;
                                 }
                             }
                             else if (preserveTransparent)
                             {
                                 lowerResultData[z] = passThroughIndex;
-                                if (resultPlane.Work is { } clipWorkTarget)
+                                if (resultPlane.Work is { } baseWorkPlane)
                                 {
-                                    clipWorkTarget[z] = 0;
+                                    baseWorkPlane[z] = 0;
                                 }
                             }
                         }

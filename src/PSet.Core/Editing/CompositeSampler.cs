@@ -21,11 +21,11 @@ public static class CompositeSampler
         var canvas = ctx.Project.Canvas;
         // Only direct children of the root folder are tested against ReferenceLayer. Folders are
         // passed through whole.
-        var dotOnlyRoots = ctx.Project.RootFolder.Children
+        var rootsWithoutReferences = ctx.Project.RootFolder.Children
             .Where(node => node is not ReferenceLayer)
             .ToList();
         return IndexCompositor.Composite(
-            dotOnlyRoots,
+            rootsWithoutReferences,
             new SizeI(canvas.Width, canvas.Height),
             RenderMode.Edit,
             ctx.Project.ViewState.CurrentFrameIndex,

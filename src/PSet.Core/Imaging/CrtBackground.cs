@@ -26,9 +26,9 @@ public readonly record struct CrtBackground(bool IsChecker, Rgb24 Color)
             return Color;
         }
 
-        int tile = CheckerTileDots / 2;
-        // With tile 4, (5,1) gives 5%8/4=1 plus 1%8/4=0, an odd sum, so the square is dark; (5,5)
+        int squareSize = CheckerTileDots / 2;
+        // With squareSize 4, (5,1) gives 5%8/4=1 plus 1%8/4=0, an odd sum, so the square is dark; (5,5)
         // gives 1+1=2, an even sum, so it is light.
-        return (x % CheckerTileDots / tile + y % CheckerTileDots / tile) % 2 != 0 ? CheckerDark : CheckerLight;
+        return (x % CheckerTileDots / squareSize + y % CheckerTileDots / squareSize) % 2 != 0 ? CheckerDark : CheckerLight;
     }
 }

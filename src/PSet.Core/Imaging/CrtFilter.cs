@@ -265,34 +265,31 @@ public static class CrtFilter
             int i01 = (iy1 * _sourceWidth + ix0) * 4;
             int i11 = (iy1 * _sourceWidth + ix1) * 4;
 
-            // Despite their names, the r variables read byte 0 and the b variables byte 2; the
-            // final assignments swap them back, so out b gets byte 0, out r gets byte 2, and BGRA
-            // order is kept.
-            float r00 = EotfTable[_source[i00]];
-            float r10 = EotfTable[_source[i10]];
-            float r01 = EotfTable[_source[i01]];
-            float r11 = EotfTable[_source[i11]];
+            float b00 = EotfTable[_source[i00]];
+            float b10 = EotfTable[_source[i10]];
+            float b01 = EotfTable[_source[i01]];
+            float b11 = EotfTable[_source[i11]];
             float g00 = EotfTable[_source[i00 + 1]];
             float g10 = EotfTable[_source[i10 + 1]];
             float g01 = EotfTable[_source[i01 + 1]];
             float g11 = EotfTable[_source[i11 + 1]];
-            float b00 = EotfTable[_source[i00 + 2]];
-            float b10 = EotfTable[_source[i10 + 2]];
-            float b01 = EotfTable[_source[i01 + 2]];
-            float b11 = EotfTable[_source[i11 + 2]];
+            float r00 = EotfTable[_source[i00 + 2]];
+            float r10 = EotfTable[_source[i10 + 2]];
+            float r01 = EotfTable[_source[i01 + 2]];
+            float r11 = EotfTable[_source[i11 + 2]];
 
             // The blend happens in linear light: halfway between black and white gives 0.5, which
             // Oetf turns into about 0.73, or byte 186, rather than 128.
-            float rTop = Lerp(r00, r10, tx);
-            float rBot = Lerp(r01, r11, tx);
-            float gTop = Lerp(g00, g10, tx);
-            float gBot = Lerp(g01, g11, tx);
             float bTop = Lerp(b00, b10, tx);
             float bBot = Lerp(b01, b11, tx);
+            float gTop = Lerp(g00, g10, tx);
+            float gBot = Lerp(g01, g11, tx);
+            float rTop = Lerp(r00, r10, tx);
+            float rBot = Lerp(r01, r11, tx);
 
-            b = Oetf(Lerp(rTop, rBot, ty));
+            b = Oetf(Lerp(bTop, bBot, ty));
             g = Oetf(Lerp(gTop, gBot, ty));
-            r = Oetf(Lerp(bTop, bBot, ty));
+            r = Oetf(Lerp(rTop, rBot, ty));
         }
 
         private int ClampX(int x) => x < 0 ? 0 : (x >= _sourceWidth ? _sourceWidth - 1 : x);

@@ -147,12 +147,9 @@ public sealed class FillTool : IEditTool
     // スキャンライン方式の連続塗り。visited は bounds 基準の訪問済みフラグ、書き込みは shadow に溜める。
     private static RectI FillScanline(
         StrokeShadowBuffer shadow, PixelBuffer source, RectI bounds, bool[] visited,
-        ISelectionMask? selection, PointI seed, byte v0, byte w0, byte target, byte targetWork,
+        ISelectionMask? selection, PointI seed, byte matchValue, byte matchWork, byte target, byte targetWork,
         FillNeighborhood neighborhood, FillContent content, Pattern? pattern)
     {
-        // Parameter names shift here: v0 and w0 are the clicked value and work being matched,
-        // while target and targetWork are what gets written. The caller passes its own v0 and w0
-        // as target and targetWork.
         bool octa = neighborhood == FillNeighborhood.Eight;
         var stack = new Stack<PointI>();
         stack.Push(seed);
@@ -168,14 +165,14 @@ public sealed class FillTool : IEditTool
             // The seed's selection membership is not rechecked here. The first seed passed the
             // caller's selection test, and later seeds come from PushRowSeeds, which tests
             // membership through IsEligible.
-            if (source[seed0.X, seed0.Y] != v0 || source.GetWork(seed0.X, seed0.Y) != w0) continue;
+            if (source[seed0.X, seed0.Y] != matchValue || source.GetWork(seed0.X, seed0.Y) != matchWork) continue;
 
             // The run extends left and right from the seed while dots stay eligible and inside
             // bounds, giving the inclusive range lx..rx.
             int lx = seed0.X;
-            while (lx - 1 >= bounds.Left && IsEligible(source, visited, bounds, selection, lx - 1, seed0.Y, v0, w0)) lx--;
+            while (lx - 1 >= bounds.Left && IsEligible(source, visited, bounds, selection, lx - 1, seed0.Y, matchValue, matchWork)) lx--;
             int rx = seed0.X;
-            while (rx + 1 < bounds.Right && IsEligible(source, visited, bounds, selection, rx + 1, seed0.Y, v0, w0)) rx++;
+            while (rx + 1 < bounds.Right && IsEligible(source, visited, bounds, selection, rx + 1, seed0.Y, matchValue, matchWork)) rx++;
 
             for (int x = lx; x <= rx; x++)
             {
@@ -190,8 +187,8 @@ public sealed class FillTool : IEditTool
             int scanLeft = octa ? lx - 1 : lx, scanRight = octa ? rx + 1 : rx;
             // Rows above and below are scanned over lx..rx, or over lx-1..rx+1 with the
             // 8-neighbourhood so that diagonal contacts count; for example, run 3..6 scans 2..7.
-            PushRowSeeds(stack, source, bounds, visited, selection, scanLeft, scanRight, seed0.Y - 1, v0, w0);
-            PushRowSeeds(stack, source, bounds, visited, selection, scanLeft, scanRight, seed0.Y + 1, v0, w0);
+            PushRowSeeds(stack, source, bounds, visited, selection, scanLeft, scanRight, seed0.Y - 1, matchValue, matchWork);
+            PushRowSeeds(stack, source, bounds, visited, selection, scanLeft, scanRight, seed0.Y + 1, matchValue, matchWork);
         }
         return dirty;
     }
@@ -199,7 +196,7 @@ public sealed class FillTool : IEditTool
     // 隣接行のラン走査。対象ランの先頭だけをスタックに積む。
     private static void PushRowSeeds(
         Stack<PointI> stack, PixelBuffer source, RectI bounds, bool[] visited,
-        ISelectionMask? selection, int scanLeft, int scanRight, int y, byte v0, byte w0)
+        ISelectionMask? selection, int scanLeft, int scanRight, int y, byte matchValue, byte matchWork)
     {
         // Rows outside bounds are skipped entirely, which also stops the fill at the top and
         // bottom of the selection box.
@@ -210,7 +207,7 @@ public sealed class FillTool : IEditTool
             // A column outside bounds breaks the current run, so the widened 8-neighbour range
             // never indexes visited out of range.
             if (x < bounds.Left || x >= bounds.Right) { seedExists = false; continue; }
-            if (IsEligible(source, visited, bounds, selection, x, y, v0, w0))
+            if (IsEligible(source, visited, bounds, selection, x, y, matchValue, matchWork))
             {
                 // Only the first eligible dot of each run is pushed. For example, eligible x 2, 3
                 // and 5 push (2,y) and (5,y), and each is grown to its full run when popped.
@@ -231,9 +228,9 @@ public sealed class FillTool : IEditTool
     /// </summary>
     private static bool IsEligible(
         PixelBuffer source, bool[] visited, RectI bounds, ISelectionMask? selection,
-        int x, int y, byte v0, byte w0) =>
+        int x, int y, byte matchValue, byte matchWork) =>
         !visited[VisitedIndex(bounds, x, y)]
-        && source[x, y] == v0 && source.GetWork(x, y) == w0
+        && source[x, y] == matchValue && source.GetWork(x, y) == matchWork
         && (selection is null || selection.Contains(x, y));
 
     /// <summary>
@@ -246,7 +243,7 @@ public sealed class FillTool : IEditTool
     // 全域塗り: 値と Work が一致し、選択範囲内のドットをすべて塗る。
     private static RectI FillAll(
         StrokeShadowBuffer shadow, PixelBuffer source, RectI bounds, ISelectionMask? selection,
-        byte v0, byte w0, byte target, byte targetWork, FillContent content, Pattern? pattern)
+        byte matchValue, byte matchWork, byte target, byte targetWork, FillContent content, Pattern? pattern)
     {
         // Scans every dot of bounds, so matching dots need not touch the clicked dot; each write
         // adds a 1x1 rectangle to dirty.
@@ -255,7 +252,7 @@ public sealed class FillTool : IEditTool
         {
             for (int x = bounds.Left; x < bounds.Right; x++)
             {
-                if (source[x, y] != v0 || source.GetWork(x, y) != w0) continue;
+                if (source[x, y] != matchValue || source.GetWork(x, y) != matchWork) continue;
                 // Bounds is only the selection's box, so each dot is still tested against the
                 // selection mask itself.
                 if (selection is not null && !selection.Contains(x, y)) continue;

@@ -377,7 +377,7 @@ public abstract class PaintToolBase : IEditTool
         // The set is only clipped to the canvas; the selection and the overwrite limit are checked
         // in ApplyDotDiff, and only for dots it adds.
         foreach (var point in points)
-            ExpandBrushBounds(newDots, point, size, offset, stroke.Width, stroke.Height);
+            AddBrushDots(newDots, point, size, offset, stroke.Width, stroke.Height);
 
         ApplyDotDiff(ctx, stroke, newDots, restrict, target, selection);
     }
@@ -405,7 +405,7 @@ public abstract class PaintToolBase : IEditTool
         var newDots = stroke.ShapeBuffer;
         newDots.Clear();
         foreach (var center in stroke.FreeCenters)
-            ExpandBrushBounds(newDots, center, size, offset, stroke.Width, stroke.Height);
+            AddBrushDots(newDots, center, size, offset, stroke.Width, stroke.Height);
         ApplyDotDiff(ctx, stroke, newDots, restrict, target, selection);
     }
 
@@ -474,7 +474,7 @@ public abstract class PaintToolBase : IEditTool
         if (!dirty.IsEmpty) ctx.NotifyPixelsChanged(stroke.Layer.Id, dirty);
     }
 
-    private static void ExpandBrushBounds(HashSet<PointI> target, PointI center, int size, int offset, int width, int height)
+    private static void AddBrushDots(HashSet<PointI> target, PointI center, int size, int offset, int width, int height)
     {
         // Same square placement as ApplyBrushAt, but it only collects dots, clipped to the canvas.
         int left = center.X - offset;

@@ -227,10 +227,10 @@ public sealed class RectSelectTool : IEditTool
         var side = Math.Max(Math.Abs(dx) * m.DisplayScaleX, Math.Abs(dy) * m.DisplayScaleY);
         // Floor rounds down, so when side is not a multiple of a scale, that axis gets the smaller
         // dot count.
-        var widthSelection = (int)Math.Floor(side / m.DisplayScaleX);
-        var heightSelection = (int)Math.Floor(side / m.DisplayScaleY);
-        var squareX = dx < 0 ? -widthSelection : widthSelection;
-        var squareY = dy < 0 ? -heightSelection : heightSelection;
+        var dotsX = (int)Math.Floor(side / m.DisplayScaleX);
+        var dotsY = (int)Math.Floor(side / m.DisplayScaleY);
+        var squareX = dx < 0 ? -dotsX : dotsX;
+        var squareY = dy < 0 ? -dotsY : dotsY;
 
         return (squareX, squareY);
     }

@@ -397,22 +397,21 @@ public sealed class TransformTool : IEditTool
         bool touchesY = handle is TransformHandle.TopLeft or TransformHandle.TopRight
             or TransformHandle.BottomRight or TransformHandle.BottomLeft
             or TransformHandle.Top or TransformHandle.Bottom;
-        // anchorLeft and anchorTop mean the handle is on the left or top side, so the opposite
-        // right or bottom edge is the one held fixed.
-        bool anchorLeft = handle is TransformHandle.TopLeft or TransformHandle.BottomLeft or TransformHandle.Left;
-        bool anchorTop = handle is TransformHandle.TopLeft or TransformHandle.TopRight or TransformHandle.Top;
+        // A handle on the left or top side holds the opposite right or bottom edge fixed.
+        bool handleOnLeft = handle is TransformHandle.TopLeft or TransformHandle.BottomLeft or TransformHandle.Left;
+        bool handleOnTop = handle is TransformHandle.TopLeft or TransformHandle.TopRight or TransformHandle.Top;
 
         // 固定する辺と、動く辺が伸びる向き
-        int anchorX = anchorLeft ? start.Right : start.Left;
-        int anchorY = anchorTop ? start.Bottom : start.Top;
+        int anchorX = handleOnLeft ? start.Right : start.Left;
+        int anchorY = handleOnTop ? start.Bottom : start.Top;
         // The direction is -1 for a left or top handle. The span is then positive while the moving
         // edge stays on its own side of the fixed edge.
-        double dirX = anchorLeft ? -1 : 1;
-        double dirY = anchorTop ? -1 : 1;
+        double dirX = handleOnLeft ? -1 : 1;
+        double dirY = handleOnTop ? -1 : 1;
 
         // 動く辺の新しい位置と、固定辺からの長さ
-        double leadX = anchorLeft ? start.Left + deltaX : start.Right + deltaX;
-        double leadY = anchorTop ? start.Top + deltaY : start.Bottom + deltaY;
+        double leadX = handleOnLeft ? start.Left + deltaX : start.Right + deltaX;
+        double leadY = handleOnTop ? start.Top + deltaY : start.Bottom + deltaY;
         // Take a start frame with Left 10 and Right 18 and the Left handle dragged +12. Lead is
         // 22, anchor 18 and span -1×(22-18)=-4: the edge crossed the fixed side, so the width
         // becomes 4 and flipped.
@@ -432,11 +431,11 @@ public sealed class TransformTool : IEditTool
 
         if (touchesX)
         {
-            double newAnchor = anchorX + dirX * spanX;
-            // newAnchor is where the moving edge lands. The smaller of it and the fixed edge
+            double newLead = anchorX + dirX * spanX;
+            // newLead is where the moving edge lands. The smaller of it and the fixed edge
             // becomes the offset, so a flipped frame still has its offset at its left edge; in the
             // example above that is 18.
-            transform.OffsetX = Math.Min(anchorX, newAnchor);
+            transform.OffsetX = Math.Min(anchorX, newLead);
 
             bool inverted = startFlippedX ^ (spanX < 0);
             // Scale is the span divided by the content's own width, so a 4-dot span over 8-dot
@@ -447,10 +446,10 @@ public sealed class TransformTool : IEditTool
 
         if (touchesY)
         {
-            double newAnchor = anchorY + dirY * spanY;
+            double newLead = anchorY + dirY * spanY;
             // The vertical axis follows the same rules, measured against the top or bottom edge
             // and the content height.
-            transform.OffsetY = Math.Min(anchorY, newAnchor);
+            transform.OffsetY = Math.Min(anchorY, newLead);
 
             bool inverted = startFlippedY ^ (spanY < 0);
             transform.ScaleY = (inverted ? -1.0 : 1.0) * Math.Abs(spanY) / contentHeight;
