@@ -184,9 +184,9 @@ public partial class MainWindow : Window
 
         var sel = c.Project.Selection;
         ISelectionMask? mask = sel is { IsEmpty: false } ? sel : null;
-        // The same frame, rect and mask go into both the pixel read and the work-mask read.
+        // The same frame, rect and mask go into both the pixel read and the work read.
         var pixels = SelectionEditOperations.ReadPixels(layer, c.Project.ViewState.CurrentFrameIndex, rect, mask, c.Project.Palette.CanvasDefaultIndex);
-        var workMask = ClipboardSupport.DotDataClipboardFormat.ReadWork(layer, c.Project.ViewState.CurrentFrameIndex, rect, mask);
+        var work = ClipboardSupport.DotDataClipboardFormat.ReadWork(layer, c.Project.ViewState.CurrentFrameIndex, rect, mask);
         // The clipboard data records the rect's origin, the palette and the canvas default index
         // along with the pixels.
         ClipboardSupport.DotDataClipboardFormat.Write(
@@ -197,7 +197,7 @@ public partial class MainWindow : Window
             rect.Y,
             c.Project.Palette,
             c.Project.Palette.CanvasDefaultIndex,
-            workMask);
+            work);
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
         var sel = c.Project.Selection;
         ISelectionMask? mask = sel is { IsEmpty: false } ? sel : null;
         var pixels = SelectionEditOperations.ReadPixels(layer, frame, rect, mask, c.Project.Palette.CanvasDefaultIndex);
-        var workMask = ClipboardSupport.DotDataClipboardFormat.ReadWork(layer, frame, rect, mask);
+        var work = ClipboardSupport.DotDataClipboardFormat.ReadWork(layer, frame, rect, mask);
         ClipboardSupport.DotDataClipboardFormat.Write(
             pixels,
             rect.Width,
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
             rect.Y,
             c.Project.Palette,
             c.Project.Palette.CanvasDefaultIndex,
-            workMask);
+            work);
 
         // The clear runs only after the clipboard write, so the pixels are captured before they
         // are removed. It goes through the undo stack in c.Undo.

@@ -725,11 +725,11 @@ public partial class MainWindow : Window
                 fallbackIndex: generated.CanvasDefaultIndex,
                 transparentTargetIndex: generated.CanvasDefaultIndex);
 
-            var transform = new PaletteSnapshot(generated.Entries, generated.CanvasDefaultIndex);
+            var generatedPalette = new PaletteSnapshot(generated.Entries, generated.CanvasDefaultIndex);
             // The imported layer and the generated palette snapshot are handed over together, with
             // the label that names the palette change.
             _viewModel.Layers.AddImportedDotLayerWithPalette(
-                generatedIndices, width, height, offsetX, offsetY, layerName, transform, Strings.Vm_GeneratePaletteLabel);
+                generatedIndices, width, height, offsetX, offsetY, layerName, generatedPalette, Strings.Vm_GeneratePaletteLabel);
             return;
         }
 
@@ -879,7 +879,7 @@ public partial class MainWindow : Window
         // A failed read returns false before anything is changed.
         if (!ClipboardSupport.DotDataClipboardFormat.TryRead(
                 out byte[] indices,
-                out byte[]? transparency,
+                out byte[]? work,
                 out int width,
                 out int height,
                 out int offsetX,
@@ -944,16 +944,16 @@ public partial class MainWindow : Window
 
                 // Data is row-major with one byte per pixel and a stride equal to the width.
                 byte value = indices[y * width + x];
-                // A missing transparency array counts as a mask of 0 for every pixel.
-                byte mask = transparency is null ? (byte)0 : transparency[y * width + x];
-                // Pixels with no mask that hold the canvas default index are skipped and stay as
+                // A missing work array counts as work 0 for every pixel.
+                byte workValue = work is null ? (byte)0 : work[y * width + x];
+                // Pixels with no work that hold the canvas default index are skipped and stay as
                 // they are in the new layer.
-                if (mask == 0 && value == context.Project.Palette.CanvasDefaultIndex)
+                if (workValue == 0 && value == context.Project.Palette.CanvasDefaultIndex)
                 {
                     continue;
                 }
 
-                shadow.Write(destXi, destYi, value, mask);
+                shadow.Write(destXi, destYi, value, workValue);
             }
         }
 

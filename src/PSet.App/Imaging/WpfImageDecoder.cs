@@ -95,9 +95,9 @@ public sealed class WpfImageDecoder : IImageDecoder
                 indexed = new FormatConvertedBitmap(source, PixelFormats.Indexed8, palette, 0);
 
             // After widening there is one byte per pixel, so the row stride equals the width.
-            int byteCount = width;
-            byte[] pixels = new byte[height * byteCount];
-            indexed.CopyPixels(pixels, byteCount, 0);
+            int stride = width;
+            byte[] pixels = new byte[height * stride];
+            indexed.CopyPixels(pixels, stride, 0);
 
             var colors = palette.Colors;
             // Only the red, green and blue of each palette entry are kept. Alpha is dropped.

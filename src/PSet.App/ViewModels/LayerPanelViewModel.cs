@@ -475,7 +475,7 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         // GetOrCreate gives both layers a cel at the current frame, so merging onto an empty frame
         // still has a buffer to write.
         var activeBuffer = activeDot.Cels.GetOrCreate(workFrame);
-        var layer = below.Cels.GetOrCreate(workFrame);
+        var belowBuffer = below.Cels.GetOrCreate(workFrame);
         // Writes go through the shadow buffer so that the changed pixels of the lower layer can be
         // undone.
         var stroke = new StrokeShadowBuffer(below, workFrame);
@@ -492,9 +492,9 @@ public sealed partial class LayerPanelViewModel : ObservableObject
         var passThrough = Project.Palette.CanvasDefaultIndex;
         var workBits = activeBuffer.Work;
         var clipBaseWork = clipBase?.Work;
-        for (var y = 0; y < layer.Height; y++)
+        for (var y = 0; y < belowBuffer.Height; y++)
         {
-            for (var x = 0; x < layer.Width; x++)
+            for (var x = 0; x < belowBuffer.Width; x++)
             {
                 // A missing work-bit array counts as all bits 0.
                 var bit = workBits is null ? (byte)0 : workBits[y * activeBuffer.Width + x];

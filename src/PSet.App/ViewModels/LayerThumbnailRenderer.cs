@@ -23,8 +23,8 @@ internal static class LayerThumbnailRenderer
     /// </summary>
     public const int Size = 32;
     private const int DisabledMarkThickness = 2;
-    private const int CheckerCellDots = 4;
     private const int ThumbnailCheckerCellPixels = 4;
+    private const int CheckerCellDots = 4;
 
     public static ImageSource? Render(
         LayerNode node,
@@ -70,7 +70,7 @@ internal static class LayerThumbnailRenderer
         // draws an empty background footprint.
         if (!dot.Cels.TryGet(frameIndex, out var cel)) return null;
         byte[] bgra = BuildCelBgra(cel, palette, passThroughIndex, workPalette);
-        FillTransparentWithBackground(bgra, cel.Width, cel.Height, useChecker, solidBackground, ThumbnailCheckerCellPixels);
+        FillTransparentWithBackground(bgra, cel.Width, cel.Height, useChecker, solidBackground, CheckerCellDots);
         var bitmap = new WriteableBitmap(cel.Width, cel.Height, 96, 96, PixelFormats.Bgra32, null);
         // Stride is width times 4 because Bgra32 packs four bytes per pixel and the buffer has no
         // row padding.
@@ -105,7 +105,7 @@ internal static class LayerThumbnailRenderer
     // Thumbnail transparent pixels follow the same background setting as the canvas (checker vs solid).
     // The checker cell parameter lets the small front-most mini-swatch reuse this path instead of
     // duplicating it; the layer-panel thumbnail keeps the default 4-pixel cell.
-    private static void FillTransparentWithBackground(byte[] bgra, int width, int height, bool useChecker, Rgb24 solidBackground, int checkerCell = CheckerCellDots)
+    private static void FillTransparentWithBackground(byte[] bgra, int width, int height, bool useChecker, Rgb24 solidBackground, int checkerCell = ThumbnailCheckerCellPixels)
     {
         for (int y = 0; y < height; y++)
         {

@@ -164,8 +164,8 @@ public sealed partial class PaletteViewModel : ObservableObject
 
         // Builds a whole default work palette only to read one slot; the result of EditWorkColor
         // is returned, so a slot already at its default gives false.
-        var defaults = WorkPalette.CreateDefault().Entries[workIndex].Color;
-        return EditWorkColor(workIndex, defaults, label);
+        var defaultColor = WorkPalette.CreateDefault().Entries[workIndex].Color;
+        return EditWorkColor(workIndex, defaultColor, label);
     }
 
     public void EditEntry(int index, PaletteEntrySnapshot newValue, string label = "パレットエントリの変更")

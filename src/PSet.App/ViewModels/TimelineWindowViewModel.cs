@@ -453,10 +453,10 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
         foreach (var entry in _celClipboard.Entries)
         {
             // Entries whose layer no longer exists or is no longer a dot layer are skipped.
-            if (Project.RootFolder.FindById(entry.LayerId) is not DotLayer size) continue;
+            if (Project.RootFolder.FindById(entry.LayerId) is not DotLayer layer) continue;
             // A locked layer is skipped with a status message while the other entries are still
             // pasted.
-            if (size.IsEffectivelyLocked)
+            if (layer.IsEffectivelyLocked)
             {
                 _status.ShowText(StatusMessages.Resolve(StatusMessageId.PasteCelTargetLocked));
                 continue;
@@ -466,16 +466,16 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
             {
                 // A frame where the layer is not applied is applied first, and that command joins
                 // the same history entry as the replace.
-                if (!size.IsAppliedAt(frame))
+                if (!layer.IsAppliedAt(frame))
                 {
-                    var apply = new LayerFrameApplyCommand(size.Id, frame, false, true);
+                    var apply = new LayerFrameApplyCommand(layer.Id, frame, false, true);
                     _undo.ExecuteWithoutRecording(apply);
                     commands.Add(apply);
                 }
                 // The current content is captured as the old value for undo and the clipboard
                 // content becomes the new value.
-                var replace = new CelReplaceCommand(label, size.Id, frame,
-                    CelSnapshot.Capture(size, frame), entry.Content);
+                var replace = new CelReplaceCommand(label, layer.Id, frame,
+                    CelSnapshot.Capture(layer, frame), entry.Content);
                 _undo.ExecuteWithoutRecording(replace);
                 commands.Add(replace);
                 // Counts cells, so 2 layers over 3 frames report 6.
@@ -517,11 +517,11 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
     {
         // Only dot layers get a preview.
         if (node is not DotLayer dot) return null;
-        var preview = _appSettings.PreviewBackground;
+        var background = _appSettings.PreviewBackground;
         // The checker is used exactly when the preview background is the checkerboard, as in the layer panel.
         System.Windows.Media.ImageSource? image = LayerThumbnailRenderer.RenderCelAtDotResolution(dot, frameIndex, Project.Palette,
-            useChecker: preview.Kind == PreviewBackgroundKind.Checkerboard,
-            solidBackground: preview.Color,
+            useChecker: background.Kind == PreviewBackgroundKind.Checkerboard,
+            solidBackground: background.Color,
             passThroughIndex: Project.Palette.CanvasDefaultIndex,
             workPalette: Project.WorkPalette);
         if (image is null) return null;

@@ -68,12 +68,12 @@ public sealed partial class ToolboxViewModel : ObservableObject
         // deactivated, so the outgoing tool never sees an uncommitted float.
         if (_toolContext.Floating.IsFloating)
         {
-            (System.Guid dotId, PSet.Core.Geometry.RectI dirty)? committed =
+            (System.Guid layerId, PSet.Core.Geometry.RectI dirty)? committed =
                 _toolContext.Floating.Commit(_toolContext.Undo, _toolContext.Project.Selection);
             _toolContext.NotifyFloatingChanged();
             if (committed is { } c)
             {
-                _toolContext.NotifyPixelsChanged(c.dotId, c.dirty);
+                _toolContext.NotifyPixelsChanged(c.layerId, c.dirty);
             }
         }
 

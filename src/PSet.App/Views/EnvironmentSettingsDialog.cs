@@ -155,9 +155,9 @@ public partial class EnvironmentSettingsDialog : Window
 
     private void UpdateBackgroundColorPreview()
     {
-        var m = _previewBackgroundColor;
+        var color = _previewBackgroundColor;
         // Color.FromRgb sets alpha to 255, so the preview is always opaque.
-        BackgroundColorPreview.Background = new SolidColorBrush(Color.FromRgb(m.R, m.G, m.B));
+        BackgroundColorPreview.Background = new SolidColorBrush(Color.FromRgb(color.R, color.G, color.B));
     }
 
     private void BackgroundColor_OnClick(object sender, RoutedEventArgs e)
@@ -172,8 +172,8 @@ public partial class EnvironmentSettingsDialog : Window
 
     private void UpdateCanvasBackgroundColorPreview()
     {
-        var m = _canvasBackgroundColor;
-        CanvasBackgroundColorPreview.Background = new SolidColorBrush(Color.FromRgb(m.R, m.G, m.B));
+        var color = _canvasBackgroundColor;
+        CanvasBackgroundColorPreview.Background = new SolidColorBrush(Color.FromRgb(color.R, color.G, color.B));
     }
 
     private void CanvasBackgroundColor_OnClick(object sender, RoutedEventArgs e)

@@ -135,11 +135,11 @@ public sealed class GridOverlay : FrameworkElement
         {
             // Clamping to 1 prevents a division by zero below. Line counts include a trailing
             // partial guide cell, so 32 dots at step 8 give 4 and 30 dots also give 4.
-            var guideStep = Math.Max(1, GuideGridX);
-            var tileStep = Math.Max(1, GuideGridY);
+            var guideStepX = Math.Max(1, GuideGridX);
+            var guideStepY = Math.Max(1, GuideGridY);
             var guidePen = CreatePen(GridColor);
-            DrawLines(dc, CellWidth * guideStep, CellHeight * tileStep,
-                (CanvasWidthDots + guideStep - 1) / guideStep, (CanvasHeightDots + tileStep - 1) / tileStep,
+            DrawLines(dc, CellWidth * guideStepX, CellHeight * guideStepY,
+                (CanvasWidthDots + guideStepX - 1) / guideStepX, (CanvasHeightDots + guideStepY - 1) / guideStepY,
                 totalWidth, totalHeight, guidePen);
         }
     }

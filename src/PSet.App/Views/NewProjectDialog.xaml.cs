@@ -160,7 +160,7 @@ public partial class NewProjectDialog : Window
     /// </summary>
     private static bool SourceEquals(PresetPaletteSource a, PresetPaletteSource b)
     {
-        return a is FilePaletteSource filePath && b is FilePaletteSource otherPath && filePath.Path == otherPath.Path;
+        return a is FilePaletteSource fileA && b is FilePaletteSource fileB && fileA.Path == fileB.Path;
     }
 
     private void PaletteComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -283,13 +283,13 @@ public partial class NewProjectDialog : Window
             return false;
         }
 
-        if (PaletteComboBox.SelectedItem is not PaletteSourceOption colorSource)
+        if (PaletteComboBox.SelectedItem is not PaletteSourceOption selectedOption)
         {
             error = Strings.Dlg_NewProject_SelectPalette;
             return false;
         }
 
-        var paletteSource = colorSource.Source;
+        var paletteSource = selectedOption.Source;
         if (paletteSource is null)
         {
             // 手動定義（空）はプリセット保存に永続ファイルを持たないため、保存対象にしない。

@@ -500,10 +500,10 @@ public partial class TimelineWindow : Window {
       // The layer-name TextBlock in the XAML carries this Tag. The nearest tagged element decides,
       // and if its DataContext is not a row the method stops with false.
       if (current is FrameworkElement { Tag: string tag } element && tag.Equals("LayerColumn", StringComparison.Ordinal)) {
-        if (element.DataContext is not LayerNodeViewModel tree) {
+        if (element.DataContext is not LayerNodeViewModel layerRow) {
           return false;
         }
-        row = tree;
+        row = layerRow;
         return true;
       }
     }
