@@ -304,7 +304,7 @@ public static class LayerTreeConverter
 
             // 壊れたデータは読み込みを継続できないため拒否する（ProjectDataCorrupted）。値仕様の不整合は
             // 破棄して値省略と同等に扱い、警告して読み込む（DOC-03 3.9）。
-            PixelBuffer? cell = null;
+            PixelBuffer? buffer = null;
             if (cel.Data != null)
             {
                 // A path the lookup cannot resolve (a null result) is treated as corruption rather
@@ -319,8 +319,8 @@ public static class LayerTreeConverter
                 }
                 // The data is copied into the layer's own buffer for the frame rather than
                 // adopted.
-                cell = layer.Cels.GetOrCreate(cel.Frame);
-                Array.Copy(data, cell.Data, data.Length);
+                buffer = layer.Cels.GetOrCreate(cel.Frame);
+                Array.Copy(data, buffer.Data, data.Length);
             }
 
             if (cel.Work != null)
@@ -334,14 +334,14 @@ public static class LayerTreeConverter
                         $"got {rawWork.Length} (DOC-03 3.9).");
                 }
                 // ワーク色面だけのタイルでも本体値の作り直しへ渡すため、セルを確保して未使用初期値で埋める
-                if (cell == null)
+                if (buffer == null)
                 {
-                    cell = layer.Cels.GetOrCreate(cel.Frame);
-                    Array.Fill(cell.Data, canvasDefaultIndex);
+                    buffer = layer.Cels.GetOrCreate(cel.Frame);
+                    Array.Fill(buffer.Data, canvasDefaultIndex);
                 }
-                // The work pass may rewrite both rawWork and the cell's data plane before the work
+                // The work pass may rewrite both rawWork and the buffer's data plane before the work
                 // plane is stored.
-                ApplyWorkPlane(dto.Name, cel, rawWork, cell, canvasDefaultIndex, warnings);
+                ApplyWorkPlane(dto.Name, cel, rawWork, buffer, canvasDefaultIndex, warnings);
             }
         }
 
@@ -363,10 +363,10 @@ public static class LayerTreeConverter
         byte canvasDefaultIndex,
         List<string> warnings)
     {
-        // lengthMismatch counts work bytes above 32, and mismatched counts valid work positions
+        // outOfRangeWorkCount counts work bytes above 32, and resetDataCount counts valid work positions
         // whose data byte had to be reset.
-        int lengthMismatch = 0;
-        int mismatched = 0;
+        int outOfRangeWorkCount = 0;
+        int resetDataCount = 0;
         bool anyValidWork = false;
         byte[] data = buffer.Data;
         // Worked example with canvasDefaultIndex 255: rawWork [0, 5, 40] and data [255, 7, 9]
@@ -384,7 +384,7 @@ public static class LayerTreeConverter
             if (work > 32)
             {
                 rawWork[i] = 0;
-                lengthMismatch++;
+                outOfRangeWorkCount++;
                 continue;
             }
             anyValidWork = true;
@@ -393,17 +393,17 @@ public static class LayerTreeConverter
             if (data[i] != canvasDefaultIndex)
             {
                 data[i] = canvasDefaultIndex;
-                mismatched++;
+                resetDataCount++;
             }
         }
         // Each kind of correction yields at most one warning per cel, carrying its total.
-        if (lengthMismatch > 0)
+        if (outOfRangeWorkCount > 0)
         {
-            warnings.Add($"レイヤー '{layerName}' のセル（frame={cel.Frame}）のワーク色面に32を超える値が{lengthMismatch}ドットあったため、非ワークとして扱いました（DOC-03 3.9）。");
+            warnings.Add($"レイヤー '{layerName}' のセル（frame={cel.Frame}）のワーク色面に32を超える値が{outOfRangeWorkCount}ドットあったため、非ワークとして扱いました（DOC-03 3.9）。");
         }
-        if (mismatched > 0)
+        if (resetDataCount > 0)
         {
-            warnings.Add($"レイヤー '{layerName}' のセル（frame={cel.Frame}）で、ワーク色のドット{mismatched}個の本体値が" +
+            warnings.Add($"レイヤー '{layerName}' のセル（frame={cel.Frame}）で、ワーク色のドット{resetDataCount}個の本体値が" +
                          $"canvasDefaultIndex（{canvasDefaultIndex}）でなかったため、本体値を未描画へ直しました（DOC-03 3.9）。");
         }
         // The work plane is allocated only when a value from 1 to 32 remains. A plane holding only
