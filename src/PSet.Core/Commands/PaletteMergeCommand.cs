@@ -90,7 +90,7 @@ public sealed class PaletteMergeCommand : IEditCommand
 
         // Starts as the identity, so slots outside the visible set, including the canvas default,
         // keep their index.
-        _map = new byte[256];
+        _map = new byte[Palette.EntryCount];
         for (int i = 0; i < _map.Length; i++)
         {
             _map[i] = (byte)i;
@@ -112,7 +112,7 @@ public sealed class PaletteMergeCommand : IEditCommand
             _map[s] = newTargetIndex;
         }
 
-        PaletteEntrySnapshot[] beforeEntries = new PaletteEntrySnapshot[256];
+        PaletteEntrySnapshot[] beforeEntries = new PaletteEntrySnapshot[Palette.EntryCount];
         for (int i = 0; i < beforeEntries.Length; i++)
         {
             beforeEntries[i] = PaletteEntrySnapshot.From(entries[i]);

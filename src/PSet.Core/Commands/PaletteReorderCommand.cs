@@ -37,12 +37,12 @@ public sealed class PaletteReorderCommand : IEditCommand
     /// </summary>
     public PaletteReorderCommand(string label, byte[] permutation)
     {
-        if (permutation.Length != 256)
+        if (permutation.Length != Palette.EntryCount)
         {
-            throw new ArgumentException($"permutation.Length ({permutation.Length}) must equal {256}.", nameof(permutation));
+            throw new ArgumentException($"permutation.Length ({permutation.Length}) must equal {Palette.EntryCount}.", nameof(permutation));
         }
-        byte[] inverse = new byte[256];
-        bool[] targetSeen = new bool[256];
+        byte[] inverse = new byte[Palette.EntryCount];
+        bool[] targetSeen = new bool[Palette.EntryCount];
         // With exactly 256 entries and no target seen twice, each target 0–255 occurs once, so no
         // separate coverage check is needed.
         for (int i = 0; i < permutation.Length; i++)
@@ -74,7 +74,7 @@ public sealed class PaletteReorderCommand : IEditCommand
 
         // All entries are captured before any write; writing in place would otherwise overwrite a
         // source not yet read, as in a swap of slots 3 and 7.
-        PaletteEntrySnapshot[] before = new PaletteEntrySnapshot[256];
+        PaletteEntrySnapshot[] before = new PaletteEntrySnapshot[Palette.EntryCount];
         for (int i = 0; i < before.Length; i++)
         {
             before[i] = PaletteEntrySnapshot.From(entries[i]);

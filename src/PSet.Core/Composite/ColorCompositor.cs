@@ -18,7 +18,7 @@ public static class ColorCompositor
         Palette palette,
         SizeI canvasSize,
         int frameIndex,
-        byte passThroughIndex = 255,
+        byte passThroughIndex = PixelBuffer.TransparentIndex,
         WorkPalette? workPalette = null)
     {
         var output = new BgraBuffer(canvasSize.Width, canvasSize.Height);
@@ -32,7 +32,7 @@ public static class ColorCompositor
         Palette palette,
         SizeI canvasSize,
         int frameIndex,
-        byte passThroughIndex = 255,
+        byte passThroughIndex = PixelBuffer.TransparentIndex,
         WorkPalette? workPalette = null)
     {
         var output = new BgraBuffer(canvasSize.Width, canvasSize.Height);
@@ -47,7 +47,7 @@ public static class ColorCompositor
         int frameIndex,
         BgraBuffer destination,
         RectI region,
-        byte passThroughIndex = 255,
+        byte passThroughIndex = PixelBuffer.TransparentIndex,
         WorkPalette? workPalette = null)
     {
         // The root folder's own opacity is applied to the result. The list overload below uses 1.0
@@ -62,7 +62,7 @@ public static class ColorCompositor
         int frameIndex,
         BgraBuffer destination,
         RectI region,
-        byte passThroughIndex = 255,
+        byte passThroughIndex = PixelBuffer.TransparentIndex,
         WorkPalette? workPalette = null)
     {
         CompositeIntoCore(children, 1.0, palette, frameIndex, destination, region, passThroughIndex, workPalette);
@@ -277,7 +277,7 @@ public static class ColorCompositor
         {
             // Work-aware path: a non-zero work value selects the work palette LUT,
             // 0 falls through to the standard palette.
-            var lut = new byte[128];
+            var lut = new byte[PaletteLut.WorkTableLength];
             // The table is rebuilt on every call as 32 four-byte entries. The default work palette
             // is used when none is passed.
             PaletteLut.FillWorkTable(lut, workPalette ?? WorkPalette.CreateDefault(), forExport: false);

@@ -20,7 +20,7 @@ public sealed class CompositeCache
         SizeI canvasSize,
         RenderMode mode,
         int frameIndex,
-        byte passThroughIndex = 255,
+        byte passThroughIndex = PixelBuffer.TransparentIndex,
         bool[]? exportTransparentIndices = null)
     {
         _current = IndexCompositor.Composite(folder, canvasSize, mode, frameIndex, passThroughIndex,
@@ -33,7 +33,7 @@ public sealed class CompositeCache
         RectI dirtyRect,
         RenderMode mode,
         int frameIndex,
-        byte passThroughIndex = 255,
+        byte passThroughIndex = PixelBuffer.TransparentIndex,
         bool[]? exportTransparentIndices = null)
     {
         // Throws until RecompositeAll has run. The buffer keeps the canvas size from that call.

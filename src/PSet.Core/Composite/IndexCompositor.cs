@@ -20,11 +20,11 @@ namespace PSet.Core.Composite;
 public static class IndexCompositor
 {
     /// <summary>Composites the children of <paramref name="folder"/> top-down.</summary>
-    public static PixelBuffer Composite(LayerFolder folder, SizeI canvasSize, RenderMode mode, int frameIndex, byte passThroughIndex = 255, bool[]? exportTransparentIndices = null)
+    public static PixelBuffer Composite(LayerFolder folder, SizeI canvasSize, RenderMode mode, int frameIndex, byte passThroughIndex = PixelBuffer.TransparentIndex, bool[]? exportTransparentIndices = null)
         => Composite(folder.Children, canvasSize, mode, frameIndex, passThroughIndex, exportTransparentIndices);
 
     /// <summary>See the summary on the <see cref="Composite(LayerFolder, SizeI, RenderMode, int, byte, bool[])"/> overload.</summary>
-    public static PixelBuffer Composite(IReadOnlyList<LayerNode> children, SizeI canvasSize, RenderMode mode, int frameIndex, byte passThroughIndex = 255, bool[]? exportTransparentIndices = null)
+    public static PixelBuffer Composite(IReadOnlyList<LayerNode> children, SizeI canvasSize, RenderMode mode, int frameIndex, byte passThroughIndex = PixelBuffer.TransparentIndex, bool[]? exportTransparentIndices = null)
     {
         // The whole canvas is passed as the region, so CompositeInto overwrites every pixel of
         // this buffer; only for an empty canvas does it return early and leave the buffer as
@@ -40,11 +40,11 @@ public static class IndexCompositor
     /// (IRENDERDESTINATION_ADR 3.1). Parameter semantics match the <see cref="ColorCompositor"/>
     /// overload of the same shape.
     /// </summary>
-    public static void CompositeInto(LayerFolder folder, RenderMode mode, int frameIndex, PixelBuffer destination, RectI region, byte passThroughIndex = 255, bool[]? exportTransparentIndices = null)
+    public static void CompositeInto(LayerFolder folder, RenderMode mode, int frameIndex, PixelBuffer destination, RectI region, byte passThroughIndex = PixelBuffer.TransparentIndex, bool[]? exportTransparentIndices = null)
         => CompositeInto(folder.Children, mode, frameIndex, destination, region, passThroughIndex, exportTransparentIndices);
 
     /// <summary>See the summary on the <see cref="CompositeInto(LayerFolder, RenderMode, int, PixelBuffer, RectI, byte, bool[])"/> overload.</summary>
-    public static void CompositeInto(IReadOnlyList<LayerNode> children, RenderMode mode, int frameIndex, PixelBuffer destination, RectI region, byte passThroughIndex = 255, bool[]? exportTransparentIndices = null)
+    public static void CompositeInto(IReadOnlyList<LayerNode> children, RenderMode mode, int frameIndex, PixelBuffer destination, RectI region, byte passThroughIndex = PixelBuffer.TransparentIndex, bool[]? exportTransparentIndices = null)
     {
         RectI bounds = new RectI(0, 0, destination.Width, destination.Height);
         // The region is clipped to the destination first, so out-of-range parts are ignored; for a

@@ -34,7 +34,7 @@ public sealed class PaletteLut
     private readonly byte[] _workTable = new byte[WorkTableLength];
 
     /// <summary>Builds the Domain.Editing display-domain table (DOC-02 5.9): passThrough = all zero, everything else B,G,R,255.</summary>
-    public void Rebuild(Palette palette, byte passThroughIndex = 255)
+    public void Rebuild(Palette palette, byte passThroughIndex = PixelBuffer.TransparentIndex)
     {
         // The palette's entries must hold at least 256 items, since every index from 0 to 255 is
         // read.
@@ -103,7 +103,7 @@ public sealed class PaletteLut
         byte alpha = forExport ? (byte)0 : (byte)255;
         // The table must be at least 128 bytes long and the work palette must hold at least 32
         // entries.
-        for (int i = 0; i < 32; i++)
+        for (int i = 0; i < WorkPalette.EntryCount; i++)
         {
             int o = i * 4;
             Rgb24 c = entries[i].Color;

@@ -48,7 +48,7 @@ public static class CanvasResizer
         int newHeight,
         int offsetX,
         int offsetY,
-        byte passThroughIndex = 255)
+        byte passThroughIndex = PixelBuffer.TransparentIndex)
     {
         var result = new PixelBuffer(newWidth, newHeight, passThroughIndex);
         var sourceWork = source.Work;
@@ -162,7 +162,7 @@ public static class CanvasResizer
         int newWidth,
         int newHeight,
         CanvasAnchor anchor,
-        byte passThroughIndex = 255)
+        byte passThroughIndex = PixelBuffer.TransparentIndex)
     {
         // Uses the same ComputeOffset as the resize, so the result matches a Resize called with
         // these offsets.

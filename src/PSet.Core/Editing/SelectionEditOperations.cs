@@ -29,7 +29,7 @@ public static class SelectionEditOperations
         int frameIndex,
         RectI rect,
         ISelectionMask? mask,
-        byte passThroughIndex = 255)
+        byte passThroughIndex = PixelBuffer.TransparentIndex)
     {
         var buffer = layer.Cels.GetOrCreate(frameIndex);
         var pixels = new byte[rect.Width * rect.Height];
@@ -94,7 +94,7 @@ public static class SelectionEditOperations
         return sample;
     }
 
-    public static PixelTileDiffCommand ClearRegion(DotLayer layer, int frameIndex, RectI rect, string label, byte passThroughIndex = 255) =>
+    public static PixelTileDiffCommand ClearRegion(DotLayer layer, int frameIndex, RectI rect, string label, byte passThroughIndex = PixelBuffer.TransparentIndex) =>
         ClearRegion(layer, frameIndex, rect, mask: null, label, passThroughIndex);
 
     /// <summary>If <paramref name="mask"/> is non-null, only pixels it contains are cleared — the same mask
@@ -105,7 +105,7 @@ public static class SelectionEditOperations
         RectI rect,
         ISelectionMask? mask,
         string label,
-        byte passThroughIndex = 255)
+        byte passThroughIndex = PixelBuffer.TransparentIndex)
     {
         // Each selected pixel is written with the pass-through index and a work value of 0, and
         // EndStroke then builds the command from the recorded writes.

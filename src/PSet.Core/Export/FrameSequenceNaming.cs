@@ -18,9 +18,9 @@ public static class FrameSequenceNaming
         {
             throw new ArgumentOutOfRangeException(nameof(frameIndex), frameIndex, "0以上であること。");
         }
-        // Uses the same character as Separator. D3 pads to at least three digits, so index 7
+        // D3 pads to at least three digits, so index 7
         // becomes "_007", and 1000 stays four digits.
-        string digits = "_" + frameIndex.ToString($"D{DigitCount}");
+        string digits = Separator + frameIndex.ToString($"D{DigitCount}");
         // Only the text after the last dot of the file name counts, so "a.tar.gz" with index 0
         // becomes "a.tar_000.gz", and a dot in a directory name alone adds nothing.
         string extension = Path.GetExtension(path);

@@ -215,12 +215,10 @@ public sealed class PngExporter : IExporter
     private static byte[] BuildLut(Palette palette, WorkPalette? workPalette, bool opaqueFill, Rgb24 fill)
     {
         // 256 normal indices + 32 work indices, BGRA channel order.
-        const int workBase = 0x100;
-        var lut = new byte[(256 + 32) * 4];
-        // workBase has to equal WorkLutBase, which the render loops use to address these entries.
-        for (int w = 0; w < 32; w++)
+        var lut = new byte[(Palette.EntryCount + WorkPalette.EntryCount) * 4];
+        for (int w = 0; w < WorkPalette.EntryCount; w++)
         {
-            int offset = (workBase + w) * 4;
+            int offset = (WorkLutBase + w) * 4;
             // In OpaqueFill mode every work entry becomes the fill color, fully opaque. In alpha
             // mode it keeps its work-palette color, or default Rgb24 without a work palette, but
             // gets alpha 0, so work pixels export as transparent.
@@ -233,7 +231,7 @@ public sealed class PngExporter : IExporter
             lut[offset + 3] = opaqueFill ? byte.MaxValue : (byte)0;
         }
 
-        for (int i = 0; i < 256; i++)
+        for (int i = 0; i < Palette.EntryCount; i++)
         {
             int offset = i * 4;
             bool entryTransparent = palette.Entries[i].IsTransparent;

@@ -89,7 +89,7 @@ public static class CrtFilter
         for (int i = 0; i < table.Length; i++)
         {
             float x = i / (float)OetfTableSize;
-            table[i] = MathF.Pow(x * x, 1f / 2.2f);
+            table[i] = MathF.Pow(x * x, 1f / Gamma);
         }
 
         return table;

@@ -27,7 +27,7 @@ public sealed class CelCollection
     /// <param name="width">キャンバス幅（ドット）。</param>
     /// <param name="height">キャンバス高さ（ドット）。</param>
     /// <param name="fillValue">新規セルを埋めるインデックス値。</param>
-    public CelCollection(int width, int height, byte fillValue = 255)
+    public CelCollection(int width, int height, byte fillValue = PixelBuffer.TransparentIndex)
     {
         // Sizes are not checked here; a width or height below 1 throws only when GetOrCreate
         // builds the first buffer.

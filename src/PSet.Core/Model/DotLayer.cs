@@ -10,7 +10,7 @@ public sealed class DotLayer : LayerNode
     /// <summary>指定したキャンバスサイズで新しいドットレイヤーを初期化する。</summary>
     /// <param name="width">初期セルの幅（ドット）。</param>
     /// <param name="height">初期セルの高さ（ドット）。</param>
-    public DotLayer(int width, int height, byte fillValue = 255)
+    public DotLayer(int width, int height, byte fillValue = PixelBuffer.TransparentIndex)
     {
         // fillValue is handed to the collection, so every cel created later starts filled with it.
         Cels = new CelCollection(width, height, fillValue);

@@ -37,7 +37,7 @@ public sealed class Palette
     public PaletteEntry[] Entries { get; }
 
     /// <summary>新規キャンバスのセルを埋めるインデックスの既定値。</summary>
-    public byte CanvasDefaultIndex { get; set; } = 255;
+    public byte CanvasDefaultIndex { get; set; } = PixelBuffer.TransparentIndex;
 
     /// <summary>各エントリが透明色として扱われるかのテーブルを構築する。</summary>
     /// <returns>インデックスごとに透明色として扱うエントリなら true の長さ256の配列。</returns>

@@ -18,7 +18,7 @@ public sealed class PixelBuffer
     /// <summary>幅・高さを指定して ピクセルバッファを初期化する。</summary>
     /// <param name="width">幅（ドット）。</param>
     /// <param name="height">高さ（ドット）。</param>
-    public PixelBuffer(int width, int height, byte fillValue = 255)
+    public PixelBuffer(int width, int height, byte fillValue = TransparentIndex)
     {
         if (width < 1)
         {
