@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         int w = source.PixelWidth;
         int h = source.PixelHeight;
         // Rows are packed with no padding. A 3x2 image has a 12-byte stride and a 24-byte buffer.
-        int stride = w * 4;
+        int stride = w * BgraBytesPerPixel;
         var bytes = new byte[h * stride];
         source.CopyPixels(bytes, stride, 0);
         // This must run after CopyPixels, because it inspects and rewrites the copied alpha bytes.
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         // Alpha bytes sit at offsets 3, 7, 11 and so on. The first nonzero alpha leaves the buffer
         // untouched. For an 8-byte buffer with both alphas 0, offsets 3 and 7 become 255. An empty
         // buffer is left as it is.
-        for (int i = 3; i < bgra.Length; i += 4)
+        for (int i = 3; i < bgra.Length; i += BgraBytesPerPixel)
         {
             if (bgra[i] != 0)
             {
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
             }
         }
 
-        for (int i = 3; i < bgra.Length; i += 4)
+        for (int i = 3; i < bgra.Length; i += BgraBytesPerPixel)
         {
             bgra[i] = 255;
         }

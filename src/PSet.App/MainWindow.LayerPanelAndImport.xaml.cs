@@ -812,7 +812,7 @@ public partial class MainWindow : Window
         {
             // BGRA is reduced at 4 bytes per pixel, and the reducer's counts of mismatched dots
             // and dropped columns and rows are carried into the source for the dialog.
-            DotAspectReduction reduced = DotAspectReducer.Reduce(decoded.Bgra, decoded.Width, decoded.Height, 4, pixelPerDotX, pixelPerDotY);
+            DotAspectReduction reduced = DotAspectReducer.Reduce(decoded.Bgra, decoded.Width, decoded.Height, BgraBytesPerPixel, pixelPerDotX, pixelPerDotY);
             bgra = reduced.Pixels;
             width = reduced.Width;
             height = reduced.Height;
@@ -834,7 +834,7 @@ public partial class MainWindow : Window
             {
                 // Indices are reduced at 1 byte per pixel from the original decoded size, so they
                 // line up with the reduced BGRA.
-                indexedPixels = DotAspectReducer.Reduce(recordedIndices, decoded.Width, decoded.Height, 1, pixelPerDotX, pixelPerDotY).Pixels;
+                indexedPixels = DotAspectReducer.Reduce(recordedIndices, decoded.Width, decoded.Height, IndexBytesPerPixel, pixelPerDotX, pixelPerDotY).Pixels;
             }
 
             indexed = DotImporter.AnalyzeIndexed(indexedPixels, recordedPalette, palette);

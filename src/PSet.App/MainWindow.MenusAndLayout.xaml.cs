@@ -310,7 +310,7 @@ public partial class MainWindow
         PalettePanelRow.Height = visible ? new GridLength(height) : new GridLength(0);
         // With a 120-pixel minimum, a remembered height of 80 is laid out at 120. The remembered
         // value itself stays 80 until it is captured again from ActualHeight.
-        PalettePanelRow.MinHeight = visible ? 120 : 0;
+        PalettePanelRow.MinHeight = visible ? PalettePanelMinHeight : 0;
         PalettePanelMenuItem.IsChecked = visible;
         UpdatePanelSplitters();
     }
@@ -320,7 +320,7 @@ public partial class MainWindow
         _isPatternPanelVisible = visible;
         PatternPanelBorder.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         PatternPanelRow.Height = visible ? new GridLength(height) : new GridLength(0);
-        PatternPanelRow.MinHeight = visible ? 120 : 0;
+        PatternPanelRow.MinHeight = visible ? PatternPanelMinHeight : 0;
         PatternPanelMenuItem.IsChecked = visible;
         UpdatePanelSplitters();
     }

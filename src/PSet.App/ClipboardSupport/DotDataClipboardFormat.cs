@@ -28,8 +28,8 @@ internal static class DotDataClipboardFormat
     {
         // Flattens the palette into 768 ints, R, G and B for each entry. The loop needs
         // palette.Entries to have at least 256 entries.
-        int[] paletteRgb = new int[256 * 3];
-        for (int i = 0; i < 256; i++)
+        int[] paletteRgb = new int[Palette.EntryCount * 3];
+        for (int i = 0; i < Palette.EntryCount; i++)
         {
             var c = palette.Entries[i].Color;
             paletteRgb[i * 3] = c.R;

@@ -95,7 +95,7 @@ public sealed class WpfImageDecoder : IImageDecoder
                 indexed = new FormatConvertedBitmap(source, PixelFormats.Indexed8, palette, 0);
 
             // After widening there is one byte per pixel, so the row stride equals the width.
-            int stride = width;
+            int stride = width * IndexedBytesPerPixel;
             byte[] pixels = new byte[height * stride];
             indexed.CopyPixels(pixels, stride, 0);
 

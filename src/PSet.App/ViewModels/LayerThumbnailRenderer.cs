@@ -34,7 +34,7 @@ internal static class LayerThumbnailRenderer
         DotAspect aspect,
         bool useChecker,
         Rgb24 solidBackground,
-        byte passThroughIndex = 0xFF,
+        byte passThroughIndex = PixelBuffer.TransparentIndex,
         WorkPalette? workPalette = null)
     {
         // Node types other than dot and reference layers yield null, so the caller gets no
@@ -63,7 +63,7 @@ internal static class LayerThumbnailRenderer
         Palette palette,
         bool useChecker,
         Rgb24 solidBackground,
-        byte passThroughIndex = 0xFF,
+        byte passThroughIndex = PixelBuffer.TransparentIndex,
         WorkPalette? workPalette = null)
     {
         // A missing cel at this frame means no swatch at all, unlike RenderDotLayer, which still

@@ -47,13 +47,13 @@ public sealed partial class PaletteViewModel : ObservableObject
     /// <summary>
     /// ハイライトする通常色の番号（ワーク色を選択中なら -1 を返す）。
     /// </summary>
-    public int HighlightedNormalIndex => SelectedWork == 0 ? SelectedIndex : -1;
+    public int HighlightedNormalIndex => SelectedWork == 0 ? SelectedIndex : NoSelection;
 
     /// <summary>
     /// Converts the 1-based stored work slot back to a 0-based swatch position, e.g. SelectedWork 4
     /// gives 3, and 0 gives -1.
     /// </summary>
-    public int HighlightedWorkIndex => SelectedWork != 0 ? SelectedWork - 1 : -1;
+    public int HighlightedWorkIndex => SelectedWork != 0 ? SelectedWork - 1 : NoSelection;
 
     /// <summary>
     /// パレットに表示するスウォッチの一覧（ShowInPalette でフィルタする）。
@@ -121,7 +121,7 @@ public sealed partial class PaletteViewModel : ObservableObject
 
     public void SelectWork(int workIndex)
     {
-        if (workIndex < 0 || workIndex >= 32)
+        if (workIndex < 0 || workIndex >= WorkPalette.EntryCount)
         {
             return;
         }
@@ -135,7 +135,7 @@ public sealed partial class PaletteViewModel : ObservableObject
     /// </summary>
     public bool EditWorkColor(int workIndex, Rgb24 newColor, string label = "ワーク色の変更")
     {
-        if (workIndex < 0 || workIndex >= 32)
+        if (workIndex < 0 || workIndex >= WorkPalette.EntryCount)
         {
             return false;
         }
@@ -157,7 +157,7 @@ public sealed partial class PaletteViewModel : ObservableObject
 
     public bool ResetWorkColor(int workIndex, string label = "ワーク色を初期値に戻す")
     {
-        if (workIndex < 0 || workIndex >= 32)
+        if (workIndex < 0 || workIndex >= WorkPalette.EntryCount)
         {
             return false;
         }
@@ -294,7 +294,7 @@ public sealed partial class PaletteViewModel : ObservableObject
         // = 9; slots not in the list keep their identity mapping.
         var sorted = newSlotOrder.OrderBy(s => s).ToArray();
         // Starts as the identity over all 256 byte values so only listed slots move.
-        var map = new byte[256];
+        var map = new byte[Palette.EntryCount];
         for (var i = 0; i < map.Length; i++)
         {
             map[i] = (byte)i;

@@ -59,7 +59,7 @@ public sealed class PlaybackBarViewModel : ObservableObject, IDisposable
             var current = Project.Animation.Fps;
             // Example: 75 becomes 60 and 0.5 becomes 1; when the clamped value equals the stored
             // one, no command is executed.
-            var clamped = Math.Clamp(value, 1.0, 60.0);
+            var clamped = Math.Clamp(value, AnimationInfo.MinFps, AnimationInfo.MaxFps);
             if (clamped == current)
             {
                 return;

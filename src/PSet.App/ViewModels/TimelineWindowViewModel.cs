@@ -110,7 +110,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
             var oldFps = Project.Animation.Fps;
             // Input is clamped to 1..60 before comparing, e.g. 0 becomes 1 and 120 becomes 60, so
             // re-entering an already clamped value adds no undo entry.
-            var newFps = Math.Clamp(value, 1.0, 60.0);
+            var newFps = Math.Clamp(value, AnimationInfo.MinFps, AnimationInfo.MaxFps);
             if (newFps == oldFps) return;
             _undo.Execute(new AnimationPropertyCommand(label: "fps変更", AnimationPropertyKind.Fps,
                 before: oldFps, after: newFps));
@@ -145,7 +145,7 @@ public sealed partial class TimelineWindowViewModel : ObservableObject, IDisposa
             var oldDuration = frame.DurationMs;
             // Null clears the frame's own duration so the placeholder is shown; values below 1 are
             // raised to 1, e.g. 0 or -5 become 1.
-            var newDuration = value is { } d ? Math.Max(1, d) : (int?)null;
+            var newDuration = value is { } d ? Math.Max(AnimationFrame.MinDurationMs, d) : (int?)null;
             if (newDuration == oldDuration) return;
             // The frame is identified by its current index, not by the frame object.
             _undo.Execute(new FrameDurationCommand(label: "表示時間変更",

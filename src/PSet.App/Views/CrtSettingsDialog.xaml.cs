@@ -66,7 +66,7 @@ public partial class CrtSettingsDialog : Window
         SmoothstepCheckBox.IsChecked = _settings.SmoothstepEnabled;
         // An override of 0 means auto mode, so the box is cleared and disabled rather than showing
         // 0.
-        bool auto = _settings.ScanlineNativeHeightOverride == 0;
+        bool auto = _settings.ScanlineNativeHeightOverride == CrtFilterSettings.AutoScanlineNativeHeight;
         ScanlineAutoCheckBox.IsChecked = auto;
         ScanlineNativeHeightTextBox.IsEnabled = !auto;
         ScanlineNativeHeightTextBox.Text = auto
@@ -105,7 +105,7 @@ public partial class CrtSettingsDialog : Window
         if (_suppressUpdate) return;
         if (auto)
         {
-            _settings.ScanlineNativeHeightOverride = 0;
+            _settings.ScanlineNativeHeightOverride = CrtFilterSettings.AutoScanlineNativeHeight;
         }
         else
         {
@@ -128,7 +128,7 @@ public partial class CrtSettingsDialog : Window
         // feeding a bogus override into the engine.
         return int.TryParse(ScanlineNativeHeightTextBox.Text, out var value) && value >= 1
             ? value
-            : 0;
+            : CrtFilterSettings.AutoScanlineNativeHeight;
     }
 
     private void Preset_OnClick(object sender, RoutedEventArgs e)

@@ -269,7 +269,7 @@ public partial class DotImportDialog : Window
     private void RecalculateMappingState()
     {
         // One counter per palette index; a row's target indexes it directly.
-        var countByTarget = new int[256];
+        var countByTarget = new int[Palette.EntryCount];
         var autoCount = 0;
         var remapCount = 0;
         var manualCount = 0;
