@@ -278,7 +278,7 @@ public static class LayerTreeConverter
         List<string> warnings,
         byte canvasDefaultIndex)
     {
-        var layer = new DotLayer(canvasWidth, canvasHeight, 255)
+        var layer = new DotLayer(canvasWidth, canvasHeight, PixelBuffer.TransparentIndex)
         {
             IsClipped = dto.Clipped,
             IsClipTransparent = dto.ClipTransparent
@@ -381,7 +381,7 @@ public static class LayerTreeConverter
             }
             // Values above 32 are cleared in place, so that position keeps its data byte and
             // relies on the data plane alone.
-            if (work > 32)
+            if (work > WorkPalette.EntryCount)
             {
                 rawWork[i] = 0;
                 outOfRangeWorkCount++;
@@ -543,7 +543,7 @@ public static class LayerTreeConverter
         {
             // The unset value is fixed at 255 here, independent of the palette's
             // canvasDefaultIndex, and an empty span counts as all unset.
-            if (value != 255)
+            if (value != PixelBuffer.TransparentIndex)
             {
                 return false;
             }

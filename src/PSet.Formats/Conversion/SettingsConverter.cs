@@ -66,7 +66,7 @@ public static class SettingsConverter
         // entries; from an empty list, 12 saved files keep the first 10 and drop the last 2.
         foreach (string fileName in dto.RecentFiles)
         {
-            if (result.RecentFiles.Count >= 10)
+            if (result.RecentFiles.Count >= AppSettings.MaxRecentFiles)
             {
                 break;
             }

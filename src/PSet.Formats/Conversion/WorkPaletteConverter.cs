@@ -35,17 +35,17 @@ public static class WorkPaletteConverter
             return;
         }
 
-        if (dto.Entries.Count != 32)
+        if (dto.Entries.Count != WorkPalette.EntryCount)
         {
             warnings.Add(
-                $"workPalette.entries の件数（{dto.Entries.Count}）が{32}件と一致しないため、"
+                $"workPalette.entries の件数（{dto.Entries.Count}）が{WorkPalette.EntryCount}件と一致しないため、"
                 + "不足分は初期色で補い超過分は捨てました（DOC-03 3.9）。");
         }
 
         // With 30 entries, indexes 0–29 are filled and 30 and 31 keep their current colors; with
         // 40 entries, 0–31 are filled and the other 8 are ignored. The target must hold at least
         // 32 entries.
-        int count = Math.Min(dto.Entries.Count, 32);
+        int count = Math.Min(dto.Entries.Count, WorkPalette.EntryCount);
         for (int i = 0; i < count; i++)
         {
             // A bad color throws in the middle of the loop, after the earlier entries have already
