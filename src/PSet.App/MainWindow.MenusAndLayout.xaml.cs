@@ -189,8 +189,7 @@ public partial class MainWindow
         {
             // Docked case: the window is created because it owns the content to embed, but it is
             // not shown. Visibility is applied to the dock slot instead.
-            var window = GetOrCreateTimelineWindow();
-            DockTimeline(window);
+            DockTimeline(GetOrCreateTimelineWindow());
             SetTimelineDockVisible(timelineLayout.Visible);
             return;
         }

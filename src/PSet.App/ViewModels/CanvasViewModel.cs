@@ -1133,10 +1133,9 @@ public sealed partial class CanvasViewModel : ObservableObject, IDisposable
         {
             DecodedImage source = layer.Source;
             int stride = source.Width * 4;
-            BitmapSource created = BitmapSource.Create(source.Width, source.Height, 96, 96,
+            image = BitmapSource.Create(source.Width, source.Height, 96, 96,
                 PixelFormats.Bgra32, null, source.Bgra, stride);
-            created.Freeze();
-            image = created;
+            image.Freeze();
             _referenceImageCache[layer.Id] = image;
         }
 

@@ -86,9 +86,7 @@ public sealed partial class StatusBarViewModel : ObservableObject, IStatusReport
                 return null;
             // This is the bounding rectangle of the mask, not the count of selected dots. An
             // L-shaped selection reports the size of its enclosing box.
-            int width = mask.Bounds.Width;
-            int height = mask.Bounds.Height;
-            return string.Format(Strings.Status_SelectionFormat, width, height);
+            return string.Format(Strings.Status_SelectionFormat, mask.Bounds.Width, mask.Bounds.Height);
         }
     }
 

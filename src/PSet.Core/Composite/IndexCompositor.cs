@@ -264,7 +264,6 @@ public static class IndexCompositor
 
             byte[] resultData = regionResult.Data;
             byte[] newData = resultPlane.Data;
-            bool[]? exportTransparent = exportTransparentIndices;
             // The node or run result is merged into the accumulated plane, and the later node wins
             // wherever it has content.
             if (resultPlane.Work is { } resultWork)
@@ -282,7 +281,7 @@ public static class IndexCompositor
                     // index is flagged transparent are left out, so what lies beneath shows; the
                     // array is indexed by the pixel's byte value, so it needs an entry for every
                     // index in use.
-                    if (exportTransparent is not null && (newWork != 0 || exportTransparent[newData[z]]))
+                    if (exportTransparentIndices is not null && (newWork != 0 || exportTransparentIndices[newData[z]]))
                     {
                         continue;
                     }
@@ -308,7 +307,7 @@ public static class IndexCompositor
                 {
                     if (newData[z] != passThroughIndex)
                     {
-                        if (exportTransparent is null || !exportTransparent[newData[z]])
+                        if (exportTransparentIndices is null || !exportTransparentIndices[newData[z]])
                         {
                             resultData[z] = newData[z];
                             if (regionResult.Work is { } resultWorkTarget)

@@ -193,12 +193,9 @@ public static class CrtFilter
                 // outside 0..1, and Sample clamps them to the border.
                 float dx = _texelWidth * _aberrationPx;
                 float dy = _texelHeight * _aberrationPx;
-                Sample(sampleU - dx, sampleV - dy, out float rr, out _, out _);
-                Sample(sampleU, sampleV, out _, out float gg, out _);
-                Sample(sampleU + dx, sampleV + dy, out _, out _, out float bb);
-                r = rr;
-                g = gg;
-                b = bb;
+                Sample(sampleU - dx, sampleV - dy, out r, out _, out _);
+                Sample(sampleU, sampleV, out _, out g, out _);
+                Sample(sampleU + dx, sampleV + dy, out _, out _, out b);
             }
             else
             {

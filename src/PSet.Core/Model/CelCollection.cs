@@ -89,8 +89,7 @@ public sealed class CelCollection
             var work = buffer.Work;
             if (work != null)
             {
-                var newWork = newBuffer.EnsureWork();
-                Array.Copy(work, newWork, work.Length);
+                Array.Copy(work, newBuffer.EnsureWork(), work.Length);
             }
         }
 
@@ -234,8 +233,7 @@ public sealed class CelCollection
         var work = source.Work;
         if (work != null)
         {
-            var targetWork = target.EnsureWork();
-            Array.Copy(work, targetWork, work.Length);
+            Array.Copy(work, target.EnsureWork(), work.Length);
         }
     }
 }

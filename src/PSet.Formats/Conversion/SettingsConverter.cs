@@ -61,18 +61,17 @@ public static class SettingsConverter
         };
 
         // 最近使ったファイルは最大10件までに打ち切って取り込む。
-        AppSettings result = settings;
         // The limit is checked before each add, so the loop stops once RecentFiles holds 10
         // entries; from an empty list, 12 saved files keep the first 10 and drop the last 2.
         foreach (string fileName in dto.RecentFiles)
         {
-            if (result.RecentFiles.Count >= AppSettings.MaxRecentFiles)
+            if (settings.RecentFiles.Count >= AppSettings.MaxRecentFiles)
             {
                 break;
             }
-            result.RecentFiles.Add(fileName);
+            settings.RecentFiles.Add(fileName);
         }
-        return result;
+        return settings;
     }
 
     /// <summary>
