@@ -51,6 +51,8 @@ public sealed class LayerFolder : LayerNode
 
         private void EnsureNoCycle(LayerNode item)
         {
+            // DOC-02 11.1 不変条件5（循環禁止: 自身・自身の祖先のサブツリー・循環の再配置を拒否）。
+            // Checked before the item is inserted, so a refused node leaves the collection as it was.
             if (ReferenceEquals(item, _owner) || IsAncestorOf(item, _owner))
                 throw new InvalidOperationException(
                     "Cannot add a node as its own descendant; this would create a cycle (DOC-02 11.1 不変条件5).");
@@ -59,16 +61,9 @@ public sealed class LayerFolder : LayerNode
 
     private void OnChildrenChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        // Added nodes are checked first: neither this folder itself nor any folder above it may
-        // become a child, and an accepted node gets this folder as Parent.
-        if (e.NewItems != null) foreach (LayerNode n in e.NewItems)
-            {
-                // DOC-02 11.1 不変条件5（循環禁止: 自身・自身の祖先のサブツリー・循環の再配置を拒否）。
-                if (ReferenceEquals(n, this) || IsAncestorOf(n, this))
-                    throw new InvalidOperationException(
-                        "Cannot add a node as its own descendant; this would create a cycle (DOC-02 11.1 不変条件5).");
-                n.Parent = this;
-            }
+        // ChildCollection has already refused a node that would make a cycle, so an added node
+        // gets this folder as Parent.
+        if (e.NewItems != null) foreach (LayerNode n in e.NewItems) n.Parent = this;
         // Parent is cleared only while it still points here, so a node that already has another
         // parent keeps it.
         if (e.OldItems != null) foreach (LayerNode n in e.OldItems) if (ReferenceEquals(n.Parent, this)) n.Parent = null;
