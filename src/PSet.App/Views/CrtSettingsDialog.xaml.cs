@@ -1,10 +1,10 @@
 /*
  * Edits a shared CRT filter settings object live: every slider, checkbox and text change writes
  * straight into it and calls the onChanged callback so the caller can redraw. The constructor
- * snapshots the current values, flags and all three presets. The Cancel button writes those
- * snapshots back, presets included, and then calls onChanged once more. A suppression flag, set
- * during construction and preset loading, stops control updates made by code from writing back or
- * firing onChanged.
+ * snapshots the current values, flags and all three presets. Closing without OK (Cancel, Esc or
+ * the title bar) writes those snapshots back, presets included, and then calls onChanged once
+ * more. A suppression flag, set during construction and preset loading, stops control updates
+ * made by code from writing back or firing onChanged.
  */
 using System;
 using System.Windows;
@@ -52,7 +52,7 @@ public partial class CrtSettingsDialog : Window
         bool accepted = dialog.ShowDialog() == true;
         if (!accepted)
         {
-            dialog.CancelButton_OnClick(dialog, new RoutedEventArgs());
+            dialog.RestoreOpeningValues();
         }
         return accepted;
     }
@@ -157,7 +157,7 @@ public partial class CrtSettingsDialog : Window
 
     private void OkButton_OnClick(object sender, RoutedEventArgs e) => DialogResult = true;
 
-    private void CancelButton_OnClick(object sender, RoutedEventArgs e)
+    private void RestoreOpeningValues()
     {
         _settings.Values = _originalValues;
         _settings.SmoothstepEnabled = _originalSmoothstep;
