@@ -43,17 +43,7 @@ public partial class NewProjectDialog : Window
 
         // Loading waits for Loaded, when the named controls exist; the handler returns at the
         // first await, so the options appear after the window does.
-        Loaded += async (_, _) =>
-        {
-            try
-            {
-                await InitializeAsync(paletteRepository);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-        };
+        this.LoadWhenLoaded(() => InitializeAsync(paletteRepository));
     }
 
     private async Task InitializeAsync(IPaletteRepository paletteRepository)

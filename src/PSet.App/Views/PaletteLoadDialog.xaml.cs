@@ -24,17 +24,7 @@ public partial class PaletteLoadDialog : Window
         SourceText.Text = string.Format(PSet.App.Resources.Strings.Pal_Load_SourceFormat, AppDataPaths.InstallPalettes, AppDataPaths.UserPalettes);
         _paletteRepository = paletteRepository;
         _logger = logger;
-        Loaded += async (_, _) =>
-        {
-            try
-            {
-                await ReloadAsync();
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-        };
+        this.LoadWhenLoaded(() => ReloadAsync());
     }
 
     /// <summary>OK で確定したときの読み込み元パレット（キャンセル時 null）</summary>

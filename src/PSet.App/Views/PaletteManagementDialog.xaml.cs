@@ -38,17 +38,7 @@ public partial class PaletteManagementDialog : Window
 
         DestinationText.Text = string.Format(PSet.App.Resources.Strings.Pal_Common_DestinationFormat, AppDataPaths.UserPalettes);
 
-        Loaded += async (_, _) =>
-        {
-            try
-            {
-                await ReloadAsync();
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-        };
+        this.LoadWhenLoaded(() => ReloadAsync());
     }
 
     private async Task ReloadAsync()

@@ -45,17 +45,7 @@ public partial class PresetEditDialog : Window
 
         // Palette options are filled only after Loaded. Until then the combo box is empty, and OK
         // reports that a palette is required.
-        Loaded += async (_, _) =>
-        {
-            try
-            {
-                await InitializeAsync(paletteRepository, existing?.Palette);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-        };
+        this.LoadWhenLoaded(() => InitializeAsync(paletteRepository, existing?.Palette));
     }
 
     private async System.Threading.Tasks.Task InitializeAsync(IPaletteRepository paletteRepository, PresetPaletteSource? existingSource)
