@@ -94,7 +94,7 @@ public sealed class FillTool : IEditTool
             return;
         }
         var sel = ctx.Project.Selection is { IsEmpty: false } activeSel ? activeSel : null;
-        if (sel is { IsEmpty: false } && !sel.Contains(e.Dot.X, e.Dot.Y)) return;   // 選択範囲外クリック = 無操作
+        if (sel is not null && !sel.Contains(e.Dot.X, e.Dot.Y)) return;   // 選択範囲外クリック = 無操作
         var pattern = ctx.ActivePattern;
         // Pattern content with no active pattern has nothing to write, so the click is ignored.
         if (Content == FillContent.Pattern && pattern is null) return;
@@ -116,7 +116,7 @@ public sealed class FillTool : IEditTool
         // The search area is the canvas rectangle intersected with the selection bounds, or the
         // whole canvas when there is no selection. The visited array and VisitedIndex are laid out
         // over this area.
-        var bounds = (sel is { IsEmpty: false }) ? sizeRect.Intersect(sel.Bounds) : sizeRect;
+        var bounds = sel is not null ? sizeRect.Intersect(sel.Bounds) : sizeRect;
 
         var shadow = new StrokeShadowBuffer(layer, frameIndex);
         // One flag per dot of bounds in row-major order, so the length must match bounds exactly.
