@@ -229,6 +229,13 @@ public class ToolJobTests
         // The canvas default is never picked.
         doc.Drag(eyedropper, ToolModifiers.None, (2, 2));
         Assert.Equal(5, doc.Ctx.PrimaryIndex);
+
+        // Alt with the fill tool or the brush picks from the active layer, not the composite.
+        doc.Drag(doc.Tool<FillTool>("fill"), ToolModifiers.Alt, (0, 0));
+        Assert.Equal(3, doc.Ctx.PrimaryIndex);
+        doc.Ctx.PrimaryIndex = 5;
+        doc.Drag(doc.Tool<BrushTool>("brush"), ToolModifiers.Alt, (0, 0));
+        Assert.Equal(3, doc.Ctx.PrimaryIndex);
     }
 
     [Fact]

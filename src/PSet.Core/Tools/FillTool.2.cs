@@ -79,7 +79,7 @@ public sealed class FillTool : IEditTool
         // Alt turns the click into an active-layer eyedropper pick, and nothing is filled.
         if (e.Modifiers.HasFlag(ToolModifiers.Alt))
         {
-            EyedropperTool.Pick(ctx, e, EyedropperSource.ActiveLayer);
+            EyedropperTool.Pick(ctx, new ToolPointerEventArgs(e.Dot, e.IsInsideCanvas, ToolModifiers.None, e.Button), EyedropperSource.ActiveLayer);
             return;
         }
 

@@ -79,10 +79,10 @@ public sealed class FillTool : IEditTool
     {
         if (!e.IsInsideCanvas) return;
 
-        // Alt+クリック = アクティブレイヤーからスポイト
+        // Alt+クリック = アクティブレイヤーからスポイト。Alt は Pick に渡さない (Pick は Alt で合成結果から取るため)。
         if (e.Modifiers.HasFlag(ToolModifiers.Alt))
         {
-            EyedropperTool.Pick(ctx, e, EyedropperSource.ActiveLayer);
+            EyedropperTool.Pick(ctx, new ToolPointerEventArgs(e.Dot, e.IsInsideCanvas, ToolModifiers.None, e.Button), EyedropperSource.ActiveLayer);
             return;
         }
 

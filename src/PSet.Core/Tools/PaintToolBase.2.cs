@@ -107,7 +107,7 @@ public abstract class PaintToolBase : IEditTool
             && !e.Modifiers.HasFlag(ToolModifiers.Shift))
         {
             _isTemporaryEyedropper = true;
-            EyedropperTool.Pick(ctx, e, EyedropperSource.ActiveLayer);
+            EyedropperTool.Pick(ctx, new ToolPointerEventArgs(e.Dot, e.IsInsideCanvas, ToolModifiers.None, e.Button), EyedropperSource.ActiveLayer);
             return;
         }
 
@@ -138,7 +138,7 @@ public abstract class PaintToolBase : IEditTool
     {
         if (_isTemporaryEyedropper)
         {
-            EyedropperTool.Pick(ctx, e, EyedropperSource.ActiveLayer);
+            EyedropperTool.Pick(ctx, new ToolPointerEventArgs(e.Dot, e.IsInsideCanvas, ToolModifiers.None, e.Button), EyedropperSource.ActiveLayer);
             return;
         }
 

@@ -139,7 +139,7 @@ public abstract class PaintToolBase : IEditTool
         if (SupportsAltEyedropper && e.Modifiers.HasFlag(ToolModifiers.Alt) && !e.Modifiers.HasFlag(ToolModifiers.Shift))
         {
             _isTemporaryEyedropper = true;
-            EyedropperTool.Pick(ctx, e, EyedropperSource.ActiveLayer);
+            EyedropperTool.Pick(ctx, new ToolPointerEventArgs(e.Dot, e.IsInsideCanvas, ToolModifiers.None, e.Button), EyedropperSource.ActiveLayer);
             return;
         }
         // A normal press ends any eyedropper state left from an earlier press.
@@ -179,7 +179,7 @@ public abstract class PaintToolBase : IEditTool
     {
         if (_isTemporaryEyedropper)
         {
-            EyedropperTool.Pick(ctx, e, EyedropperSource.ActiveLayer);
+            EyedropperTool.Pick(ctx, new ToolPointerEventArgs(e.Dot, e.IsInsideCanvas, ToolModifiers.None, e.Button), EyedropperSource.ActiveLayer);
             return;
         }
         var stroke = _stroke;
