@@ -41,6 +41,7 @@ public sealed partial class PatternPanelViewModel : ObservableObject
         // each change we rebuild the swatch ObservableCollection so the UI
         // sees a clean state.
         _session.Project.Patterns.Patterns.CollectionChanged += (_, _) => RebuildThumbnails();
+        _session.PaletteChanged += RebuildThumbnails;
         RebuildThumbnails();
     }
 

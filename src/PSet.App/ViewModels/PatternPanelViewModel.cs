@@ -41,9 +41,10 @@ public sealed partial class PatternPanelViewModel : ObservableObject
         _session = session;
         _toolContext = toolContext;
 
-        // Every change to the library collection rebuilds all thumbnails; the dot aspect and
-        // palette are read at that moment.
+        // Every change to the library collection or the palette rebuilds all thumbnails; the dot
+        // aspect and palette are read at that moment.
         _session.Project.Patterns.Patterns.CollectionChanged += (_, _) => RebuildThumbnails();
+        _session.PaletteChanged += RebuildThumbnails;
         RebuildThumbnails();
     }
 
