@@ -273,11 +273,18 @@ public partial class NewProjectDialog : Window
 
     private void OkButton_OnClick(object sender, RoutedEventArgs e)
     {
-        // OK checks only the canvas size and the palette. The guide spacing is read later, in
-        // CreateProject.
+        // OK checks the canvas size, the guide spacing and the palette; CreateProject reads them
+        // again.
         if (!TryReadCanvasSize(out _, out _))
         {
             MessageBox.Show(this, "キャンバスサイズを正しく入力してください。", "新規作成", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        if (!int.TryParse(GuideGridXTextBox.Text, out var guideX) || guideX <= 0
+            || !int.TryParse(GuideGridYTextBox.Text, out var guideY) || guideY <= 0)
+        {
+            MessageBox.Show(this, "補助グリッド間隔を正しく入力してください。", "新規作成", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 

@@ -312,14 +312,20 @@ public partial class NewProjectDialog : Window
     }
 
     /// <summary>
-    /// Only size and palette selection are checked here; CreateProject relies on both having
-    /// passed.
+    /// Size, guide grid and palette selection are checked here; CreateProject relies on all
+    /// three having passed.
     /// </summary>
     private void OkButton_OnClick(object sender, RoutedEventArgs e)
     {
         if (!TryReadCanvasSize(out _, out _))
         {
             MessageBox.Show(this, Strings.Dlg_Common_InvalidCanvasSize, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        if (!int.TryParse(GuideGridXTextBox.Text, out var gridX) || gridX <= 0 || !int.TryParse(GuideGridYTextBox.Text, out var gridY) || gridY <= 0)
+        {
+            MessageBox.Show(this, Strings.Dlg_NewProject_InvalidGuideGrid, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -333,8 +339,8 @@ public partial class NewProjectDialog : Window
     }
 
     /// <summary>
-    /// Call this only after the dialog closed with OK, because it assumes a valid size and a
-    /// selected palette option (the cast uses !).
+    /// Call this only after the dialog closed with OK, because it assumes a valid size and guide
+    /// grid and a selected palette option (the cast uses !).
     /// </summary>
     public Project CreateProject()
     {
