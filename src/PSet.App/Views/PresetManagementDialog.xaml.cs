@@ -57,9 +57,12 @@ public partial class PresetManagementDialog : Window
         DetailPanel.Visibility = Visibility.Visible;
         DetailNameText.Text = preset.Name;
         DetailCanvasText.Text = string.Format(Strings.Pre_Common_SizeFormat, preset.CanvasWidth, preset.CanvasHeight);
-        DetailAspectText.Text = preset.DotAspect == Core.Model.DotAspect.Tall
-            ? Strings.Pre_Common_AspectTall
-            : Strings.Pre_Common_AspectSquare;
+        DetailAspectText.Text = preset.DotAspect switch
+        {
+            Core.Model.DotAspect.Tall => Strings.Pre_Common_AspectTall,
+            Core.Model.DotAspect.Wide15 => Strings.Pre_Common_AspectWide15,
+            _ => Strings.Pre_Common_AspectSquare,
+        };
         DetailPaletteText.Text = DescribePaletteSource(preset.Palette);
         DetailGuideGridText.Text = string.Format(Strings.Pre_Common_SizeFormat, preset.GuideGridX, preset.GuideGridY);
         // The default label appears only when this preset's Id equals DefaultPresetId.
